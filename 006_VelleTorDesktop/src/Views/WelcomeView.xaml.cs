@@ -1,0 +1,8 @@
+using System.Windows.Controls;
+
+namespace VelleTor.Desktop.Views;
+
+public partial class WelcomeView : UserControl
+{
+    public WelcomeView() => InitializeComponent();
+}

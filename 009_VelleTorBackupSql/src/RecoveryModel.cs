@@ -1,0 +1,12 @@
+namespace VelleTor.Backup.Sql;
+
+/// <summary>A database's recovery model (plan §2.8.6).</summary>
+public enum RecoveryModel
+{
+    /// <summary>
+    /// Full is the zero value and so the default when none is set.
+    /// </summary>
+    Full,
+    BulkLogged,
+    Simple,
+}
