@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using VelleTor.Backup.Packaging.Internal;
-using VelleTor.Core.Engines;
 using ZstdSharp;
 
 namespace VelleTor.Backup.Packaging;
