@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using VelleTor.Core.Config;
 using VelleTor.Core.Localization;
-using VelleTor.Core.Operation;
 
 namespace VelleTor.Backup.Targets;
 

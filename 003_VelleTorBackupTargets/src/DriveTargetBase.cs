@@ -184,7 +184,98 @@ public abstract class DriveTargetBase : IBackupTarget, IAsyncDisposable
         new(
             new LocalizedMessage("TGT-2006", Id, remoteName, actual.ToString(CultureInfo.InvariantCulture), expected.ToString(CultureInfo.InvariantCulture)),
             $"Target '{Id}' ({_provider}): {remoteName} stored {actual} bytes, expected {expected}.",
-            transient: true);
+            isTransient: true);
+
+    /// <summary>
+    /// Sends <paramref name="source"/> in chunks of <see cref="ChunkSize"/> through
+    /// <paramref name="send"/> until the provider reports the file complete. After a transient
+    /// failure it asks the session how far it got (<paramref name="query"/>), waits, and goes on from
+    /// there, at most <see cref="MaxResumeAttempts"/> times. An empty source is one empty chunk. A
+    /// session the provider no longer holds becomes a transient failure, so the upload starts over.
+    /// </summary>
+    /// <param name="source">Seekable stream of exactly <paramref name="length"/> bytes.</param>
+    /// <param name="length">Total byte length.</param>
+    /// <param name="send">Sends the bytes at an offset; returns the session's answer.</param>
+    /// <param name="query">Asks the session for its committed offset.</param>
+    /// <param name="cancellationToken">Cancellation token.</param>
+    /// <returns>The final answer, with the stored size and time.</returns>
+    internal async Task<ChunkResult> RunChunksAsync(
+        Stream source,
+        long length,
+        Func<long, ReadOnlyMemory<byte>, CancellationToken, Task<ChunkResult>> send,
+        Func<CancellationToken, Task<ChunkResult>> query,
+        CancellationToken cancellationToken)
+    {
+        var buffer = new byte[(int)Math.Clamp(length, 1, _chunkSize)];
+        var offset = 0L;
+        var resumes = 0;
+        var ask = false;
+        while (true)
+        {
+            ChunkResult result;
+            try
+            {
+                // Everything sent without a final answer, or a failure before: the session knows where it stands.
+                if (ask || (length > 0 && offset >= length))
+                {
+                    result = await query(cancellationToken).ConfigureAwait(false);
+                }
+                else
+                {
+                    source.Seek(offset, SeekOrigin.Begin);
+                    var want = (int)Math.Min(buffer.Length, length - offset);
+                    var read = await source.ReadAtLeastAsync(buffer.AsMemory(0, want), want, throwOnEndOfStream: false, cancellationToken).ConfigureAwait(false);
+                    if (read < want)
+                    {
+                        throw new IOException("The source ended before its declared length.");
+                    }
+
+                    // The buffer is reused only after the send, retries included, has returned.
+                    result = await send(offset, buffer.AsMemory(0, read), cancellationToken).ConfigureAwait(false);
+                }
+            }
+            catch (TargetException exception) when (exception.IsTransient && resumes < MaxResumeAttempts)
+            {
+                resumes++;
+                ask = true;
+                // 2, 4, 8, 16, 32 seconds.
+                await Http.Delay(TimeSpan.FromSeconds(1 << resumes), cancellationToken).ConfigureAwait(false);
+                continue;
+            }
+            catch (UploadSessionLostException)
+            {
+                throw new TargetException(
+                    new LocalizedMessage("TGT-2038", Id, _provider, "session"),
+                    $"Target '{Id}' ({_provider}): the provider dropped the upload session; the upload starts over.",
+                    isTransient: true);
+            }
+
+            if (result.Done)
+            {
+                return result;
+            }
+
+            if (result.NextOffset < 0 || result.NextOffset > length)
+            {
+                throw new TargetException(
+                    new LocalizedMessage("TGT-2037", Id, _provider, "range"),
+                    $"Target '{Id}' ({_provider}): the session reported offset {result.NextOffset} of {length}.",
+                    isTransient: true);
+            }
+
+            // A session that takes nothing in counts against the same budget as a failure.
+            if (!ask && result.NextOffset <= offset && ++resumes > MaxResumeAttempts)
+            {
+                throw new TargetException(
+                    new LocalizedMessage("TGT-2038", Id, _provider, "range"),
+                    $"Target '{Id}' ({_provider}): the upload session made no progress at offset {offset}.",
+                    isTransient: true);
+            }
+
+            ask = false;
+            offset = result.NextOffset;
+        }
+    }
 
     /// <summary>Uploads a seekable source under the given remote name.</summary>
     /// <param name="source">Seekable stream of exactly <paramref name="length"/> bytes.</param>

@@ -88,7 +88,7 @@ public sealed class GoogleDriveTarget : DriveTargetBase
         {
             // Every match is removed, because Drive allows several files with the same name in one
             // folder.
-            using var response = await Http.SendAsync(() => new HttpRequestMessage(HttpMethod.Delete, Api + "/files/" + Uri.EscapeDataString(file.Id)), retryable: true, cancellationToken, HttpCompletionOption.ResponseContentRead).ConfigureAwait(false);
+            using var response = await Http.SendAsync(() => new HttpRequestMessage(HttpMethod.Delete, Api + "/files/" + Uri.EscapeDataString(file.Id)), authorize: true, cancellationToken, HttpCompletionOption.ResponseContentRead).ConfigureAwait(false);
 
             // 404 means the file is already gone — the desired end state.
             if (response.StatusCode != HttpStatusCode.NotFound)
@@ -111,7 +111,7 @@ public sealed class GoogleDriveTarget : DriveTargetBase
         }
 
         // Headers only — the body stream outlives this call.
-        var response = await Http.SendAsync(() => new HttpRequestMessage(HttpMethod.Get, Api + "/files/" + Uri.EscapeDataString(file.Id) + "?alt=media"), retryable: true, cancellationToken, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false);
+        var response = await Http.SendAsync(() => new HttpRequestMessage(HttpMethod.Get, Api + "/files/" + Uri.EscapeDataString(file.Id) + "?alt=media"), authorize: true, cancellationToken, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false);
 
         if (response.StatusCode == HttpStatusCode.NotFound)
         {
@@ -177,7 +177,7 @@ public sealed class GoogleDriveTarget : DriveTargetBase
             request.Headers.TryAddWithoutValidation("X-Upload-Content-Length", length.ToString(CultureInfo.InvariantCulture));
 
             return request;
-        }, retryable: true, cancellationToken, HttpCompletionOption.ResponseContentRead).ConfigureAwait(false);
+        }, authorize: true, cancellationToken, HttpCompletionOption.ResponseContentRead).ConfigureAwait(false);
 
         await Http.EnsureSuccessAsync(response, name, cancellationToken).ConfigureAwait(false);
 
@@ -196,7 +196,7 @@ public sealed class GoogleDriveTarget : DriveTargetBase
 
     async Task<ChunkResult> SendChunkAsync(Uri session, long offset, ReadOnlyMemory<byte> data, long total, string name, CancellationToken cancellationToken)
     {
-        // Not retryable — the content stream is one-shot.
+        // No bearer token: the session URI itself authorizes the upload.
         using var response = await Http.SendAsync(() =>
         {
             var request = new HttpRequestMessage(HttpMethod.Put, session) { Content = new ReadOnlyMemoryContent(data) };
@@ -207,7 +207,7 @@ public sealed class GoogleDriveTarget : DriveTargetBase
                 : new System.Net.Http.Headers.ContentRangeHeaderValue(offset, offset + data.Length - 1, total);
 
             return request;
-        }, retryable: false, cancellationToken, HttpCompletionOption.ResponseContentRead).ConfigureAwait(false);
+        }, authorize: false, cancellationToken, HttpCompletionOption.ResponseContentRead).ConfigureAwait(false);
 
         return await ReadChunkResultAsync(response, name, cancellationToken).ConfigureAwait(false);
     }
@@ -222,7 +222,7 @@ public sealed class GoogleDriveTarget : DriveTargetBase
             request.Content.Headers.TryAddWithoutValidation("Content-Range", "bytes */" + total.ToString(CultureInfo.InvariantCulture));
 
             return request;
-        }, retryable: false, cancellationToken, HttpCompletionOption.ResponseContentRead).ConfigureAwait(false);
+        }, authorize: false, cancellationToken, HttpCompletionOption.ResponseContentRead).ConfigureAwait(false);
 
         return await ReadChunkResultAsync(response, name, cancellationToken).ConfigureAwait(false);
     }
@@ -248,7 +248,7 @@ public sealed class GoogleDriveTarget : DriveTargetBase
                 // parse as a negative offset.
                 if (dash < 0 || !long.TryParse(range.AsSpan(dash + 1), NumberStyles.None, CultureInfo.InvariantCulture, out var lastByte))
                 {
-                    throw new TargetException(new LocalizedMessage("TGT-2037", Id, ProviderName, "range"), $"Target '{Id}' (Google Drive): unreadable Range header.", retryable: true);
+                    throw new TargetException(new LocalizedMessage("TGT-2037", Id, ProviderName, "range"), $"Target '{Id}' (Google Drive): unreadable Range header.", isTransient: true);
                 }
 
                 committed = lastByte + 1;
@@ -259,7 +259,7 @@ public sealed class GoogleDriveTarget : DriveTargetBase
 
         if (status is 200 or 201)
         {
-            using var document = TryParse(await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false)) ?? throw new TargetException(new LocalizedMessage("TGT-2037", Id, ProviderName, "body"), $"Target '{Id}' (Google Drive): the upload finished but the answer was not readable.", retryable: true);
+            using var document = TryParse(await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false)) ?? throw new TargetException(new LocalizedMessage("TGT-2037", Id, ProviderName, "body"), $"Target '{Id}' (Google Drive): the upload finished but the answer was not readable.", isTransient: true);
 
             // When modifiedTime is missing, the current time stands in for the completion time.
             return new ChunkResult(true, 0, ParseSize(document.RootElement), ParseTime(document.RootElement, "modifiedTime", Time.GetUtcNow()));
@@ -312,7 +312,7 @@ public sealed class GoogleDriveTarget : DriveTargetBase
                     + "&fields=" + Uri.EscapeDataString("nextPageToken,files(id,name,size,modifiedTime)")
                     + (pageToken is null ? string.Empty : "&pageToken=" + Uri.EscapeDataString(pageToken));
 
-            using var response = await Http.SendAsync(() => new HttpRequestMessage(HttpMethod.Get, url), retryable: true, cancellationToken, HttpCompletionOption.ResponseContentRead).ConfigureAwait(false);
+            using var response = await Http.SendAsync(() => new HttpRequestMessage(HttpMethod.Get, url), authorize: true, cancellationToken, HttpCompletionOption.ResponseContentRead).ConfigureAwait(false);
 
             // Location names the target in the error, because a query is not tied to a single
             // file.
@@ -345,7 +345,7 @@ public sealed class GoogleDriveTarget : DriveTargetBase
         return result;
     }
 
-    TargetException Unreadable() => new(new LocalizedMessage("TGT-2037", Id, ProviderName, "body"), $"Target '{Id}' (Google Drive): an answer was not valid JSON.", retryable: true);
+    TargetException Unreadable() => new(new LocalizedMessage("TGT-2037", Id, ProviderName, "body"), $"Target '{Id}' (Google Drive): an answer was not valid JSON.", isTransient: true);
 
     async Task<string> FolderIdAsync(CancellationToken cancellationToken)
     {
@@ -411,7 +411,7 @@ public sealed class GoogleDriveTarget : DriveTargetBase
         // ordering above keeps later lookups stable when that happens.
         using var response = await Http.SendAsync(
             () => new HttpRequestMessage(HttpMethod.Post, Api + "/files?fields=id") { Content = new StringContent(body, Encoding.UTF8, "application/json") },
-            retryable: true,
+            authorize: true,
             cancellationToken,
             HttpCompletionOption.ResponseContentRead).ConfigureAwait(false);
 

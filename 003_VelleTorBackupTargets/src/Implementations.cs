@@ -276,7 +276,7 @@ public sealed class FileSystemTarget : IBackupTarget, IAsyncDisposable
 
     private TargetException SizeMismatch(string remoteName, long actual, long expected) => new(
         new LocalizedMessage("TGT-2006", [Id, remoteName, actual.ToString(CultureInfo.InvariantCulture), expected.ToString(CultureInfo.InvariantCulture)]),
-        $"Target '{Id}': {remoteName} stored {actual} bytes, expected {expected}.", retryable: true);
+        $"Target '{Id}': {remoteName} stored {actual} bytes, expected {expected}.", isTransient: true);
 
     private async Task<T> RunAsync<T>(Func<Task<T>> action)
     {
@@ -440,18 +440,18 @@ internal sealed class FtpConnector : IRemoteConnector
         // several different exception types; the recorded thumbprint is the clearer cause.
         if (_rejectedThumbprint is not null)
         {
-            return new TargetException(new LocalizedMessage("TGT-2024", [targetId, location, _rejectedThumbprint]), detail, retryable: false);
+            return new TargetException(new LocalizedMessage("TGT-2024", [targetId, location, _rejectedThumbprint]), detail, isTransient: false);
         }
         switch (exception)
         {
             case FtpInvalidCertificateException:
-                return new TargetException(new LocalizedMessage("TGT-2025", [targetId, location]), detail, retryable: false);
+                return new TargetException(new LocalizedMessage("TGT-2025", [targetId, location]), detail, isTransient: false);
             case FtpAuthenticationException:
-                return new TargetException(new LocalizedMessage("TGT-2021", [targetId, location, _user]), detail, retryable: false);
+                return new TargetException(new LocalizedMessage("TGT-2021", [targetId, location, _user]), detail, isTransient: false);
             case FtpSecurityNotAvailableException:
             case FtpProtocolUnsupportedException:
             case AuthenticationException:
-                return new TargetException(new LocalizedMessage("TGT-2025", [targetId, location]), detail, retryable: false);
+                return new TargetException(new LocalizedMessage("TGT-2025", [targetId, location]), detail, isTransient: false);
             case FtpCommandException command:
                 return MapCommand(command, targetId, location, detail);
         }
@@ -461,7 +461,7 @@ internal sealed class FtpConnector : IRemoteConnector
             return common;
         }
         return exception is IOException or FtpException
-            ? new TargetException(new LocalizedMessage("TGT-2022", [targetId, location]), detail, retryable: true)
+            ? new TargetException(new LocalizedMessage("TGT-2022", [targetId, location]), detail, isTransient: true)
             : RemoteSupport.Unexpected(exception, targetId, detail);
     }
 
@@ -477,17 +477,17 @@ internal sealed class FtpConnector : IRemoteConnector
             case "331":
             case "332":
             case "532":
-                return new TargetException(new LocalizedMessage("TGT-2021", [targetId, location, _user]), detail, retryable: false);
+                return new TargetException(new LocalizedMessage("TGT-2021", [targetId, location, _user]), detail, isTransient: false);
             case "452":
             case "552":
-                return new TargetException(new LocalizedMessage("TGT-2005", [targetId, location]), detail, retryable: false);
+                return new TargetException(new LocalizedMessage("TGT-2005", [targetId, location]), detail, isTransient: false);
             case "550":
             case "553":
-                return new TargetException(new LocalizedMessage("TGT-2023", [targetId, location, _user]), detail, retryable: false);
+                return new TargetException(new LocalizedMessage("TGT-2023", [targetId, location, _user]), detail, isTransient: false);
             case "421":
             case "425":
             case "426":
-                return new TargetException(new LocalizedMessage("TGT-2022", [targetId, location]), detail, retryable: true);
+                return new TargetException(new LocalizedMessage("TGT-2022", [targetId, location]), detail, isTransient: true);
         }
         // Other 4xx replies are usually temporary, the rest are rejections of this request.
         bool retryable = code.Length > 0 && code[0] == '4';

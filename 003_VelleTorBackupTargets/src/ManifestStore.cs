@@ -1,5 +1,3 @@
-using VelleTor.Core.Operation;
-
 namespace VelleTor.Backup.Targets;
 
 /// <summary>ManifestStore.cs | Reads/writes a target's manifest through ReadTextAsync/WriteTextAsync — valid for any <see cref="IBackupTarget"/>.</summary>

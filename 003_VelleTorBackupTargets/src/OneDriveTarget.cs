@@ -97,7 +97,7 @@ public sealed class OneDriveTarget : DriveTargetBase
             // retry, after next has changed.
             var current = next;
             using var response = await Http.SendAsync(
-                () => new HttpRequestMessage(HttpMethod.Get, current), readOnly: true,
+                () => new HttpRequestMessage(HttpMethod.Get, current), authorize: true,
                 cancellationToken, HttpCompletionOption.ResponseContentRead).ConfigureAwait(false);
             if (response.StatusCode == HttpStatusCode.NotFound)
             {
@@ -146,7 +146,7 @@ public sealed class OneDriveTarget : DriveTargetBase
         TargetFiles.ValidateRemoteName(remoteName);
         using var response = await Http.SendAsync(
             () => new HttpRequestMessage(HttpMethod.Delete, ItemUrl(remoteName, string.Empty)),
-            readOnly: true, cancellationToken, HttpCompletionOption.ResponseContentRead).ConfigureAwait(false);
+            authorize: true, cancellationToken, HttpCompletionOption.ResponseContentRead).ConfigureAwait(false);
         // A missing file counts as already deleted, so deleting twice succeeds.
         if (response.StatusCode != HttpStatusCode.NotFound)
         {
@@ -160,7 +160,7 @@ public sealed class OneDriveTarget : DriveTargetBase
     {
         var response = await Http.SendAsync(
             () => new HttpRequestMessage(HttpMethod.Get, ItemUrl(remoteName, "/content")),
-            readOnly: true, cancellationToken, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false);
+            authorize: true, cancellationToken, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false);
         if (response.StatusCode == HttpStatusCode.NotFound)
         {
             // On 404 the response is not handed on, so it has to be disposed here.
@@ -223,7 +223,7 @@ public sealed class OneDriveTarget : DriveTargetBase
             () => new HttpRequestMessage(HttpMethod.Post, ItemUrl(name, "/createUploadSession"))
             {
                 Content = new StringContent(body, Encoding.UTF8, "application/json"),
-            }, readOnly: true, cancellationToken, HttpCompletionOption.ResponseContentRead).ConfigureAwait(false);
+            }, authorize: true, cancellationToken, HttpCompletionOption.ResponseContentRead).ConfigureAwait(false);
         await Http.EnsureSuccessAsync(response, name, cancellationToken).ConfigureAwait(false);
         using var document = TryParse(await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false))
             ?? throw Unreadable();
@@ -251,7 +251,7 @@ public sealed class OneDriveTarget : DriveTargetBase
                     ? new ContentRangeHeaderValue(0)
                     : new ContentRangeHeaderValue(offset, offset + data.Length - 1, total);
                 return request;
-            }, readOnly: false, cancellationToken, HttpCompletionOption.ResponseContentRead).ConfigureAwait(false);
+            }, authorize: false, cancellationToken, HttpCompletionOption.ResponseContentRead).ConfigureAwait(false);
         return await ReadChunkResultAsync(response, name, cancellationToken).ConfigureAwait(false);
     }
 
@@ -259,7 +259,7 @@ public sealed class OneDriveTarget : DriveTargetBase
     {
         using var response = await Http.SendAsync(
             () => new HttpRequestMessage(HttpMethod.Get, session),
-            readOnly: false, cancellationToken, HttpCompletionOption.ResponseContentRead).ConfigureAwait(false);
+            authorize: false, cancellationToken, HttpCompletionOption.ResponseContentRead).ConfigureAwait(false);
         return await ReadChunkResultAsync(response, name, cancellationToken).ConfigureAwait(false);
     }
 
@@ -324,7 +324,7 @@ public sealed class OneDriveTarget : DriveTargetBase
             // CancellationToken.None is used because cleanup runs after the caller's token may
             // already have been cancelled.
             using var response = await Http.SendAsync(
-                () => new HttpRequestMessage(HttpMethod.Delete, session), readOnly: false, CancellationToken.None,
+                () => new HttpRequestMessage(HttpMethod.Delete, session), authorize: false, CancellationToken.None,
                 HttpCompletionOption.ResponseContentRead).ConfigureAwait(false);
         }
         catch (TargetException)
@@ -376,7 +376,7 @@ public sealed class OneDriveTarget : DriveTargetBase
                 });
                 using var response = await Http.SendAsync(
                     () => new HttpRequestMessage(HttpMethod.Post, parent) { Content = new StringContent(body, Encoding.UTF8, "application/json") },
-                    readOnly: true, cancellationToken, HttpCompletionOption.ResponseContentRead).ConfigureAwait(false);
+                    authorize: true, cancellationToken, HttpCompletionOption.ResponseContentRead).ConfigureAwait(false);
                 // 409 means the folder already exists, because conflictBehavior is "fail".
                 if (response.StatusCode != HttpStatusCode.Conflict)
                 {

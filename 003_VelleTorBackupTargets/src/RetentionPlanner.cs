@@ -3,15 +3,6 @@ using System.Globalization;
 namespace VelleTor.Backup.Targets;
 
 /// <summary>
-/// The result of a retention sweep: the files that may go (<see cref="Deletions"/>) and the
-/// manifest entries whose files are no longer in the repo and lie outside every retention
-/// window of their policy (<see cref="Undated"/>).
-/// </summary>
-public sealed record RetentionPlan(
-    IReadOnlyList<RetentionDeletion> Deletions,
-    IReadOnlyList<string> Undated);
-
-/// <summary>
 /// The grandfather-father-son retention plan — the pure half, without IO: given the
 /// manifest entries, the files still standing in the repo and an instant, it computes which
 /// backups leave.

@@ -223,7 +223,7 @@ internal sealed class SftpConnector : IRemoteConnector
                 return new TargetException(new LocalizedMessage("TGT-2001", targetId, location), diagnostic);
 
             case SshOperationTimeoutException or SshConnectionException or ProxyException:
-                return new TargetException(new LocalizedMessage("TGT-2022", targetId, location), diagnostic, transient: true);
+                return new TargetException(new LocalizedMessage("TGT-2022", targetId, location), diagnostic, isTransient: true);
 
             // Out-of-space is the one write-time cause worth its own line; it is told apart by message.
             case SftpException sftp when sftp.Message.Contains("space", StringComparison.OrdinalIgnoreCase)
@@ -235,7 +235,7 @@ internal sealed class SftpConnector : IRemoteConnector
                 return new TargetException(
                     new LocalizedMessage("TGT-2028", targetId, location, exception.GetType().Name),
                     diagnostic,
-                    transient: true);
+                    isTransient: true);
 
             default:
                 var mapped = RemoteSupport.MapCommon(exception, targetId, location, diagnostic);
@@ -246,7 +246,7 @@ internal sealed class SftpConnector : IRemoteConnector
 
                 // An I/O failure on the connection is retried on a fresh connection.
                 return exception is System.IO.IOException
-                    ? new TargetException(new LocalizedMessage("TGT-2022", targetId, location), diagnostic, transient: true)
+                    ? new TargetException(new LocalizedMessage("TGT-2022", targetId, location), diagnostic, isTransient: true)
                     : RemoteSupport.Unexpected(exception, targetId, diagnostic);
         }
     }

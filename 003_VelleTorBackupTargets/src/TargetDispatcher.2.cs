@@ -106,6 +106,7 @@ public sealed class TargetDispatcher
             Type = entry.Type,
             CreatedUtc = parsed.CreatedUtc,
             SizeBytes = new FileInfo(upload.LocalFile).Length,
+            BakSizeBytes = entry.BakSizeBytes,
             Sha256 = entry.Sha256,
             BaseFullFileName = entry.BaseFullFileName,
             FirstLsn = entry.FirstLsn,

@@ -25,7 +25,7 @@ public sealed class TargetException : SdlException
     public TargetException(
         LocalizedMessage userMessage,
         string technicalMessage,
-        bool isTransient)
+        bool isTransient = false)
         : base(userMessage, SecretRedactor.Redact(technicalMessage))
     {
         IsTransient = isTransient;
