@@ -58,7 +58,7 @@ public static class CloudLicenseSync
             // A key licence that is offline or expired keeps its own plan; a key activated in this
             // same answer also wins, so the snapshot is skipped in both cases.
             if (!keyActivated && license.Current is not
-                { Source: LicenseSource.Key, Status: LicenseStatus.Offline or LicenseStatus.Expired })
+                { Source: LicenseSource.Key, Status: LicenseStatus.Grace or LicenseStatus.Expired })
             {
                 SavePlan(license, plan, answer["modules"] as JsonArray, logger);
             }

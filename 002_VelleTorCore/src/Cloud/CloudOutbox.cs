@@ -12,8 +12,8 @@ public sealed record PendingAck(
     Guid? TriggerId,
     string Command,
     DateTimeOffset CreatedUtc,
-    string Status,
-    string? MessageCode,
+    string? Status = null,
+    string? MessageCode = null,
     Guid? AgentRunId = null);
 
 /// <summary>Ein Upload-Auftrag aus der heartbeat-Antwort (D-027).</summary>

@@ -765,6 +765,14 @@ public sealed partial class CloudSyncService
         return true;
     }
 
+    /// <summary>
+    /// The warning lines of the agent's technical log inside the transfer window, oldest first,
+    /// read once and kept until the transfer is restarted or done.
+    /// </summary>
+    private List<CloudLogEntry> HistoryLogs(CloudHistory history) =>
+        _historyLogs ??= TechnicalLogReader.Read(_paths.LogDirectory, LogFilePrefix, history.SinceUtc,
+            history.LogsBeforeUtc ?? _clock.GetUtcNow(), MaxHistoryLogLines, warningsOnly: true).ToList();
+
     /// <summary>The next newest lines within both 900 KB and the current batch size.</summary>
     private List<CloudLogEntry> NewestLogLines(List<CloudLogEntry> lines)
     {
@@ -887,7 +895,7 @@ public sealed partial class CloudSyncService
                     .ToList();
                 // The command counts as failed if the trigger was not accepted or if every job it
                 // started ended in failure. An accepted trigger with no results counts as done.
-                var failed = !response.Accepted || (response.Results.Count > 0 && response.Results.All(r => r.Status is JobStatus.Failed or JobStatus.RejectedByMaintenance or JobStatus.Cancelled));
+                var failed = !response.Accepted || (response.Results.Count > 0 && response.Results.All(r => r.Status is JobStatus.Failed or JobStatus.Interrupted or JobStatus.Cancelled));
                 var reportedRun = !failed && runIds.Count == 1 && string.Equals(pending.Command, "health_scan_now", StringComparison.Ordinal)
                     ? runIds[0]
                     : (Guid?)null;
@@ -962,7 +970,7 @@ public sealed partial class CloudSyncService
                 return false;
 
             case CloudOutcome.Unauthorized:
-            case CloudOutcome.Unpaired:
+            case CloudOutcome.Revoked:
                 // The agent is no longer accepted: it needs a new pairing, and the
                 // serviceback work ends.
                 _state.Update(s =>

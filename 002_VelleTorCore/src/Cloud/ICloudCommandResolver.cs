@@ -13,6 +13,6 @@ public interface ICloudCommandResolver
     /// <param name="command">The command name.</param>
     /// <param name="commandParameters">The command's parameters.</param>
     /// <param name="moduleSection">The module's configuration section.</param>
-    /// <returns>The plan for the command.</returns>
-    CloudCommandPlan Resolve(string command, JsonObject commandParameters, JsonObject moduleSection);
+    /// <returns>The plan for the command; null when the module does not carry it out.</returns>
+    CloudCommandPlan? Resolve(string command, JsonObject? commandParameters, JsonObject moduleSection);
 }

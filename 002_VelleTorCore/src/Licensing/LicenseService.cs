@@ -268,7 +268,7 @@ public sealed partial class LicenseService : ILicenseProvider
         DateTimeOffset verifiedAt, DateTimeOffset now, string? serverId)
     {
         // No stored license, or one marked Free, gives the free plan with nothing else to check.
-        if (stored == null || stored.Source == LicenseSource.Free)
+        if (stored == null || stored.Source == LicenseSource.None)
             return LicenseState.Free;
 
         PlanType plan;

@@ -12,7 +12,7 @@ public sealed record LicenseState
     public DateTimeOffset? ExpiresAt { get; init; }
     public LicenseSource Source { get; init; } = LicenseSource.None;
     public DateTimeOffset? LastVerifiedAt { get; init; }
-    public LicenseStatus Status { get; init; } = LicenseStatus.NotActivated;
+    public LicenseStatus Status { get; init; } = LicenseStatus.Free;
     public DateTimeOffset? GraceEndsAt { get; init; }
     public string? LicenseId { get; init; }
 

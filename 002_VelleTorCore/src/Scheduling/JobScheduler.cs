@@ -177,7 +177,7 @@ public sealed partial class JobScheduler
             // newest is over MissedThreshold old. Example: slots at 10:00 and 10:05 seen at 10:06
             // are overdue; a lone 10:00 slot seen at 10:09 is not.
             var overdue = nowUtc - latest > MissedThreshold || slots.Count > 1;
-            if (overdue && state.Job.Definition.MissedRun == MissedRunPolicy.SkipMissed)
+            if (overdue && state.Job.Definition.MissedRun == MissedRunPolicy.Skip)
             {
                 LogSkipped(_runtime.Logger, state.Job.Key, latest);
                 state.LastSlot = latest;
