@@ -51,7 +51,7 @@ internal sealed class AnalysisConnectionFactory
     {
         DataSource = Options.Server.Trim(),
         ApplicationName = ApplicationName,
-        IntegratedSecurity = Options.Authentication == AnalysisAuthMode.Windows,
+        IntegratedSecurity = Options.Authentication == AnalysisAuthMode.Integrated,
         Encrypt = Options.Encrypt switch
         {
             AnalysisEncryptMode.Mandatory => SqlConnectionEncryptOption.Mandatory,

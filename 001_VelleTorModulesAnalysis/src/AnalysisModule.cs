@@ -120,7 +120,7 @@ public sealed class AnalysisModule : ModuleBase<AnalysisOptions>
             options.Schedule,
             new HealthScanJob(options, _services ?? AnalysisServices.Default))
         {
-            Weight = JobWeight.Standard,
+            Weight = JobWeight.Light,
             MissedRun = MissedRunPolicy.Skip,
             RecordEmptyRuns = false,
         },

@@ -121,7 +121,7 @@ internal sealed class HealthScanJob(AnalysisOptions options, AnalysisServices se
         // raised the alert.
         var composer = new EmailComposer(context.Catalog, () => context.Language,
             Environment.MachineName);
-        var email = composer.Alert(NotificationKind.Error,
+        var email = composer.Alert(NotificationKind.HealthAlert,
             new LocalizedMessage("ANL-6001", scan.Server.ServerName, Number(scan.RedCount)),
             details);
 

@@ -46,8 +46,8 @@ internal static class BackupCloudDetails
                 ["target_id"] = upload.TargetId,
                 ["result"] = upload.Status switch
                 {
-                    TargetStatus.Success => "success",
-                    TargetStatus.Warning => "warning",
+                    TargetStatus.Succeeded => "success",
+                    TargetStatus.SucceededWithWarning => "warning",
                     _ => "error",
                 },
                 ["message_code"] = upload.Message.Code,

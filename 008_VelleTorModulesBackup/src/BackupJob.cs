@@ -144,7 +144,7 @@ internal sealed class BackupJob : IJob
             }
 
             // A scheduled diff right after a recent full adds nothing; skip it.
-            if (kind is BackupKind.Diff && requested is null
+            if (kind is BackupKind.Differential && requested is null
                 && await RecentFullAsync(database.Name, now, cancellationToken).ConfigureAwait(false))
                 continue;
 
@@ -169,7 +169,7 @@ internal sealed class BackupJob : IJob
             var composer = new EmailComposer(context.Catalog, () => context.Language, Environment.MachineName);
             // The gb value is clamped at zero and widened to long before multiplying; for example
             // 10 gives 10 × 1024³ = 10,737,418,240 bytes, which would overflow int.
-            await context.Notifier.SendAsync(composer.Alert(NotificationKind.ExtraCopyWriteFailure,
+            await context.Notifier.SendAsync(composer.Alert(NotificationKind.Failure,
                     new LocalizedMessage("BKP-3001", Environment.MachineName),
                     [.. copyFailures.Select(r => new LocalizedMessage(r.MessageCode, r.MessageArgs))]),
                 CancellationToken.None).ConfigureAwait(false);
@@ -250,13 +250,13 @@ internal sealed class BackupJob : IJob
         log.Info(new LocalizedMessage("BKP-5021", TypeToken(kind), TypeToken(effective)), database.Name);
         foreach (var reason in decision.Reasons)
         {
-            log.Add(AttentionReasons.Contains(reason.Code) ? RunLogLevel.Attention : RunLogLevel.Info,
+            log.Add(AttentionReasons.Contains(reason.Code) ? RunLogLevel.Warning : RunLogLevel.Info,
                 reason, database.Name);
         }
 
         // A scheduled full is taken COPY_ONLY when a regular full already
         // exists; the run log says which way it went.
-        bool scheduledFull = context.Trigger == RunTrigger.Schedule && kind == BackupKind.Full
+        bool scheduledFull = context.Trigger == RunTrigger.Scheduled && kind == BackupKind.Full
             && effective == BackupKind.Full;
         // The per-database lock is held for the whole pipeline and released when this method
         // returns.
@@ -477,7 +477,7 @@ internal sealed class BackupJob : IJob
             var attempts = attempt.Attempts.ToString(CultureInfo.InvariantCulture);
             if (attempt.Status == TargetStatus.Failed)
             {
-                log.Add(RunLogLevel.TargetFailure, new LocalizedMessage("BKP-5038",
+                log.Add(RunLogLevel.Warning, new LocalizedMessage("BKP-5038",
                     attempt.TargetId, attempts, DurationText.Format(attempt.Duration)), database);
                 log.Error(attempt.Message, database);
                 if (!string.IsNullOrWhiteSpace(attempt.TechnicalDetail))
@@ -595,7 +595,7 @@ internal sealed class BackupJob : IJob
             var message = new LocalizedMessage(effective switch
             {
                 BackupKind.Full => "BKP-2001",
-                BackupKind.Diff => "BKP-2002",
+                BackupKind.Differential => "BKP-2002",
                 _ => "BKP-2003",
             }, database.Name, size, total.ToString(CultureInfo.InvariantCulture), suffix);
             // A full on a SIMPLE database gets a note when any enabled log job exists, since that
@@ -640,15 +640,15 @@ internal sealed class BackupJob : IJob
     internal static string TypeToken(BackupKind kind) => kind switch
     {
         BackupKind.Full => "FULL",
-        BackupKind.Diff => "DIFF",
+        BackupKind.Differential => "DIFF",
         _ => "LOG",
     };
 
     internal static BackupFileType FileType(BackupKind kind) => kind switch
     {
-        BackupKind.Full => BackupFileType.FULL,
-        BackupKind.Diff => BackupFileType.DIFF,
-        _ => BackupFileType.LOG,
+        BackupKind.Full => BackupFileType.Full,
+        BackupKind.Differential => BackupFileType.Diff,
+        _ => BackupFileType.Log,
     };
 
     /// <summary>

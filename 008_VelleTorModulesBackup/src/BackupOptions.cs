@@ -105,8 +105,8 @@ public sealed class BackupJobOptions
 
         // Preference: local drive, then network share, then any non-cloud type, then a cloud
         // drive; null when no backup job has an enabled target.
-        return candidates.FirstOrDefault(t => t.Type == TargetType.LocalDrive)
-            ?? candidates.FirstOrDefault(t => t.Type == TargetType.NetworkShare)
+        return candidates.FirstOrDefault(t => t.Type == TargetType.Local)
+            ?? candidates.FirstOrDefault(t => t.Type == TargetType.Unc)
             ?? candidates.FirstOrDefault(t => !IsCloudDrive(t.Type))
             ?? candidates.FirstOrDefault();
     }

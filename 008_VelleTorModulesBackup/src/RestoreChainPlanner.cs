@@ -26,7 +26,7 @@ public static class RestoreChainPlanner
             return new RestoreChainPlan(null, null, Array.Empty<ManifestEntry>(), null);
         }
 
-        var diff = Newest(scoped.Where(e => e.Type == BackupFileType.Differential && string.Equals(e.BaseFullFileName, full.FileName, StringComparison.Ordinal)));
+        var diff = Newest(scoped.Where(e => e.Type == BackupFileType.Diff && string.Equals(e.BaseFullFileName, full.FileName, StringComparison.Ordinal)));
         var baseEntry = diff ?? full;
 
         var logs = new List<ManifestEntry>();

@@ -660,7 +660,7 @@ internal sealed partial class RestoreTestJob : IJob
         List<LocalizedMessage> lines = [new("RST-2042")];
         lines.AddRange(run.Proofs.Select(p => new LocalizedMessage("RST-2040", [
             p.Database, p.Point, context.Catalog.Format(p.Counts, context.Language), p.Duration])));
-        Notification notification = composer.Alert(NotificationKind.RestoreTest,
+        Notification notification = composer.Alert(NotificationKind.RestoreProof,
             new("RST-2041", [Environment.MachineName, run.Proofs.Count.ToString(CultureInfo.InvariantCulture)]), lines);
         // CancellationToken.None is used so proofs already earned are still sent after a timeout
         // or cancellation.
@@ -677,8 +677,8 @@ internal sealed partial class RestoreTestJob : IJob
     private static BackupKind KindOf(BackupFileType type) => type switch
     {
         BackupFileType.Full => BackupKind.Full,
-        BackupFileType.Differential => BackupKind.Differential,
-        _ => BackupKind.TransactionLog,
+        BackupFileType.Diff => BackupKind.Differential,
+        _ => BackupKind.Log,
     };
 
     /// <summary>Best effort delete; a leftover file is not worth a failed database.</summary>

@@ -41,7 +41,7 @@ public sealed class RestoreTestStatus {
             foreach (var job in jobs) {
                 var last = await store.GetLastResultAsync(
                     module: "backup",
-                    jobName: job,
+                    job: job,
                     subject: database,
                     status: JobStatus.Success,
                     cancellationToken).ConfigureAwait(false);

@@ -70,10 +70,10 @@ public static class RowCountPolicy {
         // table plus three changed counts gives Missing, with both lists filled.
         return new RowCountVerdict(
             missing.Count > 0
-                ? RowCountVerdictKind.Missing
+                ? RowCountVerdictKind.MissingTable
                 : different.Count > 0
                     ? RowCountVerdictKind.Different
-                    : RowCountVerdictKind.Matches,
+                    : RowCountVerdictKind.Equal,
             expected.Tables.Count,
             different,
             missing);

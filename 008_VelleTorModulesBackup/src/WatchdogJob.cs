@@ -112,7 +112,7 @@ internal sealed class WatchdogJob : IJob
         // Every alert goes into one e-mail rather than one e-mail per database.
         var notification = new EmailComposer(context.Catalog, () => context.Language, Environment.MachineName)
             .Alert(
-                NotificationKind.Warning,
+                NotificationKind.Late,
                 new LocalizedMessage("BKP-3002", Environment.MachineName),
                 alerts.Select(a => a.Message).ToList());
 
