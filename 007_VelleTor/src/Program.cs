@@ -37,15 +37,20 @@ try
     // dispose: false leaves the static logger alive after the host stops, so the fatal line and
     // the final flush below still have somewhere to write.
     builder.Logging.AddSerilog(Log.Logger, dispose: false);
-    builder.Logging.AddEventLog(settings =>
+    // Only where the OS has an event log: elsewhere the provider throws when the first logger
+    // is made, and the file log alone carries the story.
+    if (OperatingSystem.IsWindows())
     {
-        // One source for the whole product; the log file carries the
-        // full story.
-        settings.SourceName = "VelleTor";
-    });
-    // Only the event log provider is filtered; the Serilog file still receives every level.
-    builder.Logging.AddFilter<EventLogLoggerProvider>(
-        level => level >= LogLevel.Warning);
+        builder.Logging.AddEventLog(settings =>
+        {
+            // One source for the whole product; the log file carries the
+            // full story.
+            settings.SourceName = "VelleTor";
+        });
+        // Only the event log provider is filtered; the Serilog file still receives every level.
+        builder.Logging.AddFilter<EventLogLoggerProvider>(
+            level => level >= LogLevel.Warning);
+    }
 
     builder.Services.AddSingleton(paths);
     builder.Services.AddSingleton(cloudLogFeed);

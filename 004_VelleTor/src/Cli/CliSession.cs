@@ -120,14 +120,14 @@ internal sealed partial class CliSession
 
     public string StatusMarkup(JobStatus status)
     {
-        // Every status that has no entry here, Aborted included, falls back to the red CORE-2105
+        // Every status that has no entry here, Interrupted included, falls back to the red CORE-2105
         // text.
         var (code, colour) = status switch
         {
             JobStatus.Success => ("CORE-2101", "green"),
             JobStatus.Warning => ("CORE-2102", "yellow"),
             JobStatus.Failed => ("CORE-2103", "red"),
-            JobStatus.TimedOut => ("CORE-2104", "red"),
+            JobStatus.Cancelled => ("CORE-2104", "red"),
             _ => ("CORE-2105", "red")
         };
 
@@ -136,9 +136,9 @@ internal sealed partial class CliSession
     }
 
     /// <summary>
-    /// Aborted counts as a failure here even though StatusMarkup gives it no entry of its own.
+    /// Interrupted counts as a failure here even though StatusMarkup gives it no entry of its own.
     /// </summary>
-    public static bool IsFailure(JobStatus status) => status is JobStatus.Failed or JobStatus.TimedOut or JobStatus.Aborted;
+    public static bool IsFailure(JobStatus status) => status is JobStatus.Failed or JobStatus.Cancelled or JobStatus.Interrupted;
 
     /// <summary>
     /// Wraps a command body with one consistent failure envelope: a structured start and finish line, a short console

@@ -66,7 +66,7 @@ internal static class LicenseCommand
 
     /// <summary>
     /// Activates the given key. The cloud registration result is reported only when it is
-    /// Registered or DeferredOffline; any other status prints no extra line.
+    /// Confirmed or Unreachable; any other status prints no extra line.
     /// </summary>
     private static async Task<int> ActivateAsync(CliSession session, string key, CancellationToken ct)
     {
@@ -99,10 +99,10 @@ internal static class LicenseCommand
             // get a message.
             switch (activation.CloudStatus)
             {
-                case CloudActivationStatus.Registered:
+                case CloudActivationStatus.Confirmed:
                     session.Success(session.T("CLI-2105"));
                     break;
-                case CloudActivationStatus.DeferredOffline:
+                case CloudActivationStatus.Unreachable:
                     session.Warn(session.T("CLI-2106"));
                     break;
             }
@@ -147,10 +147,10 @@ internal static class LicenseCommand
                 .DeactivateAsync(environment?.Cloud, ct).ConfigureAwait(false);
 
             // When the machine is paired but its environment could not be loaded, no cloud call
-            // was possible. The result is then reported as NotRegistered with zero released
+            // was possible. The result is then reported as Unreachable with zero released
             // devices rather than using whatever the service returned.
             CloudReleaseAnswer answer = paired && environment is null
-                ? new CloudReleaseAnswer(CloudReleaseStatus.NotRegistered, 0, null)
+                ? new CloudReleaseAnswer(CloudReleaseStatus.Unreachable, 0, null)
                 : deactivation.CloudAnswer;
             ReportRelease(session, answer);
             session.Success(session.T("CLI-2124"));
@@ -193,11 +193,11 @@ internal static class LicenseCommand
                     "CLI-2121",
                     answer.Released.ToString(session.Culture)));
                 break;
-            case CloudReleaseStatus.NotRegistered:
+            case CloudReleaseStatus.Unreachable:
                 session.Warn(session.T("CLI-2122"));
                 break;
-            case CloudReleaseStatus.Unreachable:
-                // An Unreachable answer without an error object still fills the message
+            case CloudReleaseStatus.Refused:
+                // A Refused answer without an error object still fills the message
                 // placeholder, with an empty string.
                 session.Warn(session.T("CLI-2123", answer.Error is null ? string.Empty : session.Format(answer.Error)));
                 break;
@@ -214,8 +214,8 @@ internal static class LicenseCommand
         session.Line(session.T("CLI-2072", state.ExpiresAt is { } expires ? session.FormatTime(expires) : session.T("CLI-2041")));
         session.Line(session.T("CLI-2073", state.Source switch
         {
-            LicenseSource.Configuration => session.T("CLI-2077"),
-            LicenseSource.Remote => session.T("CLI-2078"),
+            LicenseSource.Key => session.T("CLI-2077"),
+            LicenseSource.Cloud => session.T("CLI-2078"),
             _ => session.T("CLI-2076"),
         }));
         session.Line(session.T("CLI-2074", state.LastVerifiedAt is { } checkedAt ? session.FormatTime(checkedAt) : session.T("CLI-2041")));
@@ -224,7 +224,7 @@ internal static class LicenseCommand
         // nothing.
         switch (state.Status)
         {
-            case LicenseStatus.None:
+            case LicenseStatus.Free:
                 session.Line(session.T("CLI-2079"));
                 break;
             case LicenseStatus.Active:
@@ -239,7 +239,7 @@ internal static class LicenseCommand
             case LicenseStatus.Expired:
                 session.Warn(session.Format(new LocalizedMessage("LIC-1002", Day(state.ExpiresAt))));
                 break;
-            case LicenseStatus.Disabled:
+            case LicenseStatus.WrongServer:
                 session.Warn(session.Format(new LocalizedMessage("LIC-1004")));
                 break;
             default:

@@ -53,9 +53,9 @@ internal static class ResetCommand
     {
         // A live service would rewrite the very files being reset under it.
         ServiceState state = session.Dependencies.Service.GetState();
-        // Installed counts as blocking too, not only Running, so the reset cannot race a service
-        // started during it.
-        if (state is ServiceState.Installed or ServiceState.Running)
+        // Any installed state counts as blocking too, not only Running, so the reset cannot race a
+        // service started during it.
+        if (state is ServiceState.Stopped or ServiceState.Pending or ServiceState.Running)
         {
             session.Error(session.T("CLI-1043", "VelleTor"));
             return AgentExitCodes.Prerequisite;
@@ -76,7 +76,7 @@ internal static class ResetCommand
 
             List(session, "CLI-2125", plan.Delete);
             List(session, "CLI-2126", plan.Keep);
-            if (plan.Deletes(ResetItem.LicenseKey))
+            if (plan.Deletes(ResetItem.EncryptionKey))
             {
                 session.Warn(session.T("CLI-2138"));
             }
@@ -86,9 +86,9 @@ internal static class ResetCommand
             return AgentExitCodes.UserAbort;
         }
 
-        // The licence-key warning is repeated on the confirmed run, because the dry-run output may
+        // The encryption-key warning is repeated on the confirmed run, because the dry-run output may
         // never have been seen.
-        if (plan.Deletes(ResetItem.LicenseKey))
+        if (plan.Deletes(ResetItem.EncryptionKey))
         {
             session.Warn(session.T("CLI-2138"));
         }
@@ -100,7 +100,7 @@ internal static class ResetCommand
             await ReleaseAndUnpairAsync(session, ct).ConfigureAwait(false);
         }
 
-        ResetResult result = AgentReset.Execute(plan, session.Logger);
+        ResetPlan result = AgentReset.Execute(plan, session.Logger);
 
         List(session, "CLI-2140", result.Delete);
         List(session, "CLI-2141", result.Keep);
@@ -128,7 +128,7 @@ internal static class ResetCommand
             {
                 LicenseCommand.ReportRelease(
                     session,
-                    new CloudReleaseAnswer(CloudReleaseStatus.NotRegistered, 0, null));
+                    new CloudReleaseAnswer(CloudReleaseStatus.Unreachable, 0, null));
                 return;
             }
 
@@ -175,15 +175,15 @@ internal static class ResetCommand
     /// </summary>
     private static string ItemCode(ResetItem item) => item switch
     {
-        ResetItem.ResultsDatabase => "CLI-2127",
-        ResetItem.Secrets => "CLI-2128",
-        ResetItem.CredentialStore => "CLI-2129",
-        ResetItem.CloudState => "CLI-2130",
-        ResetItem.DeviceKey => "CLI-2131",
-        ResetItem.LicenseKey => "CLI-2132",
-        ResetItem.MasterKey => "CLI-2133",
-        ResetItem.MailCache => "CLI-2134",
-        ResetItem.RemoteBackupCache => "CLI-2135",
+        ResetItem.Configuration => "CLI-2127",
+        ResetItem.CloudConnection => "CLI-2128",
+        ResetItem.CloudQueue => "CLI-2129",
+        ResetItem.License => "CLI-2130",
+        ResetItem.Secrets => "CLI-2131",
+        ResetItem.EncryptionKey => "CLI-2132",
+        ResetItem.Results => "CLI-2133",
+        ResetItem.Logs => "CLI-2134",
+        ResetItem.Backups => "CLI-2135",
         _ => "CLI-2136",
     };
 }
