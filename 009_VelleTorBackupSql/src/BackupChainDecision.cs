@@ -31,7 +31,7 @@ public sealed record BackupChainDecision(
     BackupKind? Effective,
     IReadOnlyList<LocalizedMessage> Reasons,
     Guid? BaseFullBackupSetUuid,
-    decimal? PreviousLogLastLsn,
+    decimal? PreviousLogLastLsn = null,
     bool NoRegularFull = false)
 {
     /// <summary>

@@ -79,24 +79,23 @@ public sealed class DatabaseCatalog
                     var dataSizeBytes = reader.IsDBNull(9) ? (long?)null : reader.GetInt64(9);
                     var logSizeBytes = reader.IsDBNull(10) ? (long?)null : reader.GetInt64(10);
                     databases.Add(new DatabaseInfo(
-                        Id: reader.GetInt32(0),
+                        DatabaseId: reader.GetInt32(0),
                         Name: reader.GetString(1),
-                        State: SqlExec.GetStringOrNull(reader, 2) ?? "UNKNOWN",
+                        StateDesc: SqlExec.GetStringOrNull(reader, 2) ?? "UNKNOWN",
                         RecoveryModel: BackupTag.ParseRecoveryModel(SqlExec.GetStringOrNull(reader, 3)),
                         IsReadOnly: SqlExec.GetBoolOrFalse(reader, 4),
                         IsInStandby: SqlExec.GetBoolOrFalse(reader, 5),
-                        UserAccess: SqlExec.GetStringOrNull(reader, 6) ?? "MULTI_USER",
-                        IsDatabaseSnapshot: SqlExec.GetInt32OrNull(reader, 7) == 1,
+                        UserAccessDesc: SqlExec.GetStringOrNull(reader, 6) ?? "MULTI_USER",
+                        IsSnapshot: SqlExec.GetInt32OrNull(reader, 7) == 1,
                         IsAvailabilityGroupMember: SqlExec.GetInt32OrNull(reader, 8) == 1,
-                        IsReadable: true,
-                        IsPreferredBackupReplica: null,
+                        IsPreferredBackupReplica: true,
                         DataSizeBytes: dataSizeBytes,
                         LogSizeBytes: logSizeBytes));
                 }
             }
             // Availability-group facts are read only when the server reports HADR enabled and at
             // least one database has a replica_id; otherwise every row keeps
-            // IsPreferredBackupReplica null.
+            // IsPreferredBackupReplica true.
             if (server.IsHadrEnabled && databases.Any(d => d.IsAvailabilityGroupMember))
             {
                 databases = await AddAvailabilityGroupFactsAsync(connection, databases, cancellationToken).ConfigureAwait(false);
@@ -141,13 +140,13 @@ public sealed class DatabaseCatalog
             }
             var enriched = d with
             {
-                IsPreferredBackupReplica = !preferred.TryGetValue(d.Name, out var pref) || pref == 1
+                IsPreferredBackupReplica = !preferred.TryGetValue(d.Name, out var pref) || pref == 1,
+                // Role 1 is treated as the primary; any other role marks a secondary. With no role
+                // row, or when the role query failed, the fact stays null as unknown.
+                IsAvailabilityGroupSecondary = roles is not null && roles.TryGetValue(d.Name, out var role)
+                    ? role != 1
+                    : (bool?)null,
             };
-            // Role 1 is treated as the primary; any other role marks a secondary. With no role
-            // row, or when the role query failed, the fact stays null as unknown.
-            enriched.IsAvailabilityGroupSecondary = roles is not null && roles.TryGetValue(d.Name, out var role)
-                ? role != 1
-                : (bool?)null;
             return enriched;
         }).ToList();
     }

@@ -3,29 +3,6 @@ using VelleTor.Core.Localization;
 
 namespace VelleTor.Backup.Sql;
 
-/// <summary>Severity of a permission or capability finding.</summary>
-public enum PermissionSeverity
-{
-    /// <summary>Informational only.</summary>
-    Info,
-    /// <summary>Preferred/recommended but not required.</summary>
-    Recommended,
-    /// <summary>Required for the requested operation.</summary>
-    Required
-}
-
-/// <summary>
-/// Capability a permission finding guards (the restore test needs its own permissions,
-/// distinct from backup permissions).
-/// </summary>
-public enum PermissionFeature
-{
-    /// <summary>Backup extraction.</summary>
-    Backup,
-    /// <summary>Restore test.</summary>
-    RestoreTest
-}
-
 /// <summary>
 /// One permission or capability finding. Immutable.
 /// </summary>
@@ -52,6 +29,6 @@ public sealed record PermissionReport(string LoginName, bool IsSysadmin, IReadOn
     /// <summary>True when any finding is <see cref="PermissionSeverity.Required"/>.</summary>
     public bool HasRequiredIssues => Issues.Any(i => i.Severity == PermissionSeverity.Required);
 
-    /// <summary>True when any restore-test finding is at least Recommended.</summary>
+    /// <summary>True when any restore-test finding is at least Optional.</summary>
     public bool HasRestoreTestIssues => Issues.Any(i => i.Feature == PermissionFeature.RestoreTest && i.Severity != PermissionSeverity.Info);
 }

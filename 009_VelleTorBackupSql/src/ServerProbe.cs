@@ -112,16 +112,16 @@ public sealed class ServerProbe
                         await reader.ReadAsync(cancellationToken).ConfigureAwait(false);
 
                         info = new ServerInfo(
-                            EffectiveServerName: SqlExec.GetStringOrNull(reader, 0) ?? factory.Server,
+                            ServerName: SqlExec.GetStringOrNull(reader, 0) ?? factory.Server,
                             MachineName: SqlExec.GetStringOrNull(reader, 1) ?? string.Empty,
-                            InstanceName: SqlExec.GetStringOrNull(reader, 2),
+                            InstanceName: SqlExec.GetStringOrNull(reader, 2) ?? string.Empty,
                             ProductVersion: SqlExec.GetStringOrNull(reader, 3) ?? "0",
                             ProductLevel: SqlExec.GetStringOrNull(reader, 4) ?? string.Empty,
                             Edition: SqlExec.GetStringOrNull(reader, 5) ?? string.Empty,
                             EngineEdition: SqlExec.GetInt32OrNull(reader, 6) ?? 0,
-                            IsAlwaysOnEnabled: SqlExec.GetInt32OrNull(reader, 7) == 1,
+                            IsHadrEnabled: SqlExec.GetInt32OrNull(reader, 7) == 1,
                             HostPlatform: HostPlatform.Windows,
-                            PhysicalComputerName: SqlExec.GetStringOrNull(reader, 9));
+                            PhysicalNetBios: SqlExec.GetStringOrNull(reader, 9));
 
                         // Column 8 is read after ServerInfo is built, but on the same row and
                         // before the reader is disposed. The reader must be closed before

@@ -60,7 +60,7 @@ public sealed class SqlRestoreRunner
     {
         // A blank path fails here as an argument error, before any connection is opened.
         ArgumentException.ThrowIfNullOrWhiteSpace(serverSidePath);
-        var context = new SqlErrorContext(SqlOperation.Restore, factory.Server, null, ServerSidePath: serverSidePath);
+        var context = new SqlErrorContext(SqlOperation.Restore, factory.Server, null, Path: serverSidePath);
         return await SqlExec.RunAsync(factory, context, async connection =>
         {
             // A timeout of zero means no limit: reading the file list of a large backup can
@@ -68,8 +68,8 @@ public sealed class SqlRestoreRunner
             await using var command = SqlExec.Command(
                 connection,
                 "RESTORE FILELISTONLY FROM DISK = @path WITH CHECKSUM;",
-                commandTimeoutSeconds: 0);
-            SqlExec.AddText(command, "@path", serverSidePath, length: 1024);
+                timeoutSeconds: 0);
+            SqlExec.AddText(command, "@path", serverSidePath, size: 1024);
             await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
             return RestoreFileEntry.ReadAll(reader);
         }, cancellationToken).ConfigureAwait(false);
@@ -255,7 +255,7 @@ public sealed class SqlRestoreRunner
         var moves = step.Moves ?? [];
         // A full restore needs a MOVE for every file or the server would reuse the original paths;
         // a chain step restores over the files already in place and sends no moves.
-        if (step.Kind == RestoreKind.Full && moves.Count == 0)
+        if (step.Kind == BackupKind.Full && moves.Count == 0)
         {
             throw new ArgumentException("A full restore needs the file moves.", nameof(step));
         }
@@ -264,7 +264,7 @@ public sealed class SqlRestoreRunner
 
         // MOVE needs server-level admin (plan §8.1): a login without it is
         // refused here, before the backup file is opened.
-        if (step.Kind == RestoreKind.Full)
+        if (step.Kind == BackupKind.Full)
         {
             // Chain steps skip this check because the full step that began the chain already ran
             // it.
@@ -280,7 +280,7 @@ public sealed class SqlRestoreRunner
                 {
                     SqlExec.AddName(command, "@db", step.TestDatabase);
                     SqlExec.AddText(command, "@path", step.ServerSidePath, 1024);
-                    if (step.Kind == RestoreKind.Full)
+                    if (step.Kind == BackupKind.Full)
                     {
                         RestoreCommands.AddMoves(command, moves);
                     }
@@ -367,7 +367,7 @@ public sealed class SqlRestoreRunner
     {
         RestoreTestName.EnsureTestName(testDatabase);
         var context = new SqlErrorContext(SqlOperation.CheckDb, factory.Server, testDatabase);
-        // rememberErrors collects the messages CHECKDB sends in the stream so they can be sorted
+        // returnErrors collects the messages CHECKDB sends in the stream so they can be sorted
         // into findings and failures below.
         var stream = await SqlLongCommand.RunAsync(
                 factory,
@@ -376,7 +376,7 @@ public sealed class SqlRestoreRunner
                 progress: null,
                 command => SqlExec.AddName(command, "@db", testDatabase),
                 cancellationToken,
-                rememberErrors: true)
+                returnErrors: true)
             .ConfigureAwait(false);
 
         return Evaluate(stream.Errors, context);
@@ -394,7 +394,7 @@ public sealed class SqlRestoreRunner
         // of reporting partial findings.
         if (errors.Any(e => IsOperationalError(e.Number)))
         {
-            throw SqlErrorTranslator.Translate(errors, context);
+            throw SqlErrorTranslator.Translate(errors, context, null);
         }
 
         // Findings and damage errors, already in wire order. A corrupt backup can
@@ -405,11 +405,11 @@ public sealed class SqlRestoreRunner
             .Select(e => Shorten($"{e.Number}: {e.Message}"))
             .ToList();
         // Clean depends only on the full count, never on the shortened list; for example 300
-        // findings give FindingCount 300 and 5 messages.
+        // findings give ErrorCount 300 and 5 messages.
         return new CheckDbResult(
             Clean: errors.Count == 0,
-            FindingCount: errors.Count,
-            Messages: messages);
+            ErrorCount: errors.Count,
+            FirstMessages: messages);
     }
 
     /// <summary>
@@ -489,7 +489,7 @@ public sealed class SqlRestoreRunner
                 EXEC sys.sp_executesql @sql;
                 SELECT CAST(1 AS int);
                 """,
-                commandTimeoutSeconds: DropTimeoutSeconds);
+                timeoutSeconds: DropTimeoutSeconds);
             SqlExec.AddName(command, "@name", testDatabase);
             var result = await command.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false);
             // The batch returns 0 when the database was already gone and 1 after a drop, so false
