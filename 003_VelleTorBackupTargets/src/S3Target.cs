@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using Amazon;
 using Amazon.Runtime;
+using Amazon.Runtime.Internal;
 using Amazon.S3;
 using Amazon.S3.Model;
 using Amazon.S3.Transfer;
@@ -81,7 +82,10 @@ public sealed class S3Target : IBackupTarget
             config.RegionEndpoint = RegionEndpoint.GetBySystemName(options.Region!.Trim());
         }
 
-        return new AmazonS3Client(new BasicAWSCredentials(options.AccessKeyId!.Trim(), secretKey), config);
+        var credentials = new BasicAWSCredentials(options.AccessKeyId!.Trim(), secretKey);
+        return string.IsNullOrWhiteSpace(options.Endpoint)
+            ? new AmazonS3Client(credentials, config)
+            : new CompatibleClient(credentials, config);
     }
 
     /// <inheritdoc/>
@@ -314,5 +318,28 @@ public sealed class S3Target : IBackupTarget
             || exception is AmazonServiceException { InnerException: HttpRequestException or IOException or SocketException }
             ? new TargetException(new LocalizedMessage("TGT-2012", Id, Location), detail, isTransient: true)
             : RemoteSupport.Unexpected(exception, Id, detail);
+    }
+
+    /// <summary>
+    /// The client for a custom endpoint: bodies go up in one signed piece, since not every
+    /// S3-compatible store decodes the aws-chunked framing (s3rver keeps it as the object's content).
+    /// </summary>
+    private sealed class CompatibleClient(AWSCredentials credentials, AmazonS3Config config)
+        : AmazonS3Client(credentials, config)
+    {
+        protected override void CustomizeRuntimePipeline(RuntimePipeline pipeline)
+        {
+            base.CustomizeRuntimePipeline(pipeline);
+            pipeline.AddHandlerBefore<Signer>(new UnchunkedBody());
+        }
+    }
+
+    private sealed class UnchunkedBody : PipelineHandler
+    {
+        public override Task<T> InvokeAsync<T>(IExecutionContext executionContext)
+        {
+            executionContext.RequestContext.Request.UseChunkEncoding = false;
+            return base.InvokeAsync<T>(executionContext);
+        }
     }
 }
