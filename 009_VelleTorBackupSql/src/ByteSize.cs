@@ -3,7 +3,7 @@ using System.Globalization;
 namespace VelleTor.Backup.Sql;
 
 /// <summary>Human-readable byte counts (<c>512 B</c>, <c>1.5 GB</c>) for messages.</summary>
-internal static class ByteSize
+public static class ByteSize
 {
     public static string Format(long bytes)
     {

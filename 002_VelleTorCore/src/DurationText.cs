@@ -1,9 +1,9 @@
 using System.Globalization;
 
-namespace VelleTor.Modules.Backup;
+namespace VelleTor.Core;
 
 /// <summary>Short durations for run log lines: <c>850 ms</c>, <c>42 s</c>, <c>3 min 05 s</c>, <c>2 h 07 min</c>.</summary>
-internal static class DurationText
+public static class DurationText
 {
     /// <summary>
     /// Below a second in milliseconds, below a minute in whole seconds, then minutes and
