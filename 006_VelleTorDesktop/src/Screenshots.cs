@@ -86,7 +86,7 @@ internal static partial class Screenshots
             wizard.Databases.Fill(SampleDatabases());
             wizard.Targets.Targets.Add(new TargetItem(new TargetOptions
             {
-                Id = "nas", Type = TargetType.Nas, Path = n.NasPath, UserName = n.NasUser,
+                Id = "nas", Type = TargetType.Unc, Path = n.NasPath, UserName = n.NasUser,
             }));
             wizard.Targets.Targets.Add(new TargetItem(new TargetOptions
             {
@@ -116,7 +116,7 @@ internal static partial class Screenshots
             var mainOptions = AppState.NewBackupOptions();
             mainOptions.Connection.Server = @"ERPSRV\SQLEXPRESS";
             mainOptions.Targets = [
-                new TargetOptions { Id = "nas", Type = TargetType.Nas, Path = n.NasPath },
+                new TargetOptions { Id = "nas", Type = TargetType.Unc, Path = n.NasPath },
                 new TargetOptions { Id = "s3", Type = TargetType.S3, Endpoint = "https://s3.eu-central-1.wasabisys.com",
                     Bucket = n.Bucket, Prefix = "erpsrv", Region = "eu-central-1" },
                 new TargetOptions { Id = "ftp", Type = TargetType.Sftp, Host = n.SftpHost, Path = n.SftpPath },
@@ -132,23 +132,23 @@ internal static partial class Screenshots
             SeedScans(state);
             var subscription = new SampleLicense(new LicenseState
             {
-                Plan = PlanType.Team, Modules = ["analysis"], Source = LicenseSource.Activated, Status = LicenseStatus.Active,
+                Plan = PlanType.Bundle, Modules = ["analysis"], Source = LicenseSource.Key, Status = LicenseStatus.Active,
             });
             // LiveUpdates is off so nothing refreshes the pages between setting up a screen and
             // capturing it.
             var main = new MainViewModel(state, sql, service, null, subscription) { LiveUpdates = false };
             main.Progress.Apply([new BackupProgress
             {
-                JobId = "daily", JobName = Ui.Get("Wizard_JobDaily"), Kind = JobKind.Daily, Database = "LOGODB", Index = 1, Count = 2,
-                Step = BackupStep.CleaningUp, Percent = 45,
+                JobId = "daily", JobName = Ui.Get("Wizard_JobDaily"), Kind = JobKind.Differential, Database = "LOGODB", Index = 1, Count = 2,
+                Step = BackupStep.Package, Percent = 45,
                 StartedUtc = DateTimeOffset.UtcNow, UpdatedUtc = DateTimeOffset.UtcNow,
                 Lines =
                 [
-                    new BackupProgressLine(DateTimeOffset.UtcNow.AddSeconds(-95), RunLogLevel.Information,
+                    new BackupProgressLine(DateTimeOffset.UtcNow.AddSeconds(-95), RunLogLevel.Info,
                         Ui.Catalog.Format(new LocalizedMessage("BKP-5020", "FULL"), Ui.Culture)),
-                    new BackupProgressLine(DateTimeOffset.UtcNow.AddSeconds(-94), RunLogLevel.Information,
+                    new BackupProgressLine(DateTimeOffset.UtcNow.AddSeconds(-94), RunLogLevel.Info,
                         Ui.Catalog.Format(new LocalizedMessage("BKP-5021", "DIFF", "DIFF"), Ui.Culture)),
-                    new BackupProgressLine(DateTimeOffset.UtcNow.AddSeconds(-93), RunLogLevel.Information,
+                    new BackupProgressLine(DateTimeOffset.UtcNow.AddSeconds(-93), RunLogLevel.Info,
                         Ui.Catalog.Format(new LocalizedMessage("BKP-5030"), Ui.Culture)),
                 ],
             }]);
@@ -235,7 +235,7 @@ internal static partial class Screenshots
             job.Close();
 
             var target = new TargetDialog(new TargetDialogViewModel(state,
-                new TargetOptions { Id = "nas", Type = TargetType.Nas, Path = n.NasPath, UserName = n.NasUser }, isNew: true));
+                new TargetOptions { Id = "nas", Type = TargetType.Unc, Path = n.NasPath, UserName = n.NasUser }, isNew: true, otherIds: []));
             Save(target, Path.Combine(folder, "dialog-target.png"));
             target.Close();
 
@@ -253,7 +253,7 @@ internal static partial class Screenshots
 
             // A OneDrive target.
             var driveTarget = new TargetDialog(new TargetDialogViewModel(state,
-                new TargetOptions { Id = "onedrive", Type = TargetType.OneDrive, Path = "VelleTor", ClientId = "sample-client-id" }, isNew: true));
+                new TargetOptions { Id = "onedrive", Type = TargetType.OneDrive, Path = "VelleTor", ClientId = "sample-client-id" }, isNew: true, otherIds: []));
             Save(driveTarget, Path.Combine(folder, "dialog-target-drive.png"));
             driveTarget.Close();
 
@@ -293,7 +293,7 @@ internal static partial class Screenshots
     private static VelleTor.Backup.Sql.PermissionReport SamplePermissionReport() =>
         new("NT SERVICE\\VelleTor", false,
             [
-                new PermissionIssue(PermissionSeverity.Error,
+                new PermissionIssue(PermissionSeverity.Required,
                     new LocalizedMessage("SQL-3009", "NT SERVICE\\VelleTor"),
                     "USE [master];\nGRANT CONTROL SERVER TO [NT SERVICE\\VelleTor];", null,
                     PermissionFeature.RestoreTest),
@@ -337,7 +337,7 @@ internal static partial class Screenshots
             findings.AddRange(weekly.Take(yellow));
             // The note finding counts toward NotCheckedCount below but not toward the red or
             // yellow counts used for the score.
-            if (newest) findings.Add(new Finding("ANL-2906", FindingPriority.Note, "ANL-4011", null, ["The VIEW SERVER STATE permission was denied on object 'server', database 'master'."]));
+            if (newest) findings.Add(new Finding("ANL-2906", FindingPriority.NotChecked, "ANL-4011", null, ["The VIEW SERVER STATE permission was denied on object 'server', database 'master'."]));
             var scannedUtc = now.AddHours(-2).AddDays(-7 * (runs.Length - 1 - i));
             store.Save(new VelleTor.Modules.Analysis.HealthScan
             {
@@ -370,10 +370,10 @@ internal static partial class Screenshots
 
         // Blocker findings are counted as red and Important as yellow in this sample.
         static Finding Red(string code, string category, string? db, params string[] args)
-            => new(code, FindingPriority.Blocker, category, db, args);
+            => new(code, FindingPriority.Red, category, db, args);
 
         static Finding Yellow(string code, string category, string? db, params string[] args)
-            => new(code, FindingPriority.Important, category, db, args);
+            => new(code, FindingPriority.Yellow, category, db, args);
     }
 
     /// <summary>
@@ -384,19 +384,19 @@ internal static partial class Screenshots
     [
         new()
         {
-            Id = "weekly", Name = Ui.Get("Wizard_JobWeekly"), Kind = JobKind.Backup, Schedule = "0 2 * * 0",
+            Id = "weekly", Name = Ui.Get("Wizard_JobWeekly"), Kind = JobKind.Full, Schedule = "0 2 * * 0",
             Retention = new RetentionPolicy { Weekly = 8 },
         },
         new()
         {
-            Id = "daily", Name = Ui.Get("Wizard_JobDaily"), Kind = JobKind.Daily, Schedule = "0 23 * * *",
+            Id = "daily", Name = Ui.Get("Wizard_JobDaily"), Kind = JobKind.Differential, Schedule = "0 23 * * *",
             TargetIds = ["nas"],
             Databases = new DatabaseSelection { AllUserDatabases = false, Include = ["LOGODB", "BORDRO"] },
             Retention = new RetentionPolicy { Daily = 14 },
         },
         new()
         {
-            Id = "monthly", Name = Ui.Get("Wizard_JobMonthly"), Kind = JobKind.Backup, Schedule = "0 3 1 * *",
+            Id = "monthly", Name = Ui.Get("Wizard_JobMonthly"), Kind = JobKind.Full, Schedule = "0 3 1 * *",
             TargetIds = ["ftp"],
             Retention = new RetentionPolicy { Monthly = 12 },
         },
@@ -509,7 +509,7 @@ internal static partial class Screenshots
         SqliteResultStore store, string job, string db, DateTimeOffset started, JobStatus status)
     {
         var id = Guid.NewGuid();
-        store.BeginExecutionAsync(new JobExecution(id, "backup", job, RunTrigger.Schedule, null, started)).GetAwaiter().GetResult();
+        store.BeginExecutionAsync(new JobExecution(id, "backup", job, RunTrigger.Scheduled, null, started)).GetAwaiter().GetResult();
         var seq = 0;
         // Restore tests log the restore steps instead of backup steps and take seven minutes.
         if (string.Equals(job, "restore-test", StringComparison.Ordinal))
@@ -518,7 +518,7 @@ internal static partial class Screenshots
             store.CompleteExecutionAsync(id, started.AddMinutes(7), status).GetAwaiter().GetResult();
             return id;
         }
-        const RunLogLevel Info = RunLogLevel.Information;
+        const RunLogLevel Info = RunLogLevel.Info;
         // ++seq numbers the lines from 1 in the order they are appended.
         void Line(double seconds, RunLogLevel level, string code, params string[] args)
         {
@@ -670,7 +670,7 @@ internal static partial class Screenshots
         {
             var text = Ui.Catalog.Format(new LocalizedMessage(code, args), Ui.Culture);
             store.AppendLogAsync(new RunLogLine(
-                id, ++number, started.AddSeconds(seconds), RunLogLevel.Information, db, code, args, text, Ui.Culture.Name)).GetAwaiter().GetResult();
+                id, ++number, started.AddSeconds(seconds), RunLogLevel.Info, db, code, args, text, Ui.Culture.Name)).GetAwaiter().GetResult();
         }
 
         Line(0, "RST-3001", "nas", "90");

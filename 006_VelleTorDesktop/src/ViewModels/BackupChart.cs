@@ -72,7 +72,7 @@ public static class BackupChart
                 case JobStatus.Warning: buckets[offset].Warning++; break;
                 // FailedRecovered se na grafu počítá jako selhání, ne jako úspěch.
                 case JobStatus.Failed:
-                case JobStatus.FailedRecovered: buckets[offset].Failed++; break;
+                case JobStatus.Interrupted: buckets[offset].Failed++; break;
             }
         }
 

@@ -168,9 +168,9 @@ public static class BackupJobList
 
     private static int Severity(JobStatus status) => status switch
     {
-        JobStatus.Error or JobStatus.Failed => 3,
+        JobStatus.Interrupted or JobStatus.Failed => 3,
         JobStatus.Warning => 2,
-        JobStatus.Skipped => 1,
+        JobStatus.Cancelled => 1,
         _ => 0
     };
 

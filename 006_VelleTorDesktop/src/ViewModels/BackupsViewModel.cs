@@ -138,7 +138,7 @@ public sealed partial class BackupsViewModel : PageViewModel
         var job = new BackupJobOptions
         {
             Name = string.Empty,
-            Kind = JobKind.FullBackup,
+            Kind = JobKind.Full,
             Schedule = string.Empty,
             Retention = new RetentionPolicy { Daily = 14, Weekly = 0, Monthly = 0 },
         };

@@ -151,7 +151,7 @@ public sealed partial class DashboardViewModel : PageViewModel
         SuccessCount = backup.Count(r => r.Status == JobStatus.Success);
         WarningCount = backup.Count(r => r.Status == JobStatus.Warning);
         // Aborted runs are counted as failures; any other status is left out of all three counts.
-        FailedCount = backup.Count(r => r.Status is JobStatus.Failed or JobStatus.Aborted);
+        FailedCount = backup.Count(r => r.Status is JobStatus.Failed or JobStatus.Interrupted);
         // the newest successful backup, even one from days ago
         var recent = await store.GetRecentResultsAsync(2000, module: "backup");
         var recentBackups = recent
@@ -190,11 +190,11 @@ public sealed partial class DashboardViewModel : PageViewModel
             {
                 Database = group.Key,
                 LastFull = Formats.LocalTime(LastRule(JobKind.Full)),
-                LastDiff = Formats.LocalTime(LastRule(JobKind.Diff)),
+                LastDiff = Formats.LocalTime(LastRule(JobKind.Differential)),
                 LastLog = Formats.LocalTime(LastRule(JobKind.Log)),
                 // the same instants, for the relative display
                 LastFullAt = LastRule(JobKind.Full),
-                LastDiffAt = LastRule(JobKind.Diff),
+                LastDiffAt = LastRule(JobKind.Differential),
                 LastLogAt = LastRule(JobKind.Log),
                 LastStatus = last.Status,
                 LastMessage = last.Description,
@@ -214,7 +214,7 @@ public sealed partial class DashboardViewModel : PageViewModel
         return job switch
         {
             "full" => JobKind.Full,
-            "diff" => JobKind.Diff,
+            "diff" => JobKind.Differential,
             "log" => JobKind.Log,
             _ => null,
         };

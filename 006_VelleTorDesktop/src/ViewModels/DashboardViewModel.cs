@@ -3,8 +3,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using VelleTor.Backup;
 using VelleTor.Backup.Targets;
-using VelleTor.Core.Configuration;
-using VelleTor.Core.Services;
 using VelleTor.Desktop.Services;
 using VelleTor.Modules.Analysis;
 using VelleTor.Modules.Backup;

@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using VelleTor.Backup.Sql;
-using VelleTor.Core.Environment;
 using VelleTor.Core.Config;
 using VelleTor.Core.Results;
 using VelleTor.Core.Scheduling;

@@ -183,7 +183,7 @@ public sealed partial class DatabasesEditorViewModel : EditorViewModel
             {
                 Name = database.Name,
                 IsSystem = database.IsSystem,
-                RecoveryModel = database.RecoveryModel,
+                RecoveryModel = database.RecoveryModel.ToString(),
                 State = database.StateDesc,
                 Size = Formats.Size(database.TotalSizeBytes),
                 SizeBytes = database.TotalSizeBytes ?? 0,

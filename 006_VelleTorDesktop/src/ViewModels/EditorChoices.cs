@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using VelleTor.Analysis;
 using VelleTor.Backup.Targets;
 using VelleTor.Core;
 

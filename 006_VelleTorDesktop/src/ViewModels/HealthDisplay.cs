@@ -73,8 +73,8 @@ public static class HealthDisplay
             finding.Code,
             finding.Priority,
             PriorityText(finding.Priority),
-            finding.Priority == FindingPriority.Urgent ? StatusKind.Error
-                : finding.Priority == FindingPriority.Month ? StatusKind.Warning
+            finding.Priority == FindingPriority.Red ? StatusKind.Error
+                : finding.Priority == FindingPriority.Yellow ? StatusKind.Warning
                 : StatusKind.None,
             Ui.Message(AnalysisMessages.Category(finding)),
             finding.Database ?? Ui.Get("Health_ServerLevel"),
@@ -84,8 +84,8 @@ public static class HealthDisplay
 
     public static string PriorityText(FindingPriority priority) => priority switch
     {
-        FindingPriority.Urgent => Ui.Get("Health_Urgent"),
-        FindingPriority.Month => Ui.Get("Health_ThisMonth"),
+        FindingPriority.Red => Ui.Get("Health_Urgent"),
+        FindingPriority.Yellow => Ui.Get("Health_ThisMonth"),
         _ => Ui.Get("Health_NotChecked"),
     };
 

@@ -149,7 +149,7 @@ public sealed partial class HistoryViewModel : PageViewModel
 
     internal static bool IsProblem(JobStatus status)
         => status is JobStatus.Warning or JobStatus.Failed
-            or JobStatus.NeedsIntervention;
+            or JobStatus.Interrupted;
 
     /// <summary>
     /// Fills the log area below the grid with the lines of the selected execution.

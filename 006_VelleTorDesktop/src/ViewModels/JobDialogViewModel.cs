@@ -201,7 +201,7 @@ public sealed partial class JobDialogViewModel : ViewModelBase
                 Enabled = Enabled,
                 Kind = Kind,
                 Databases = Databases.BuildSelection(),
-                Schedule = Schedule.Build().Schedule ?? string.Empty,
+                Schedule = Schedule.Build().Cron ?? string.Empty,
                 SourceTargetId = string.IsNullOrWhiteSpace(SourceTargetId) ? null : SourceTargetId.Trim(),
                 // Unset while the field sits at the default, so the saved JSON doesn't
                 // pin the value and miss a later change to the default.
@@ -218,7 +218,7 @@ public sealed partial class JobDialogViewModel : ViewModelBase
             Enabled = Enabled,
             Kind = Kind,
             Databases = Databases.BuildSelection(),
-            Schedule = Schedule.Build().Schedule ?? string.Empty,
+            Schedule = Schedule.Build().Cron ?? string.Empty,
             // An empty list when every enabled target is selected, meaning all of them.
             TargetIds = selected.Count == all.Count && selected.All(all.Contains)
                 ? [] : selected,
@@ -233,7 +233,7 @@ public sealed partial class JobDialogViewModel : ViewModelBase
         LocalizedMessage? error = null;
         // Kept apart from the job: Build keeps only the schedule text, and the editor's error key
         // is lost there.
-        var scheduleError = Schedule.Build().ErrorKey;
+        var scheduleError = Schedule.Build().Problem;
 
         // Excludes the job being edited both by reference and by id, so renaming it is not a clash
         // with itself.

@@ -144,8 +144,8 @@ public sealed partial class JobScheduleEditor : ObservableObject
     {
         Load(kind switch
         {
-            JobKind.LogTransaction => ScheduleSpec.EveryMinutes(15).ToCron(),
-            JobKind.LogIntermediate => ScheduleSpec.EveryHours(6).ToCron(),
+            JobKind.Log => ScheduleSpec.EveryMinutes(15).ToCron(),
+            JobKind.Differential => ScheduleSpec.EveryHours(6).ToCron(),
             JobKind.Full => "0 4 * * 0",
             _ => ScheduleSpec.Daily(new TimeOnly(23, 0)).ToCron()
         });

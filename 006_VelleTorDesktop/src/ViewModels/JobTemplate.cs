@@ -11,7 +11,7 @@ public sealed partial class JobTemplate : ObservableObject
 {
     /// <param name="id">Also the <see cref="BackupJobOptions.Id"/> a job made from this template gets.</param>
     public JobTemplate(string id, string nameKey, string hintKey, JobKind kind,
-        ScheduleSpec schedule, RetentionPolicy retention, bool isSelected)
+        ScheduleSpec schedule, RetentionPolicy retention, bool isSelected = false)
     {
         Id = id;
         // Name and hint are looked up once here, so a later change of UI language does not
@@ -40,7 +40,7 @@ public sealed partial class JobTemplate : ObservableObject
     public string WhenText => JobText.Describe(Schedule);
 
     /// <summary>The rotation line, or nothing for the off-machine copy.</summary>
-    public string RetentionText => Kind == JobKind.OffMachine
+    public string RetentionText => Kind == JobKind.RestoreTest
         ? string.Empty
         : Ui.Format("Wizard_JobKeeps", JobText.Retention(Retention));
 
@@ -73,7 +73,7 @@ public sealed partial class JobTemplate : ObservableObject
         },
         Schedule = Schedule.ToCron(),
         TargetIds = [],
-        Retention = Kind == JobKind.OffMachine
+        Retention = Kind == JobKind.RestoreTest
             ? new RetentionPolicy()
             : new RetentionPolicy
             {

@@ -108,7 +108,7 @@ public sealed partial class LicenseViewModel : PageViewModel
                 : Ui.Get("License_NoLicense");
         SourceText = state.Source switch
         {
-            LicenseSource.SignedFile => Ui.Get("License_SourceKey"),
+            LicenseSource.Key => Ui.Get("License_SourceKey"),
             LicenseSource.Cloud => Ui.Get("License_SourceCloud"),
             _ => Ui.Get("License_SourceNone"),
         };
@@ -154,12 +154,12 @@ public sealed partial class LicenseViewModel : PageViewModel
                     StatusKind.Warning,
                     Ui.Message(new LocalizedMessage("LIC-1002", Iso(state.ExpiresAt)))
                 );
-            case LicenseStatus.Unrestricted:
+            case LicenseStatus.WrongServer:
                 return (
                     StatusKind.Warning,
                     Ui.Message(new LocalizedMessage("LIC-1004"))
                 );
-            case LicenseStatus.Invalid:
+            case LicenseStatus.InvalidKey:
                 return (StatusKind.Warning, Ui.Get("License_StateInvalid"));
             // Any status not listed here, the free one included, draws no colour and reads as
             // free.
@@ -238,7 +238,7 @@ public sealed partial class LicenseViewModel : PageViewModel
                 // plain message, since the license itself was taken in either way.
                 switch (answer.CloudStatus)
                 {
-                    case CloudActivationStatus.Linked:
+                    case CloudActivationStatus.Confirmed:
                         SetStatus(StatusKind.Success, message + " " + Ui.Get("License_CloudLinked"));
                         break;
                     case CloudActivationStatus.Unreachable:

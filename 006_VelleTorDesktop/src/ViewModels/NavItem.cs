@@ -6,7 +6,6 @@ using VelleTor.Desktop.Services;
 using VelleTor.Backup.Packaging;
 using VelleTor.Modules.Backup;
 using VelleTor.Modules.Analysis;
-using VelleTor.Modules.Core.Runtime;
 using System.Text.Json;
 
 namespace VelleTor.Desktop.ViewModels;

@@ -16,7 +16,7 @@ public sealed partial class NotificationsEditorViewModel(AppState state) : Edito
     public const string PasswordSecretName = "smtp.password";
 
     public static IReadOnlyList<SmtpSecurity> SecurityOptions { get; } =
-        [SmtpSecurity.None, SmtpSecurity.StartTls, SmtpSecurity.Implicit];
+        [SmtpSecurity.None, SmtpSecurity.StartTls, SmtpSecurity.SslOnConnect];
 
     [ObservableProperty]
     public partial bool Enabled { get; set; }
@@ -94,7 +94,7 @@ public sealed partial class NotificationsEditorViewModel(AppState state) : Edito
                 PasswordSecretName = string.IsNullOrWhiteSpace(UserName) ? null : PasswordSecretName,
                 From = From.Trim(),
             },
-            Recipients = Recipients.Split(',', ';', ' ', System.StringSplitOptions.RemoveEmptyEntries | System.StringSplitOptions.TrimEntries).ToList(),
+            Recipients = Recipients.Split([',', ';', ' '], System.StringSplitOptions.RemoveEmptyEntries | System.StringSplitOptions.TrimEntries).ToList(),
             DailySummaryTime = DailySummary ? DailySummaryTime : string.Empty,
             ServerDisplayName = state.Config.Notifications.ServerDisplayName,
         };

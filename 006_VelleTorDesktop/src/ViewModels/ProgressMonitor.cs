@@ -98,10 +98,10 @@ public static class JobProgressText
     // atma %80-95, kalan adimlar %95-100.
     private static (double From, double To) Range(BackupStep step) => step switch
     {
-        BackupStep.Plan => (0, 0),
-        BackupStep.Scan => (0, 60),
+        BackupStep.Starting => (0, 0),
+        BackupStep.SqlBackup => (0, 60),
         BackupStep.Verify => (60, 80),
-        BackupStep.Prune => (80, 95),
+        BackupStep.Upload => (80, 95),
         _ => (95, 100),
     };
 
@@ -125,7 +125,7 @@ public static class JobProgressText
         ArgumentNullException.ThrowIfNull(progress);
         var step = Ui.Get($"Enum_BackupStep_{progress.Step}");
         // The Plan step never shows a step percentage.
-        if (progress.Percent is { } percent && progress.Step != BackupStep.Plan) step = Ui.Format("Progress_StepPercent", step, percent);
+        if (progress.Percent is { } percent && progress.Step != BackupStep.Starting) step = Ui.Format("Progress_StepPercent", step, percent);
         return progress.Database is null
             ? step
             : Ui.Format("Progress_Detail", progress.Database, progress.Index, progress.Count, step);

@@ -67,7 +67,7 @@ public sealed partial class TargetDialogViewModel : ViewModelBase
     /// Creates the drive sign-in kit. A kit is created when sign-in starts
     /// and disposed when it ends. See <see cref="DriveSignInKit" />.
     /// </summary>
-    public static Func<DriveSignInKit> SignInFactory { get; set; } = () => new DriveSignInKit();
+    public static Func<DriveSignInKit> SignInFactory { get; set; } = DriveSignInKit.CreateDefault;
 
     /// <summary>Password in clear text; empty keeps the stored password.</summary>
     public string Password { get; set; } = string.Empty;
@@ -184,7 +184,7 @@ public sealed partial class TargetDialogViewModel : ViewModelBase
                 Type = type,
                 ClientId = _original.Type == type ? _original.ClientId : null,
             },
-            BackupTargets.DriveSettings(_oauth));
+            BackupTargets.DriveSettings(_oauth, static (_, _) => { }));
 
     /// <summary>Names the missing configuration, quoting the target id - the text of save error TGT-2030.</summary>
     private string NotConfiguredText(TargetType type)
@@ -288,19 +288,19 @@ public sealed partial class TargetDialogViewModel : ViewModelBase
     }
 
     /// <summary>Whether the path is a local or UNC folder.</summary>
-    public bool IsFolder => Type is TargetType.Local or TargetType.UncPath;
+    public bool IsFolder => Type is TargetType.Local or TargetType.Unc;
 
     /// <summary>Whether the path is a UNC folder.</summary>
-    public bool IsUnc => Type == TargetType.UncPath;
+    public bool IsUnc => Type == TargetType.Unc;
 
     /// <summary>Whether the target is an S3-compatible bucket.</summary>
-    public bool IsS3 => Type == TargetType.S3Compatible;
+    public bool IsS3 => Type == TargetType.S3;
 
     /// <summary>Whether this is an FTP-family or SFTP target (remote).</summary>
-    public bool IsRemote => Type is TargetType.Ftps or TargetType.Sftp or TargetType.NasFile;
+    public bool IsRemote => Type is TargetType.Ftps or TargetType.Sftp or TargetType.Ftp;
 
     /// <summary>Whether this is an FTP-family target with the passive-mode control.</summary>
-    public bool IsFtpFamily => Type is TargetType.Ftps or TargetType.NasFile;
+    public bool IsFtpFamily => Type is TargetType.Ftps or TargetType.Ftp;
 
     /// <summary>Whether the target is FTPS.</summary>
     public bool IsFtps => Type == TargetType.Ftps;
@@ -486,8 +486,8 @@ public sealed partial class TargetDialogViewModel : ViewModelBase
     /// <summary>Whether the typed user (or host fields) mean there is a password to store.</summary>
     private bool UsesPasswordSecret(string user) => Type switch
     {
-        TargetType.UncPath => user.Length > 0,
-        TargetType.Ftps or TargetType.NasFile => true,
+        TargetType.Unc => user.Length > 0,
+        TargetType.Ftps or TargetType.Ftp => true,
         // an edited SFTP target with a stored password (no private key)
         // keeps naming it, so saving does not orphan the vault entry
         TargetType.Sftp => !string.IsNullOrEmpty(Password) || _hadPassword,
@@ -669,7 +669,7 @@ public sealed partial class TargetDialogViewModel : ViewModelBase
             await RunAsync(async () =>
             {
                 var clientId = DriveTargetSettings.EffectiveClientId(
-                    options, BackupTargets.DriveSettings(_oauth));
+                    options, BackupTargets.DriveSettings(_oauth, static (_, _) => { }));
                 // No client ID from the target or the machine settings means the machine is not
                 // set up for this drive; the same text the combo shows is reported.
                 if (clientId is null)

@@ -105,7 +105,7 @@ public sealed partial class TargetsEditorViewModel : EditorViewModel
     [RelayCommand]
     private void Add()
     {
-        TargetDialogViewModel dialog = new(_state, new TargetOptions { Id = NextId(), Type = TargetType.LocalFolder },
+        TargetDialogViewModel dialog = new(_state, new TargetOptions { Id = NextId(), Type = TargetType.Local },
             isNew: true, Targets.Select(t => t.Name), _oauth);
         if (ShowDialog?.Invoke(dialog) == true)
         {

@@ -82,7 +82,7 @@ public sealed partial class TargetsPageViewModel : PageViewModel
         {
             // Only enabled local-disk targets with a non-blank path get rights; other types need
             // no folder access.
-            if (!target.Enabled || target.Type != TargetType.LocalDisk || string.IsNullOrWhiteSpace(target.Path)) continue;
+            if (!target.Enabled || target.Type != TargetType.Local || string.IsNullOrWhiteSpace(target.Path)) continue;
             try { SqlSetupService.GrantFolderWrite(target.Path.Trim(), "NT SERVICE\\VelleTor"); }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.Principal.IdentityNotMappedException or ArgumentException or NotSupportedException)
             { failed.Add(target.Path.Trim()); }

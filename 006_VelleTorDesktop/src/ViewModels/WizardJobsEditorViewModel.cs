@@ -32,22 +32,22 @@ public sealed partial class WizardJobsEditorViewModel : EditorViewModel
 
         Templates = new[]
         {
-            new JobTemplate("daily", "Wizard_JobDaily", "Wizard_JobDailyHint", JobKind.Backup,
+            new JobTemplate("daily", "Wizard_JobDaily", "Wizard_JobDailyHint", JobKind.Full,
                 ScheduleSpec.Daily(new TimeOnly(23, 0)),
                 new RetentionPolicy { Daily = 14, Weekly = 0, Monthly = 0 },
-                IsDefault: true),
-            new JobTemplate("weekly", "Wizard_JobWeekly", "Wizard_JobWeeklyHint", JobKind.Backup,
+                isSelected: true),
+            new JobTemplate("weekly", "Wizard_JobWeekly", "Wizard_JobWeeklyHint", JobKind.Full,
                 ScheduleSpec.Weekly(new[] { DayOfWeek.Sunday }, new TimeOnly(2, 0)),
                 new RetentionPolicy { Daily = 0, Weekly = 8, Monthly = 0 }),
-            new JobTemplate("monthly", "Wizard_JobMonthly", "Wizard_JobMonthlyHint", JobKind.Backup,
+            new JobTemplate("monthly", "Wizard_JobMonthly", "Wizard_JobMonthlyHint", JobKind.Full,
                 ScheduleSpec.Monthly(1, new TimeOnly(3, 0)),
                 new RetentionPolicy { Daily = 0, Weekly = 0, Monthly = 12 }),
-            new JobTemplate("log", "Wizard_JobLog", "Wizard_JobLogHint", JobKind.LogBackup,
+            new JobTemplate("log", "Wizard_JobLog", "Wizard_JobLogHint", JobKind.Log,
                 ScheduleSpec.EveryMinutes(15), new RetentionPolicy { Daily = 3, Weekly = 0, Monthly = 0 },
-                IsDefault: true),
+                isSelected: true),
             new JobTemplate("restore-test", "Wizard_JobRestoreTest", "Wizard_JobRestoreTestHint", JobKind.RestoreTest,
                 ScheduleSpec.Weekly(new[] { DayOfWeek.Sunday }, new TimeOnly(4, 0)), new RetentionPolicy(),
-                IsDefault: true),
+                isSelected: true),
         };
 
         foreach (var template in Templates)
@@ -193,7 +193,7 @@ public sealed partial class WizardJobsEditorViewModel : EditorViewModel
             // The selection is resolved against the actual list, so "all user databases" turns
             // into concrete databases with their recovery models.
             var selected = DatabaseSelector.Select(all, Databases.BuildSelection()).Selected;
-            var log = Templates.First(t => t.Kind == JobKind.LogBackup);
+            var log = Templates.First(t => t.Kind == JobKind.Log);
             // With nothing resolved yet, all non-system databases are weighed instead, so the log
             // default still reflects the server.
             var relevant = selected.Count > 0 ? selected : all.Where(d => !d.IsSystem);
@@ -210,7 +210,7 @@ public sealed partial class WizardJobsEditorViewModel : EditorViewModel
         Summary = SummaryLine();
         var advice = new List<string>();
 
-        var log = Templates.First(t => t.Kind == JobKind.LogBackup);
+        var log = Templates.First(t => t.Kind == JobKind.Log);
         // The warning needs the recovery models, so it waits until a database list is known.
         if (log.IsSelected && Databases.KnownDatabases is { } all)
         {

@@ -5,7 +5,6 @@ using VelleTor.Backup.Targets;
 using VelleTor.Core;
 using VelleTor.Core.Security;
 using VelleTor.Desktop.Services;
-using VelleTor.Desktop.ViewModels.Analysis;
 using VelleTor.Modules.Backup;
 
 namespace VelleTor.Desktop.ViewModels;
@@ -305,7 +304,7 @@ public sealed partial class WizardViewModel : ViewModelBase
             }
 
             foreach (var target in _options.Targets.Where(
-                t => t is { Enabled: true, Type: TargetType.Folder } && !string.IsNullOrWhiteSpace(t.Path)))
+                t => t is { Enabled: true, Type: TargetType.Local } && !string.IsNullOrWhiteSpace(t.Path)))
             {
                 // Trimmed so the grant and the reported name use the same path the user meant.
                 var folder = target.Path!.Trim();
@@ -368,8 +367,8 @@ public sealed partial class WizardViewModel : ViewModelBase
             // turns the test restore off.
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
             // The choice before the job is configured, which is what the wizard has.
-            var jobs = Jobs.Chosen.Where(t => t.Kind == JobKind.CheckIntegrity).Select(
-                t => t.ToJob(Databases.BuildSelection(), restoreTest: true));
+            var jobs = Jobs.Chosen.Where(t => t.Kind == JobKind.RestoreTest).Select(
+                t => t.ToJob(Databases.BuildSelection(), enabled: true));
             var report = await RestoreTestPermissions.CheckAsync(_sql, _options.Connection, secrets, jobs, cancellationToken: timeout.Token);
             // Any reported issue is enough to leave the test restore off.
             return !report.HasRestoreTestIssues;
