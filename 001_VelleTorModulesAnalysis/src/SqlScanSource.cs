@@ -139,9 +139,9 @@ internal sealed class SqlScanSource(Func<string, Secret> resolveSecret) : IScanS
         TimeSpan offset = TimeSpan.FromMinutes(Math.Round((server.Now - server.NowUtc).TotalMinutes));
         DateTimeOffset Local(DateTime time) => new(DateTime.SpecifyKind(time, DateTimeKind.Unspecified), offset);
 
-        List<DatabaseRow> databases = (await ReadAsync(connection, DatabasesSql, null, r => new DatabaseRow(
-            (int)Int64(r, 0), Text(r, 1), Text(r, 2), Text(r, 3), Text(r, 4), Flag(r, 5), Flag(r, 6), Time(r, 7)), cancellationToken).ConfigureAwait(false))
-            .Where(d => !excluded.Contains(d.Name)).ToList();
+        List<DatabaseRow> allDatabases = await ReadAsync(connection, DatabasesSql, null, r => new DatabaseRow(
+            (int)Int64(r, 0), Text(r, 1), Text(r, 2), Text(r, 3), Text(r, 4), Flag(r, 5), Flag(r, 6), Time(r, 7)), cancellationToken).ConfigureAwait(false);
+        List<DatabaseRow> databases = allDatabases.Where(d => !excluded.Contains(d.Name)).ToList();
         List<FileRow> files = await ReadAsync(connection, FilesSql, null, r => new FileRow(
             (int)Int64(r, 0), (int)Int64(r, 1), Int64(r, 2), Int64(r, 3), Flag(r, 4), Text(r, 5)), cancellationToken).ConfigureAwait(false);
 
@@ -155,7 +155,7 @@ internal sealed class SqlScanSource(Func<string, Secret> resolveSecret) : IScanS
             ReadAsync(connection, VolumesSql, null, r => new VolumeRow(Text(r, 0), Int64(r, 1), Int64(r, 2), Text(r, 3)), cancellationToken)).ConfigureAwait(false);
         List<ScanSlowQuery>? slowQueries = await CheckAsync(findings, AnalysisMessages.CheckSlowQueriesFailed, null, () =>
             ReadAsync(connection, SlowQueriesSql, c => c.Parameters.Add(new SqlParameter("@top", System.Data.SqlDbType.Int) { Value = SlowQueryCount }),
-                r => SlowQuery(r, databases), cancellationToken)).ConfigureAwait(false);
+                r => SlowQuery(r, allDatabases), cancellationToken)).ConfigureAwait(false);
 
         // Server-level findings.
         int major = int.TryParse(server.Version.Split('.')[0], NumberStyles.None, CultureInfo.InvariantCulture, out int parsed) ? parsed : 0;

@@ -8,7 +8,7 @@ namespace VelleTor.Tests.SqlServer;
 /// <summary>The SQL Server stand-in (stubs/SqlServerStandIn) in-process, in a temp folder, and 009's factory pointed at it.</summary>
 public sealed class SqlServerStandInFixture : IDisposable
 {
-    private const string Password = "St4nd-in!";
+    internal const string Password = "St4nd-in!";
 
     public SqlServerStandInFixture()
     {
