@@ -6,8 +6,8 @@ namespace VelleTor.Backup.Packaging;
 public static class PackagingMessages
 {
     /// <summary>
-    /// Codes 1xxx are failures. PKG-1005 and PKG-1013 are also raised by the CLI decrypt command;
-    /// the unlisted numbers are not assigned.
+    /// The codes this library raises. The CLI's decrypt command also raises PKG-1005 and PKG-1013
+    /// by their codes.
     /// </summary>
     public const string HeaderDamaged = "PKG-1001";
     public const string WrongKey = "PKG-1005";
@@ -15,7 +15,6 @@ public static class PackagingMessages
     public const string Truncated = "PKG-1007";
     public const string RecoveryKeyInvalid = "PKG-1010";
     public const string MasterKeyInvalid = "PKG-1011";
-    public const string OutputExists = "PKG-1013";
 
     /// <summary>Common prefix shared by every code in this class.</summary>
     public const string Prefix = "PKG";

@@ -1,7 +1,9 @@
 using System.Globalization;
 using System.Resources;
 using System.Text.Json.Nodes;
+using VelleTor.Backup.Packaging;
 using VelleTor.Backup.Sql;
+using VelleTor.Backup.Targets;
 using VelleTor.Core;
 using VelleTor.Core.Cloud;
 using VelleTor.Core.Jobs;
@@ -47,7 +49,8 @@ public sealed class BackupModule : ModuleBase<BackupOptions>
     public override int ConfigSchemaVersion => 3;
 
     /// <summary>
-    /// The backup module's own messages, and the SQL library's, which its runs report with.
+    /// The backup module's own messages, and those of the SQL, targets and packaging libraries,
+    /// which its runs report with.
     /// </summary>
     public override IReadOnlyDictionary<string, ResourceManager> MessageSources { get; } =
         new Dictionary<string, ResourceManager>(StringComparer.Ordinal)
@@ -55,6 +58,8 @@ public sealed class BackupModule : ModuleBase<BackupOptions>
             [BackupMessages.Prefix] = BackupMessages.Resources,
             [RestoreTestMessages.Prefix] = RestoreTestMessages.Resources,
             ["SQL"] = SqlMessages.Resources,
+            [TargetsMessages.Prefix] = TargetsMessages.Resources,
+            [PackagingMessages.Prefix] = PackagingMessages.Resources,
         };
 
     public override ICloudRunMapper CloudRunMapper => _mapper;

@@ -27,7 +27,7 @@ internal sealed partial class RestoreTestJob
         ISqlBackupOperations sql = _services.CreateSql(_options);
         ServerInfo server = await sql.ProbeAsync(cancellationToken).ConfigureAwait(false);
 
-        // A source that cannot be opened or read fails the run before anything touches the instance.
+        // A source that cannot be opened or read fails the run before any restore work starts.
         IBackupTarget? target = null;
         BackupManifest manifest;
         try

@@ -66,8 +66,8 @@ public static class RowCountPolicy {
         var missing = mismatches.Where(m => m.Expected is not null && m.Actual is null).ToList();
         // Every other mismatch goes in this list, including tables present only after the restore.
         var different = mismatches.Where(m => m.Expected is null || m.Actual is not null).ToList();
-        // Missing wins over Different, and Different wins over Matches. For example, one missing
-        // table plus three changed counts gives Missing, with both lists filled.
+        // MissingTable wins over Different, and Different wins over Equal. For example, one missing
+        // table plus three changed counts gives MissingTable, with both lists filled.
         return new RowCountVerdict(
             missing.Count > 0
                 ? RowCountVerdictKind.MissingTable

@@ -1,12 +1,12 @@
 namespace VelleTor.Core.Licensing;
 
 /// <summary>
-/// The public keys a long licence key must be signed with. This code base holds no built-in key:
-/// the release build that ships one puts it in <see cref="BuiltIn"/>.
+/// The public keys a long licence key must be signed with. This code base holds no built-in key,
+/// so <see cref="BuiltIn"/> is empty.
 /// </summary>
 public static class LicenseKeys
 {
-    /// <summary>The keys buried in the binary (base64 SubjectPublicKeyInfo, ECDSA P-256). None here.</summary>
+    /// <summary>The built-in keys (base64 SubjectPublicKeyInfo, ECDSA P-256): none.</summary>
     private static readonly string[] BuiltIn = [];
 
     /// <summary>Whether this is a debug build; only then are configured development keys honoured.</summary>

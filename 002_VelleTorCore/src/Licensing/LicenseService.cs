@@ -267,7 +267,7 @@ public sealed partial class LicenseService : ILicenseProvider
     internal static LicenseState Evaluate(StoredLicense? stored, LicenseKeyResult? keyResult,
         DateTimeOffset verifiedAt, DateTimeOffset now, string? serverId)
     {
-        // No stored license, or one marked Free, gives the free plan with nothing else to check.
+        // No stored license, or one with no source, gives the free plan with nothing else to check.
         if (stored == null || stored.Source == LicenseSource.None)
             return LicenseState.Free;
 

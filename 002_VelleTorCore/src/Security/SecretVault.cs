@@ -25,9 +25,6 @@ public sealed class SecretVault
         _scope = scope;
     }
 
-    /// <summary>The file the secrets are kept in.</summary>
-    public string FilePath => _path;
-
     /// <summary>The names of all stored secrets.</summary>
     /// <exception cref="SdlException">CORE-1004: the file cannot be read or decrypted.</exception>
     public IReadOnlyCollection<string> Names

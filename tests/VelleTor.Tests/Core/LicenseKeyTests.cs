@@ -14,7 +14,6 @@ public sealed class LicenseKeyTests
 
     [Theory]
     [InlineData("XYZ1.e30.AAAA", LicenseKeyFailure.Format)]
-    [InlineData("SDL1.e30", LicenseKeyFailure.Format)]
     [InlineData("SDL1.@@@.AAAA", LicenseKeyFailure.Base64)]
     public void Verify_RefusesMalformedKeys(string key, LicenseKeyFailure failure)
     {

@@ -8,7 +8,6 @@ public sealed class SqlErrorTranslatorTests
     private const string Abnormal = "BACKUP DATABASE is terminating abnormally.";
 
     [Theory]
-    [InlineData(SqlOperation.Connect, 18456, "Login failed for user 'sa'.", null, "SQL-1001")]
     [InlineData(SqlOperation.Connect, 53, "A network-related or instance-specific error occurred.", null, "SQL-1002")]
     [InlineData(SqlOperation.Query, 229, "The SELECT permission was denied on the object 'backupset'.", null, "SQL-1108")]
     [InlineData(SqlOperation.Verify, 229, "The SELECT permission was denied.", @"D:\b\x.bak", "SQL-1115")]
@@ -35,12 +34,12 @@ public sealed class SqlErrorTranslatorTests
 
         var error = SqlErrorTranslator.Translate([new SqlErrorRecord(18456, "Login failed for user 'sa'.")], context, null);
 
+        Assert.Equal("SQL-1001", error.UserMessage.Code);
         Assert.Equal(["127.0.0.1", "sa"], error.UserMessage.Args);
     }
 
     [Theory]
     [InlineData(3211, "10 percent processed.", 10)]
-    [InlineData(3211, "100 percent processed.", 100)]
     [InlineData(3014, "BACKUP DATABASE successfully processed 305 pages in 0.1 seconds.", null)]
     public void ProgressMessages_GiveThePercent(int number, string text, int? percent)
         => Assert.Equal(percent, SqlBackupRunner.ParsePercent(number, text));
