@@ -212,24 +212,8 @@ public sealed class S3Target : IBackupTarget
     }
 
     /// <inheritdoc/>
-    public async Task<TargetHealth> TestAsync(CancellationToken cancellationToken)
-    {
-        string probe = TargetFiles.NewProbeName();
-        string content = $"VelleTor target test {Guid.NewGuid():N}";
-        try
-        {
-            await WriteTextAsync(probe, content, cancellationToken).ConfigureAwait(false);
-            string? read = await ReadTextAsync(probe, cancellationToken).ConfigureAwait(false);
-            await DeleteAsync(probe, cancellationToken).ConfigureAwait(false);
-            return string.Equals(read, content, StringComparison.Ordinal)
-                ? new TargetHealth(Id, true, new LocalizedMessage("TGT-0002", Id), null)
-                : new TargetHealth(Id, false, new LocalizedMessage("TGT-2019", Id, Location), "Probe content differs.");
-        }
-        catch (TargetException exception)
-        {
-            return new TargetHealth(Id, false, exception.UserMessage, exception.Message);
-        }
-    }
+    public Task<TargetHealth> TestAsync(CancellationToken cancellationToken)
+        => TargetFiles.ProbeAsync(this, cancellationToken);
 
     /// <summary>
     /// Removes stale probes, and aborts this program's multipart uploads that were started before
@@ -238,15 +222,7 @@ public sealed class S3Target : IBackupTarget
     public async Task<int> CleanupIncompleteAsync(TimeSpan olderThan, CancellationToken cancellationToken)
     {
         DateTimeOffset threshold = _time.GetUtcNow() - olderThan;
-        int removed = 0;
-        foreach (RemoteFile file in await ListAsync(cancellationToken).ConfigureAwait(false))
-        {
-            if (TargetFiles.IsOwnLeftover(file.Name) && file.LastModifiedUtc <= threshold)
-            {
-                await DeleteAsync(file.Name, cancellationToken).ConfigureAwait(false);
-                removed++;
-            }
-        }
+        int removed = await TargetFiles.DeleteOwnLeftoversAsync(this, threshold, cancellationToken).ConfigureAwait(false);
 
         return removed + await RunAsync(async () =>
         {

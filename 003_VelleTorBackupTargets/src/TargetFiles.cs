@@ -1,5 +1,6 @@
 using System.Buffers;
 using System.Text.RegularExpressions;
+using VelleTor.Core.Localization;
 
 namespace VelleTor.Backup.Targets;
 
@@ -64,6 +65,45 @@ public static partial class TargetFiles
         {
             throw new ArgumentException($"'{remoteName}' is not a plain file name.", nameof(remoteName));
         }
+    }
+
+    /// <summary>
+    /// The target test of the remote folder and S3 targets: a probe written, read back and deleted.
+    /// </summary>
+    internal static async Task<TargetHealth> ProbeAsync(IBackupTarget target, CancellationToken cancellationToken)
+    {
+        string probe = NewProbeName();
+        string content = $"VelleTor target test {Guid.NewGuid():N}";
+        try
+        {
+            await target.WriteTextAsync(probe, content, cancellationToken).ConfigureAwait(false);
+            string? read = await target.ReadTextAsync(probe, cancellationToken).ConfigureAwait(false);
+            await target.DeleteAsync(probe, cancellationToken).ConfigureAwait(false);
+            return string.Equals(read, content, StringComparison.Ordinal)
+                ? new TargetHealth(target.Id, true, new LocalizedMessage("TGT-0002", target.Id), null)
+                : new TargetHealth(target.Id, false, new LocalizedMessage("TGT-2019", target.Id, target.Location), "Probe content differs.");
+        }
+        catch (TargetException exception)
+        {
+            return new TargetHealth(target.Id, false, exception.UserMessage, exception.Message);
+        }
+    }
+
+    /// <summary>Deletes the target's own leftovers stamped at or before <paramref name="threshold"/>; returns how many.</summary>
+    internal static async Task<int> DeleteOwnLeftoversAsync(IBackupTarget target, DateTimeOffset threshold,
+        CancellationToken cancellationToken)
+    {
+        int removed = 0;
+        foreach (RemoteFile file in await target.ListAsync(cancellationToken).ConfigureAwait(false))
+        {
+            if (IsOwnLeftover(file.Name) && file.LastModifiedUtc <= threshold)
+            {
+                await target.DeleteAsync(file.Name, cancellationToken).ConfigureAwait(false);
+                removed++;
+            }
+        }
+
+        return removed;
     }
 
     [GeneratedRegex(@"^velletor-probe-[0-9a-f]{32}\.tmp$", RegexOptions.CultureInvariant)]
