@@ -2,14 +2,14 @@ namespace VelleTor.Core.Licensing;
 
 /// <summary>
 /// The public keys a long licence key must be signed with. This code base holds no built-in key,
-/// so <see cref="BuiltIn"/> is empty.
+/// so <see cref="BuiltIn"/> is empty, and no build trusts a key that the configuration lists.
 /// </summary>
 public static class LicenseKeys
 {
     /// <summary>The built-in keys (base64 SubjectPublicKeyInfo, ECDSA P-256): none.</summary>
     private static readonly string[] BuiltIn = [];
 
-    /// <summary>Whether this is a debug build; only then are configured development keys honoured.</summary>
+    /// <summary>Whether this is a debug build.</summary>
     public static bool IsDebugBuild =>
 #if DEBUG
         true;
@@ -17,11 +17,6 @@ public static class LicenseKeys
         false;
 #endif
 
-    /// <summary>The built-in keys, plus <paramref name="devKeys"/> in a debug build.</summary>
-    public static IReadOnlyList<string> Trusted(List<string>? devKeys)
-    {
-        if (!IsDebugBuild || devKeys is null)
-            return BuiltIn;
-        return [.. BuiltIn, .. devKeys.Where(k => !string.IsNullOrWhiteSpace(k)).Select(k => k.Trim())];
-    }
+    /// <summary>The built-in keys in every build: <paramref name="devKeys"/> adds none.</summary>
+    public static IReadOnlyList<string> Trusted(List<string>? devKeys) => BuiltIn;
 }

@@ -1,17 +1,14 @@
 using System.Buffers.Text;
+using System.Security.Cryptography;
 using System.Text;
 using VelleTor.Core;
+using VelleTor.Core.Config;
 using VelleTor.Core.Licensing;
 
 namespace VelleTor.Tests.Core;
 
 public sealed class LicenseKeyTests
 {
-    private static readonly string WellFormed = "SDL1."
-        + Base64Url.EncodeToString(Encoding.UTF8.GetBytes(
-            "{\"license_id\":\"L1\",\"plan\":\"bundle\",\"expires_at\":\"2099-01-01T00:00:00Z\"}"))
-        + "." + Base64Url.EncodeToString(new byte[64]);
-
     [Theory]
     [InlineData("XYZ1.e30.AAAA", LicenseKeyFailure.Format)]
     [InlineData("SDL1.@@@.AAAA", LicenseKeyFailure.Base64)]
@@ -24,13 +21,19 @@ public sealed class LicenseKeyTests
     }
 
     [Fact]
-    public void Activate_UnsignedKey_IsRefusedAndNothingIsSaved()
+    public void Activate_KeySignedByAConfiguredDevKey_IsRefusedAndThePlanStaysFree()
     {
         using var folder = new CoreTestFolder();
-        var service = new LicenseService(folder.File("license.json"), new LicenseKeyVerifier(LicenseKeys.Trusted(null)));
+        using var ecdsa = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        File.WriteAllText(folder.File("config.json"),
+            "{\"license\":{\"devPublicKeys\":[\"" + Convert.ToBase64String(ecdsa.ExportSubjectPublicKeyInfo()) + "\"]}}");
+        var payload = Encoding.UTF8.GetBytes(
+            "{\"license_id\":\"L1\",\"plan\":\"bundle\",\"modules\":[\"backup\",\"analysis\"],\"expires_at\":\"2099-01-01T00:00:00Z\"}");
+        var key = "SDL1." + Base64Url.EncodeToString(payload) + "."
+            + Base64Url.EncodeToString(ecdsa.SignData(payload, HashAlgorithmName.SHA256));
+        var service = LicenseService.Create(new AgentPaths(folder.Root));
 
-        Assert.Equal(LicenseKeyFailure.Signature, new LicenseKeyVerifier(LicenseKeys.Trusted(null)).Verify(WellFormed).Failure);
-        var error = Assert.Throws<SdlException>(() => service.Activate(WellFormed));
+        var error = Assert.Throws<SdlException>(() => service.Activate(key));
 
         Assert.Equal("LIC-1001", error.UserMessage.Code);
         Assert.False(File.Exists(service.FilePath));
