@@ -1,5 +1,5 @@
+using System.ComponentModel;
 using System.ServiceProcess;
-using VelleTor.Cli;
 
 namespace VelleTor.Desktop.Services;
 
@@ -23,8 +23,7 @@ public enum AgentServiceState
 }
 
 /// <summary>
-/// Reads and changes the state of the agent service "VelleTor". The state comes from the command
-/// line's own probe; start and stop go through the service control manager.
+/// Reads and changes the state of the agent service "VelleTor" through the service control manager.
 /// </summary>
 public sealed class AgentServiceControl
 {
@@ -34,17 +33,30 @@ public sealed class AgentServiceControl
     /// <summary>How long a start or stop may take before it counts as failed.</summary>
     private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);
 
-    private readonly IServiceProbe _probe = new WindowsServiceProbe(ServiceName);
+    /// <summary>The error the service control manager gives for a name it does not know.</summary>
+    private const int ServiceDoesNotExist = 1060;
 
     /// <summary>The service's state right now.</summary>
-    public AgentServiceState GetState() => _probe.GetState() switch
+    public AgentServiceState GetState()
     {
-        ServiceState.NotInstalled => AgentServiceState.NotInstalled,
-        ServiceState.Stopped => AgentServiceState.Stopped,
-        ServiceState.Pending => AgentServiceState.Pending,
-        ServiceState.Running => AgentServiceState.Running,
-        _ => AgentServiceState.Unknown,
-    };
+        try
+        {
+            using var controller = new ServiceController(ServiceName);
+            return controller.Status switch
+            {
+                ServiceControllerStatus.Running => AgentServiceState.Running,
+                ServiceControllerStatus.Stopped => AgentServiceState.Stopped,
+                ServiceControllerStatus.Paused => AgentServiceState.Unknown,
+                _ => AgentServiceState.Pending,
+            };
+        }
+        catch (InvalidOperationException ex)
+        {
+            return ex.InnerException is Win32Exception { NativeErrorCode: ServiceDoesNotExist }
+                ? AgentServiceState.NotInstalled
+                : AgentServiceState.Unknown;
+        }
+    }
 
     /// <summary>Starts the service and waits until it runs.</summary>
     public Task StartAsync() => Task.Run(() =>

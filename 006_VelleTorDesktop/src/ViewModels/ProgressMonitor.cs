@@ -101,7 +101,7 @@ public static class JobProgressText
         BackupStep.Starting => (0, 0),
         BackupStep.SqlBackup => (0, 60),
         BackupStep.Verify => (60, 80),
-        BackupStep.Upload => (80, 95),
+        BackupStep.Package => (80, 95),
         _ => (95, 100),
     };
 

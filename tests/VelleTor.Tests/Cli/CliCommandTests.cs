@@ -156,12 +156,15 @@ public sealed class CliCommandTests : IDisposable
     }
 
     [Fact]
-    public async Task Reset_without_yes_only_lists()
+    public async Task Reset_without_yes_only_lists_each_item_under_its_code()
     {
         Config("{}");
+        File.WriteAllText(Path.Combine(_root, "license.json"), "{}");
         var (code, output) = await Run("reset");
         Assert.Equal(VelleTor.Cli.Interop.AgentExitCodes.UserAbort, code);
-        Assert.Contains("CLI-2127", output);
+        Assert.Contains($"CLI-2136 ({Path.Combine(_root, "config.json")})", output);
+        Assert.Contains($"CLI-2132 ({Path.Combine(_root, "license.json")})", output);
+        Assert.Contains("CLI-2138", output);
         Assert.True(File.Exists(Path.Combine(_root, "config.json")));
     }
 

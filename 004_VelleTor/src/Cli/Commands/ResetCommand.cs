@@ -76,7 +76,7 @@ internal static class ResetCommand
 
             List(session, "CLI-2125", plan.Delete);
             List(session, "CLI-2126", plan.Keep);
-            if (plan.Deletes(ResetItem.EncryptionKey))
+            if (plan.Deletes(ResetItem.License))
             {
                 session.Warn(session.T("CLI-2138"));
             }
@@ -86,9 +86,9 @@ internal static class ResetCommand
             return AgentExitCodes.UserAbort;
         }
 
-        // The encryption-key warning is repeated on the confirmed run, because the dry-run output may
+        // The licence-key warning is repeated on the confirmed run, because the dry-run output may
         // never have been seen.
-        if (plan.Deletes(ResetItem.EncryptionKey))
+        if (plan.Deletes(ResetItem.License))
         {
             session.Warn(session.T("CLI-2138"));
         }
@@ -175,14 +175,11 @@ internal static class ResetCommand
     /// </summary>
     private static string ItemCode(ResetItem item) => item switch
     {
-        ResetItem.Configuration => "CLI-2127",
-        ResetItem.CloudConnection => "CLI-2128",
-        ResetItem.CloudQueue => "CLI-2129",
-        ResetItem.License => "CLI-2130",
-        ResetItem.Secrets => "CLI-2131",
-        ResetItem.EncryptionKey => "CLI-2132",
-        ResetItem.Results => "CLI-2133",
-        ResetItem.Logs => "CLI-2134",
+        ResetItem.Results => "CLI-2127",
+        ResetItem.Secrets => "CLI-2128",
+        ResetItem.CloudConnection => "CLI-2130",
+        ResetItem.License => "CLI-2132",
+        ResetItem.EncryptionKey => "CLI-2133",
         ResetItem.Backups => "CLI-2135",
         _ => "CLI-2136",
     };
