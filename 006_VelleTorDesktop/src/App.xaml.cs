@@ -41,6 +41,10 @@ public partial class App : Application
     /// <summary>The setup wizard; a language change opens it again in the new language.</summary>
     private void OpenWizard()
     {
+        // The wizard's job step gives the free plan's advice, so the advisor is set before it
+        // opens, as the main window's view-model sets it.
+        var licensing = new DesktopLicensing(_state);
+        _state.FreePlan ??= FreePlanAdvisor.ForPaths(_state.Paths, () => licensing.Current);
         var wizard = new WizardViewModel(_state, _sql, _service);
         var window = new WizardWindow { DataContext = wizard };
         var replaced = false;

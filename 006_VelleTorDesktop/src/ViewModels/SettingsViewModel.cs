@@ -31,7 +31,8 @@ public sealed partial class SettingsViewModel : PageViewModel
     public override Task OnShownAsync()
     {
         Cloud.Refresh();
-        return Task.CompletedTask;
+        // The SQL instance list, as the wizard's connection step fills it.
+        return Connection.ActivateAsync();
     }
 
     [RelayCommand]

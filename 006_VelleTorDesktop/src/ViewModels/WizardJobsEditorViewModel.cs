@@ -187,7 +187,7 @@ public sealed partial class WizardJobsEditorViewModel : EditorViewModel
     {
         // Runs only once, when the first known list arrives; later selection changes never
         // override the user's own log choice.
-        if (!_logDecided && Databases.KnownDatabases is { } all)
+        if (!_logDecided && Databases.KnownDatabases is { Count: > 0 } all)
         {
             _logDecided = true;
             // The selection is resolved against the actual list, so "all user databases" turns
@@ -212,7 +212,7 @@ public sealed partial class WizardJobsEditorViewModel : EditorViewModel
 
         var log = Templates.First(t => t.Kind == JobKind.Log);
         // The warning needs the recovery models, so it waits until a database list is known.
-        if (log.IsSelected && Databases.KnownDatabases is { } all)
+        if (log.IsSelected && Databases.KnownDatabases is { Count: > 0 } all)
         {
             var simpleNames = DatabaseSelector.Select(all, Databases.BuildSelection()).Selected
                 .Where(d => d.RecoveryModel == RecoveryModel.Simple)
