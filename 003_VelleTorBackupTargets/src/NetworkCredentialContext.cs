@@ -1,7 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using Microsoft.Win32.SafeHandles;
-using VelleTor.Core.Localization;
 using VelleTor.Core.Security;
 
 namespace VelleTor.Backup.Targets;
@@ -37,13 +36,6 @@ public sealed class NetworkCredentialContext : IFileAccessContext
         ArgumentException.ThrowIfNullOrWhiteSpace(userName);
         ArgumentNullException.ThrowIfNull(password);
         var account = userName.Trim();
-        if (!OperatingSystem.IsWindows())
-        {
-            // Share credentials need a Windows logon; elsewhere the target cannot run as them.
-            throw new TargetException(new LocalizedMessage("TGT-2004", targetId, path),
-                $"Target '{targetId}' ({path}): logging on as '{account}' needs Windows.");
-        }
-
         var cut = account.IndexOf('\\');
         string? domain = cut > 0 ? account[..cut] : null;
         var user = cut > 0 ? account[(cut + 1)..] : account;

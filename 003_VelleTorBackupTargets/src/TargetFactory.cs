@@ -49,6 +49,10 @@ public static class TargetFactory
                 return new FileSystemTarget(options.Id, TargetType.Local,
                     options.Path.Trim(), new ServiceAccountContext(), time);
             case TargetType.Unc:
+                // Network shares by that path are Windows's; elsewhere the share cannot be reached.
+                if (!OperatingSystem.IsWindows())
+                    throw new TargetException(new LocalizedMessage("TGT-2004", options.Id, options.Path.Trim()),
+                        $"Target '{options.Id}' ({options.Path.Trim()}): network shares need Windows.");
                 // A UNC path uses the service account unless a user name is set; only then is a
                 // password resolved and a logon made.
                 IFileAccessContext access = string.IsNullOrWhiteSpace(options.UserName)

@@ -78,14 +78,11 @@ public sealed class LocalTargetTests : IDisposable
     }
 
     [Fact]
-    public void UncWithAUserName_FailsWithTheLogonErrorWhereThereIsNoWindowsLogon()
+    public void Unc_FailsWithTheLogonErrorWhereThereAreNoNetworkShares()
     {
         if (OperatingSystem.IsWindows())
             return;
-        var options = new TargetOptions
-        {
-            Id = "nas", Type = TargetType.Unc, Path = @"\\nas\backups", UserName = @"NAS\svc", PasswordSecretName = "nas.pw",
-        };
+        var options = new TargetOptions { Id = "nas", Type = TargetType.Unc, Path = @"\\nas\backups" };
         var error = Assert.Throws<TargetException>(() => TargetFactory.Create(options, _ => new Secret("pw")));
         Assert.Equal("TGT-2004", error.UserMessage.Code);
     }
