@@ -11,7 +11,7 @@ namespace VelleTor.Tests.Remote;
 /// </summary>
 public sealed class RemoteServerTests
 {
-    private static string Env(string name) => Environment.GetEnvironmentVariable(name)
+    internal static string Env(string name) => Environment.GetEnvironmentVariable(name)
         ?? throw new InvalidOperationException(
             $"{name} is not set: run 'bash .ci/servers' and load /tmp/velletor-servers.env (set -a; . /tmp/velletor-servers.env; set +a).");
 
