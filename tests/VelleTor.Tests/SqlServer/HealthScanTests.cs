@@ -1,4 +1,3 @@
-using Microsoft.Data.SqlClient;
 using VelleTor.Backup.Sql;
 using VelleTor.Core.Config;
 using VelleTor.Core.Security;
@@ -26,8 +25,9 @@ public sealed class HealthScanTests(SqlServerStandInFixture sql) : IClassFixture
         var bak = Path.Combine(sql.Folder, "health.bak");
         await runner.BackupAsync(new BackupRequest(db, BackupKind.Full, bak, Guid.NewGuid(), UseCompression: true));
         await runner.BackupAsync(new BackupRequest(db, BackupKind.Log, Path.Combine(sql.Folder, "health.trn"), Guid.NewGuid(), UseCompression: true));
-        await using (var connection = await sql.Factory.OpenAsync())
-            await new SqlCommand($"DBCC CHECKDB([{db}])", connection).ExecuteNonQueryAsync();
+        // The DBA's CHECKDB, through 009's runner of long commands: its own guarded entry (SqlRestoreRunner.CheckDatabaseAsync) checks restore-test databases only.
+        await SqlLongCommand.RunAsync(sql.Factory, RestoreCommands.CheckDb, new SqlErrorContext(SqlOperation.CheckDb, sql.Factory.Server, db), null,
+            command => command.AddName("@db", db), CancellationToken.None);
         var after = await ScanAsync();
 
         Assert.Equal(HealthLevel.Red, before.Level);

@@ -3,22 +3,17 @@ using VelleTor.Core;
 
 namespace VelleTor.Tests.SqlServer;
 
-/// <summary>009's probe, catalog, backup, verify, restore, CHECKDB and row counts against the SQL Server stand-in.</summary>
+/// <summary>009's probe and catalog, and its backup, verify, restore and CHECKDB failing, against the SQL Server stand-in
+/// (the full → differential → log → restore chain is BackupModuleEndToEndTests').</summary>
 public sealed class SqlServerJobsTests(SqlServerStandInFixture sql) : IClassFixture<SqlServerStandInFixture>
 {
     private string Bak(string name) => Path.Combine(sql.Folder, name + ".bak");
 
-    private async Task<BackupSetInfo> BackupAsync(ServerInfo server, string db, BackupKind kind, string file, List<int>? progress = null)
+    private async Task<BackupSetInfo> BackupAsync(ServerInfo server, string db, BackupKind kind, string file)
     {
         var result = await new SqlBackupRunner(sql.Factory, server).BackupAsync(
-            new BackupRequest(db, kind, Bak(file), Guid.NewGuid(), UseCompression: true),
-            progress is null ? null : new SyncProgress(progress));
+            new BackupRequest(db, kind, Bak(file), Guid.NewGuid(), UseCompression: true));
         return result.BackupSet;
-    }
-
-    private sealed class SyncProgress(List<int> seen) : IProgress<int>
-    {
-        public void Report(int value) { lock (seen) seen.Add(value); }
     }
 
     [Fact]
@@ -36,49 +31,6 @@ public sealed class SqlServerJobsTests(SqlServerStandInFixture sql) : IClassFixt
         Assert.Equal(RecoveryModel.Full, info.RecoveryModel);
         Assert.True(info.DataSizeBytes > 0);
         Assert.Contains(databases, d => d.Name == "master" && d.DatabaseId == 1);
-    }
-
-    [Fact]
-    public async Task BackupChain_RestoredUnderATestName_ChecksCleanAndCountsTheLastRows()
-    {
-        var db = sql.CreateDatabase("Sales", orders: 5);
-        var server = await new ServerProbe(sql.Factory).ProbeAsync();
-        var backup = new SqlBackupRunner(sql.Factory, server);
-        var progress = new List<int>();
-
-        var full = await BackupAsync(server, db, BackupKind.Full, "sales-full", progress);
-        var info = (await new DatabaseCatalog(sql.Factory).ListAsync(server)).Single(d => d.Name == db);
-        var decision = await new BackupChainInspector(sql.Factory).InspectAsync(info, BackupKind.Differential);
-        sql.AddOrders(db, 2);
-        var diff = await BackupAsync(server, db, BackupKind.Differential, "sales-diff");
-        sql.AddOrders(db, 4);
-        var log = await BackupAsync(server, db, BackupKind.Log, "sales-log");
-        await backup.VerifyAsync(Bak("sales-log"), db);
-
-        Assert.Equal(BackupKind.Differential, decision.Effective);
-        Assert.Equal(full.BackupSetUuid, diff.DifferentialBaseGuid);
-        Assert.True(log.LastLsn > log.FirstLsn && log.FirstLsn <= full.LastLsn);
-        Assert.Contains(100, progress);
-        Assert.True(File.Exists(Bak("sales-full")));
-
-        var restore = new SqlRestoreRunner(sql.Factory);
-        var test = RestoreTestName.Create(db, DateTime.Now);
-        var files = await restore.ReadFileListAsync(Bak("sales-full"));
-        var moves = files.Select(f => new RestoreMove(f.LogicalName, Path.Combine(sql.Folder, test + "_" + f.Type), f.Type, f.SizeBytes)).ToList();
-        await restore.RestoreAsync(new RestoreStep(test, Bak("sales-full"), BackupKind.Full, false, moves));
-        await restore.RestoreAsync(new RestoreStep(test, Bak("sales-diff"), BackupKind.Differential, false));
-        await restore.RestoreAsync(new RestoreStep(test, Bak("sales-log"), BackupKind.Log, true));
-
-        var check = await restore.CheckDatabaseAsync(test);
-        var counts = await new RowCountReader(sql.Factory).ReadAsync(test);
-        Assert.True(check.Clean);
-        Assert.Equal(11, counts.Tables.Single(t => t.Table == "Orders").Rows);
-        Assert.Equal(
-            (await new RowCountReader(sql.Factory).ReadAsync(db)).Tables.Select(t => (t.Table, t.Rows)),
-            counts.Tables.Select(t => (t.Table, t.Rows)));
-        Assert.Equal([test], await restore.FindLeftoversAsync());
-        Assert.True(await restore.DropTestDatabaseAsync(test));
-        Assert.Empty(await restore.FindLeftoversAsync());
     }
 
     [Fact]
