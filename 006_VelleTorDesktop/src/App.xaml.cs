@@ -16,6 +16,7 @@ namespace VelleTor.Desktop;
 public partial class App : Application
 {
     private AppState _state = null!;
+    private DesktopLicensing _licensing = null!;
     private readonly SqlSetupService _sql = new();
     private readonly AgentServiceControl _service = new();
 
@@ -31,6 +32,7 @@ public partial class App : Application
         }
 
         _state = AppState.Load(new AgentPaths());
+        _licensing = new DesktopLicensing(_state);
         Ui.SetLanguage(_state.Config.Language);
         if (_state.HasConfig)
             OpenMain();
@@ -43,8 +45,7 @@ public partial class App : Application
     {
         // The wizard's job step gives the free plan's advice, so the advisor is set before it
         // opens, as the main window's view-model sets it.
-        var licensing = new DesktopLicensing(_state);
-        _state.FreePlan ??= FreePlanAdvisor.ForPaths(_state.Paths, () => licensing.Current);
+        _state.FreePlan ??= FreePlanAdvisor.ForPaths(_state.Paths, () => _licensing.Current);
         var wizard = new WizardViewModel(_state, _sql, _service);
         var window = new WizardWindow { DataContext = wizard };
         var replaced = false;
@@ -69,7 +70,7 @@ public partial class App : Application
 
     private void OpenMain()
     {
-        var window = new MainWindow(new MainViewModel(_state, _sql, _service));
+        var window = new MainWindow(new MainViewModel(_state, _sql, _service, _licensing));
         window.Closed += (_, _) => Shutdown();
         MainWindow = window;
         window.Show();
