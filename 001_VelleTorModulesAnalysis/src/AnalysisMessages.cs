@@ -103,7 +103,7 @@ public static class AnalysisMessages
         string[] args = new string[4];
         // Missing entries are padded with empty strings and entries beyond four are ignored, so a
         // format with {0} to {3} always has its arguments.
-        for (int i = 0; i < args.Length; i++) args[i] = i < finding.Parameters.Count ? finding.Parameters[i] : string.Empty;
+        for (int i = 0; i < args.Length; i++) args[i] = i < (finding.Parameters?.Count ?? 0) ? finding.Parameters![i] : string.Empty;
         return args;
     }
 

@@ -136,7 +136,7 @@ public static partial class HealthScanCloudJson
             ["category"] = finding.Category
         };
         if (!string.IsNullOrWhiteSpace(finding.Database)) result["database"] = finding.Database;
-        result["params"] = Array(SafeParameters(finding.Code, finding.Parameters).Select(p => (JsonNode?)JsonValue.Create(p)));
+        result["params"] = Array(SafeParameters(finding.Code, finding.Parameters ?? []).Select(p => (JsonNode?)JsonValue.Create(p)));
         return result;
     }
 
