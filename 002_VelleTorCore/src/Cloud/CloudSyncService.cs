@@ -590,6 +590,7 @@ public sealed partial class CloudSyncService
                     _reportedUpload = null;
                     _nextHeartbeat = now;
                     return false;
+                case CloudOutcome.PayloadTooLarge:
                 case CloudOutcome.Rejected:
                     break; // dropped: repeating the same diagnosis changes nothing
                 default:
@@ -723,12 +724,12 @@ public sealed partial class CloudSyncService
                     // A whole burst at one timestamp can outgrow the byte cap while the
                     // count still fits: keep the boundary timestamp together and go in
                     // smaller batches from the next pass.
-                    if (take.Count > 1)
+                    if (take.Count > 1 && take[0].Timestamp != take[^1].Timestamp)
                     {
                         _historyLogBatch = Math.Max(1, take.Count / 2);
                         // The same lines stay in the list and the next round tries them again with
-                        // the smaller batch size. A lone oversized line falls through to the break
-                        // and is counted as sent, so it cannot block the transfer.
+                        // the smaller batch size. A lone oversized line or a burst at one timestamp
+                        // falls through to the break and is counted as sent, so it cannot block the transfer.
                         continue;
                     }
                     break;
@@ -792,8 +793,8 @@ public sealed partial class CloudSyncService
         // No gap and no duplicate: a batch whose oldest line shares its timestamp with a line
         // that was left above is pushed down, so the <c>from</c>/<c>to</c> window of the next
         // request (strictly between the two) reaches the unsent part of the burst. A batch
-        // that covers only one timestamp is sent as it is and rejected with payload_too_large,
-        // which makes the next pass use a smaller batch.
+        // that covers only one timestamp is sent as it is; if it is rejected with
+        // payload_too_large, it is counted as sent so it cannot block the transfer.
         var index = lines.Count - take.Count;
         // When the line just above the batch shares the oldest timestamp, the lines at that
         // timestamp are dropped from the batch, so the next request's window can cover the whole
