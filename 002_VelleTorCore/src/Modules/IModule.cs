@@ -142,7 +142,7 @@ public abstract class ModuleBase<TOptions> : IModule where TOptions : ModuleOpti
 
     protected abstract IReadOnlyList<JobDefinition> GetJobs(TOptions options);
 
-    protected virtual TOptions CreateDefaultOptions() => new() { Enabled = true };
+    protected virtual TOptions CreateDefaultOptions() => new() { Enabled = false };
 
     /// <summary>Upgrades a section written against <paramref name="fromVersion"/> by one step.</summary>
     protected virtual JsonObject Migrate(JsonObject section, int fromVersion) => section;
