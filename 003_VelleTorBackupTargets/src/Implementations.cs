@@ -72,6 +72,9 @@ public sealed class FileSystemTarget : IBackupTarget, IAsyncDisposable
                     // A preallocated file with too few free sectors fails at once instead of midway.
                     destination.SetLength(expected);
                     await source.CopyToAsync(destination, BufferSize, cancellationToken).ConfigureAwait(false);
+                    // The file is cut back to the bytes actually written, so a short copy shows
+                    // up in the size check below.
+                    destination.SetLength(destination.Position);
                     await destination.FlushAsync(cancellationToken).ConfigureAwait(false);
                     // Forcing the OS buffers to disk before the rename means a crash cannot leave
                     // the final name pointing at data that never reached the disk.
