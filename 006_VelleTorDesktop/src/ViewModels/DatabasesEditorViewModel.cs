@@ -225,9 +225,9 @@ public sealed partial class DatabasesEditorViewModel : EditorViewModel
     private void UpdateSummary()
     {
         // Rows that carry a skip note are counted apart from the backed-up ones. The second figure
-        // counts selected, unnoted rows for which LogBackupApplies is false.
+        // counts selected, unnoted rows for which LogBackupApplies is true.
         int count = Databases.Count(d => d.IsSelected && d.Note.Length == 0);
-        int withLog = Databases.Count(d => d.IsSelected && d.Note.Length == 0 && !d.LogBackupApplies);
+        int withLog = Databases.Count(d => d.IsSelected && d.Note.Length == 0 && d.LogBackupApplies);
         int skipped = Databases.Count(d => d.IsSelected && d.Note.Length > 0);
         
         // The event fires before Summary is reassigned, so a handler still reads the previous
