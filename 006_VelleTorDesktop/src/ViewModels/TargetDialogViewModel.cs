@@ -804,10 +804,10 @@ public sealed partial class TargetDialogViewModel : ViewModelBase
             Path = string.Empty;
         }
 
-        // Switching between the two drive types would otherwise save the
-        // first one's token under the second type: Build keeps the name the
+        // Leaving a drive type, directly or through another type, would otherwise
+        // save the first one's token under the second type: Build keeps the name the
         // opened target named and decides by "IsDrive && SignedIn" alone.
-        if (BackupTargets.IsDrive(oldValue) && IsDrive && oldValue != newValue)
+        if (BackupTargets.IsDrive(oldValue) && oldValue != newValue)
         {
             ForgetSignIn();
         }
