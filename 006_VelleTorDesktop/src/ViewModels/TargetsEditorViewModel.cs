@@ -150,8 +150,12 @@ public sealed partial class TargetsEditorViewModel : EditorViewModel
             string name = Selected.Options.RefreshTokenSecretName.Trim();
             _removedSecrets.Add(name);
             // A secret typed earlier for the removed target is dropped so Apply does not write it
-            // back after removal.
-            _pendingSecrets.Remove(name);
+            // back after removal, unless another target still names it.
+            if (!Targets.Any(t => t != Selected
+                && string.Equals(t.Options.RefreshTokenSecretName, name, StringComparison.Ordinal)))
+            {
+                _pendingSecrets.Remove(name);
+            }
         }
 
         Targets.Remove(Selected);
