@@ -16,9 +16,39 @@ public sealed class AgentHostTests : IDisposable
     public void Dispose() => Directory.Delete(_root, recursive: true);
 
     [Fact]
-    public async Task The_host_starts_and_answers_a_trigger_with_the_jobs_result()
+    public Task The_host_starts_and_answers_a_trigger_with_the_jobs_result()
     {
         File.WriteAllText(Path.Combine(_root, "config.json"), CliCommandTests.BackupConfig(_root));
+        return RunAgentAsync(() => { });
+    }
+
+    [Fact]
+    public Task A_start_that_fails_on_the_results_store_is_retried_once_config_json_changes()
+    {
+        var config = Path.Combine(_root, "config.json");
+        File.WriteAllText(config, CliCommandTests.BackupConfig(_root));
+        // SQLite cannot open a folder, so loading the environment fails with a SqliteException.
+        var results = Directory.CreateDirectory(Path.Combine(_root, "results.db")).FullName;
+        return RunAgentAsync(() =>
+        {
+            var logs = Path.Combine(_root, "logs");
+            var waited = Stopwatch.StartNew();
+            while (!(Directory.Exists(logs) && Directory.EnumerateFiles(logs).Any(ReportsStartFailed)) && waited.Elapsed < TimeSpan.FromSeconds(30))
+                Thread.Sleep(100);
+            Directory.Delete(results);
+            File.WriteAllText(config, CliCommandTests.BackupConfig(_root));
+        });
+    }
+
+    private static bool ReportsStartFailed(string log)
+    {
+        using var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
+        return reader.ReadToEnd().Contains("could not start", StringComparison.Ordinal);
+    }
+
+    /// <summary>Starts the agent over the root, runs <paramref name="whileRunning"/>, then triggers backup/nightly.</summary>
+    private async Task RunAgentAsync(Action whileRunning)
+    {
         var agent = typeof(AgentHostTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
             .Single(a => a.Key == "AgentAssembly").Value!;
         var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet", [agent]) { RedirectStandardOutput = true, RedirectStandardError = true };
@@ -30,6 +60,7 @@ public sealed class AgentHostTests : IDisposable
         process.BeginErrorReadLine();
         try
         {
+            whileRunning();
             var inbox = new TriggerInbox(Path.Combine(_root, "triggers"));
             var id = inbox.Enqueue("backup", "nightly", new Dictionary<string, string>(), DateTimeOffset.UtcNow);
             var waited = Stopwatch.StartNew();

@@ -136,7 +136,7 @@ public sealed partial class AgentService(
                 if (!stoppingToken.IsCancellationRequested)
                     LogReloading(logger);
             }
-            catch (Exception error) when (error is SdlException)
+            catch (Exception error) when (error is not OperationCanceledException)
             {
                 LogStartFailed(logger, error.Message);
                 // A delay cancelled by an edit retries at once; one cancelled by stop leaves the
