@@ -11,15 +11,15 @@ namespace VelleTor.Core.Cloud;
 
 /// <summary>
 /// The cloud-agent background service. It owns the connection to the VelleTor Cloud
-/// serviceback and never stops because of it: one tick every <see cref="TickInterval"/>,
+/// backend and never stops because of it: one tick every <see cref="TickInterval"/>,
 /// the work always ends and runs again on the next tick.
 ///
 /// Per tick: one heartbeat when due, the run batch, the upload batch, the log send, the
 /// history transfer, the trigger polling and the outcome reports.
 ///
-/// Every call to the serviceback ends in one of these outcomes: "ok" (done), "rejected"
+/// Every call to the backend ends in one of these outcomes: "ok" (done), "rejected"
 /// (a content problem, repeating changes nothing) or "unreachable" (reason recorded, back-off,
-/// the agent continues locally). Jobs and the scheduling are never influenced by the serviceback.
+/// the agent continues locally). Jobs and the scheduling are never influenced by the backend.
 /// </summary>
 public sealed partial class CloudSyncService
 {
@@ -198,7 +198,7 @@ public sealed partial class CloudSyncService
             if (!await SendHistoryLogsAsync(now, cancellationToken).ConfigureAwait(false)) return;
         }
         // The inbox is drained locally now, so the trigger API stays free when the
-        // serviceback is gone.
+        // backend is gone.
         PollTriggerResponses(now);
         // Acknowledgements are sent even when data upload is off, because commands are answered
         // regardless of the upload setting.
@@ -237,7 +237,7 @@ public sealed partial class CloudSyncService
         _nextHeartbeat = now.AddSeconds(seconds);
         _state.Update(s => s.HeartbeatSeconds = seconds);
 
-        // The serviceback's license decisions are applied locally.
+        // The backend's license decisions are applied locally.
         CloudLicenseSync.Apply(_license, _state, body, _logger);
 
         // When upload is off, the queued runs are dropped so that old data is not sent after it is
@@ -299,7 +299,7 @@ public sealed partial class CloudSyncService
                     return false;
 
                 case CloudOutcome.PayloadTooLarge:
-                    // The batch is too large for the serviceback: drop it to about half, and a
+                    // The batch is too large for the backend: drop it to about half, and a
                     // lone run that is still too big is rejected so it cannot block the queue forever.
                     if (sent.Count == 1)
                         RejectRun(sent[0], "payload_too_large");
@@ -566,7 +566,7 @@ public sealed partial class CloudSyncService
 
     /// <summary>
     /// Sends buffered diagnosis lines. A rejected batch is dropped instead of retried (the
-    /// serviceback validated it; repeating changes nothing); an unreachable host sets the
+    /// backend validated it; repeating changes nothing); an unreachable host sets the
     /// backoff and the lines are put back.
     /// </summary>
     private async Task<bool> SendLogsAsync(DateTimeOffset now, CancellationToken cancellationToken)
@@ -626,9 +626,9 @@ public sealed partial class CloudSyncService
     // --- history: replay of the local result table and the technical logs -------------------
 
     /// <summary>
-    /// Opens the history transfer when the serviceback has asked for it: reads how much there
+    /// Opens the history transfer when the backend has asked for it: reads how much there
     /// is, counts the rows and the log lines, and remembers the run cursor the transfer will
-    /// walk down to. The rows written afterwards reach the serviceback through the ordinary
+    /// walk down to. The rows written afterwards reach the backend through the ordinary
     /// scan, so the two meet without a gap and without a duplicate.
     /// </summary>
     private async Task<CloudHistory?> StartHistoryAsync(DateTimeOffset now, CancellationToken cancellationToken)
@@ -845,8 +845,8 @@ public sealed partial class CloudSyncService
     }
 
     /// <summary>
-    /// Turns one serviceback command into a local trigger, or records a refusal the
-    /// serviceback hears about as "failed" and an error code.
+    /// Turns one backend command into a local trigger, or records a refusal the
+    /// backend hears about as "failed" and an error code.
     /// </summary>
     private void StartCommand(long id, string kind, string moduleId, JsonObject? parameters, DateTimeOffset now)
     {
@@ -927,7 +927,7 @@ public sealed partial class CloudSyncService
                     _outbox.RemovePendingAck(pending.CommandId);
                     break;
                 case CloudOutcome.Rejected:
-                    // Repeating an answer the serviceback already refused changes nothing.
+                    // Repeating an answer the backend already refused changes nothing.
                     CloudLog.AckDropped(_logger, pending.CommandId, response.ErrorCode ?? "rejected");
                     _outbox.RemovePendingAck(pending.CommandId);
                     break;
@@ -973,7 +973,7 @@ public sealed partial class CloudSyncService
             case CloudOutcome.Unauthorized:
             case CloudOutcome.Revoked:
                 // The agent is no longer accepted: it needs a new pairing, and the
-                // serviceback work ends.
+                // backend work ends.
                 _state.Update(s =>
                 {
                     s.NeedsPairing = true;

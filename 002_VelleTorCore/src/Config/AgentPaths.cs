@@ -112,8 +112,8 @@ public sealed class ConfigStore
             }
         }
 
-        // A document from a NEWER program must be refused, never read leniently: the system
-        // text serializer ignores unknown properties, so saving that instance would write a
+        // A document from a NEWER program must be refused, never read leniently: System.Text.Json
+        // ignores unknown properties, so saving that instance would write a
         // well-formed but abridged document back over a newer one's settings.
         if (version > AgentConfig.CurrentSchemaVersion)
         {
