@@ -515,8 +515,8 @@ public sealed partial class CloudSyncService
                 catch (Exception ex)
                 {
                     // A failing source must not stop the uploads of other modules.
-                    var stage = module.Id;
-                    Warn("upload-source:" + stage, () => CloudLog.UploadSourceFailed(_logger, stage, ex.GetType().Name));
+                    var moduleId = module.Id;
+                    Warn("upload-source:" + moduleId, () => CloudLog.UploadSourceFailed(_logger, moduleId, ex.GetType().Name));
                     break;
                 }
                 if (items.Count == 0)
