@@ -1,7 +1,7 @@
 namespace VelleTor.Core.Cloud;
 
 /// <summary>
-/// Zustand des einmaligen Cloud-Exports der lokalen Historie (D-106): seitenweise
+/// Zustand des einmaligen Cloud-Exports der lokalen Historie: seitenweise
 /// Laeufe und Logs, mit Fortschritt und Abschlusszeitpunkt.
 /// </summary>
 public sealed class CloudHistory

@@ -4,7 +4,7 @@ namespace VelleTor.Core.Cloud;
 public sealed record CloudLogEntry(DateTimeOffset Timestamp, string Level, string Message, string Source);
 
 /// <summary>
-/// Der Log-Hinweis-Puffer fuer die Cloud (D-023): das RingBufferSink-Muster der Engine
+/// Der Log-Hinweis-Puffer fuer die Cloud: das RingBufferSink-Muster der Engine
 /// — hoechstens 1000 Eintraege (FIFO), Warnungen/Fehler, kein Zwang zur Vollstaendigkeit.
 /// Geteilt: der Serilog-Anschluss schreibt hinein, der heartbeat entnimmt.
 /// </summary>

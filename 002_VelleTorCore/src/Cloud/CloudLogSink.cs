@@ -6,7 +6,7 @@ using Serilog.Events;
 namespace VelleTor.Core.Cloud;
 
 /// <summary>
-/// Die weiche Log-Anbindung zur Cloud (D-023): ein serilog-Anschluss neben den anderen.
+/// Die weiche Log-Anbindung zur Cloud: ein serilog-Anschluss neben den anderen.
 /// Warnungen/Fehler wandern in den Hinweis-Puffer; Eintraege des eigenen Cloud-
 /// Namensraums VelleTor.Cloud* gehen nicht hinein — kein Rueckkopplungseffekt des
 /// eigenen Versands.

@@ -4,7 +4,7 @@ namespace VelleTor.Core.Cloud;
 public sealed record OutboxRun(long Id, string AgentRunId, long ResultId, string Payload, int Attempts);
 
 /// <summary>
-/// Eine Ack, die auf den Versand wartet (D-025/D-026): UI oder Tools haben eine
+/// Eine Ack, die auf den Versand wartet: UI oder Tools haben eine
 /// Anfrage angenommen, die Cloud hat sie aber noch nicht gehoert.
 /// </summary>
 public sealed record PendingAck(
@@ -16,7 +16,7 @@ public sealed record PendingAck(
     string? MessageCode = null,
     Guid? AgentRunId = null);
 
-/// <summary>Ein Upload-Auftrag aus der heartbeat-Antwort (D-027).</summary>
+/// <summary>Ein Upload-Auftrag aus der heartbeat-Antwort.</summary>
 public sealed record OutboxUpload(
     long Id,
     string Module,

@@ -16,7 +16,7 @@ namespace VelleTor.Core.Cloud;
 
 /// <summary>
 /// The cloud relationship of this agent: pairing, licence synchronisation, telemetry sending and status, all
-/// operational in one place (D80).
+/// operational in one place.
 /// </summary>
 public sealed class CloudService : ICloudLicenseActivator
 {
@@ -55,13 +55,13 @@ public sealed class CloudService : ICloudLicenseActivator
     }
 
     /// <summary>True when this server is paired and the vault holds the device key. A pairing with a revoked key
-    /// is not a pairing any more; the agent then serves from its local licence alone (N9).</summary>
+    /// is not a pairing any more; the agent then serves from its local licence alone.</summary>
     public bool IsPaired => _state.Current.IsPaired && _client.HasKey;
 
     /// <summary>
-    /// Pairs this server with the code shown in the web panel: the first sign everywhere (N1 first point task 2).
+    /// Pairs this server with the code shown in the web panel: the first sign everywhere.
     /// Only what identifies the device is posted, never the configuration or the telemetry. On success the key is
-    /// written into the vault and the live cloud licence is applied at once, with no restart (D79 point 3).
+    /// written into the vault and the live cloud licence is applied at once, with no restart.
     /// </summary>
     public async Task<CloudPairing> PairAsync(string code, CancellationToken cancellationToken = default)
     {
@@ -86,7 +86,7 @@ public sealed class CloudService : ICloudLicenseActivator
     /// <summary>
     /// Writes the pairing answer down: the key into the vault, the identity and the first licence state into the
     /// state file, the applied licence into the licence service. Shared by <see cref="PairAsync"/> and by
-    /// <see cref="RedeemAsync"/> on a not yet paired server, because both take a device first (D100).
+    /// <see cref="RedeemAsync"/> on a not yet paired server, because both take a device first.
     /// </summary>
     private CloudPairing CompletePairing(JsonObject? answer)
     {
@@ -135,9 +135,9 @@ public sealed class CloudService : ICloudLicenseActivator
             s.NeedsPairing = false;
         });
 
-        // D106c: a different organisation can never take over the runs of the old one. Everything bound to the
+        // A different organisation can never take over the runs of the old one. Everything bound to the
         // organisation goes away with the old pairing; taking the new one over later is a data decision, not a
-        // pairing side effect (D80 §3.6). A broken or unreadable queue must not break the pairing.
+        // pairing side effect. A broken or unreadable queue must not break the pairing.
         try
         {
             // Runs any pairing, even a repeat with the same organisation, so queued runs and the
@@ -151,7 +151,7 @@ public sealed class CloudService : ICloudLicenseActivator
             // Never thrown over: the pairing itself succeeded, the queue is secondary.
         }
 
-        // The licence of this pairing goes live at once rather than at the next heartbeat (D79 point 3).
+        // The licence of this pairing goes live at once rather than at the next heartbeat.
         CloudLicenseSync.Apply(_license, _state, answer, _logger);
 
         CloudLog.Paired(_logger, serverId);
@@ -162,12 +162,12 @@ public sealed class CloudService : ICloudLicenseActivator
 
     /// <summary>
     /// Forgets the pairing locally: the key leaves the vault, the identity leaves the state file, and a licence
-    /// that came from the cloud is cleared with it so nothing stale stays in force (N1 first point task 12, D95).
+    /// that came from the cloud is cleared with it so nothing stale stays in force.
     /// Purely local, therefore it works offline: a broken queue beneath it is the same as absent.
     ///
     /// <para>
     /// The consequence that matters and that the webpanel tells the operator about: the telemetry queue is unreachable
-    /// once the ingest key is gone (N9), so what is queued here does not travel afterwards.
+    /// once the ingest key is gone, so what is queued here does not travel afterwards.
     /// </para>
     /// </summary>
     public void Unpair()
@@ -177,7 +177,7 @@ public sealed class CloudService : ICloudLicenseActivator
         _vault.Remove(AgentKeySecret);
         _state.Clear();
 
-        // D106c: the queue is bound to the organisation. After Unpair the key is gone anyway (N9), so these runs
+        // The queue is bound to the organisation. After Unpair the key is gone anyway, so these runs
         // could not have been sent; a later pairing of another organisation must not inherit them.
         try
         {
@@ -188,7 +188,7 @@ public sealed class CloudService : ICloudLicenseActivator
             // Never thrown over: the queue is secondary to forgetting the pairing.
         }
 
-        // D100: a cloud licence is switched off with the connection too, otherwise a server removed from its panel
+        // A cloud licence is switched off with the connection too, otherwise a server removed from its panel
         // keeps a server's modules on, with nobody left to renew it. A self-managed licence is not the cloud's
         // business and stays exactly as it is.
         if (_license.Current.Source == LicenseSource.Cloud)
@@ -202,12 +202,12 @@ public sealed class CloudService : ICloudLicenseActivator
     }
 
     /// <summary>
-    /// Returns the cloud licence's server slot (D100). The panel then frees it. Pairing is kept: only the licence
+    /// Returns the cloud licence's server slot. The panel then frees it. Pairing is kept: only the licence
     /// goes back, and what follows is taken from the answer itself.
     ///
     /// <para>
     /// An unreachable cloud is said to the operator rather than called done: the slot stays with this server until
-    /// the call goes through (N7).
+    /// the call goes through.
     /// </para>
     /// </summary>
     public async Task<CloudReleaseAnswer> ReleaseLicenseAsync(CancellationToken cancellationToken = default)
@@ -250,7 +250,7 @@ public sealed class CloudService : ICloudLicenseActivator
     }
 
     /// <summary>
-    /// Redeems a Cloud key (D100): links the server to an organisation's active plan, returns why not, or, when the
+    /// Redeems a Cloud key: links the server to an organisation's active plan, returns why not, or, when the
     /// server is not paired yet, takes its device on the way in. The key is not kept anywhere on this server.
     /// </summary>
     /// <param name="key">A `SDL-C-XXXX-XXXX` key.</param>
@@ -288,7 +288,7 @@ public sealed class CloudService : ICloudLicenseActivator
             throw new SdlException(new LocalizedMessage("CLD-1021"), "The redeem answer has no body.");
         }
 
-        // The licence of this organisation goes live at once, and its plan label is refreshed with it (D100), because
+        // The licence of this organisation goes live at once, and its plan label is refreshed with it, because
         // the redeem carries the same `licence` the sync writes and the status line reads the label once.
         CloudLicenseSync.Apply(_license, _state, response.Body, _logger);
         // The status only feeds the log; an answer without one is logged as "linked".
@@ -297,7 +297,7 @@ public sealed class CloudService : ICloudLicenseActivator
         return null;
     }
 
-    /// <summary>The server's answer mapped to a message (N15). Codes not listed fall back to the cloud's own
+    /// <summary>The server's answer mapped to a message. Codes not listed fall back to the cloud's own
     /// message.</summary>
     internal LocalizedMessage MapRedeemError(CloudResponse response) => response.ErrorCode switch
     {
@@ -329,7 +329,7 @@ public sealed class CloudService : ICloudLicenseActivator
     }
 
     /// <summary>
-    /// The first SQL Server configured on this agent, for the panel's server card (D101). Read from the configuration
+    /// The first SQL Server configured on this agent, for the panel's server card. Read from the configuration
     /// file, because the daemon holds no live registry; <c>null</c> when the file is unreadable rather than a guess,
     /// the panel then shows the server alone. Only the server part is sent, never a database name or a credential
     /// alongside it.
@@ -359,10 +359,10 @@ public sealed class CloudService : ICloudLicenseActivator
     }
 
     /// <summary>
-    /// What the status page shows, assembled from nothing but what is already on this machine (D80 §§3.1-3.2): the
+    /// What the status page shows, assembled from nothing but what is already on this machine: the
     /// small state file, the vault for the key, the outbox database and the configured address. There is no traffic
     /// to the cloud behind it, and deliberately none: a status that opened the connection would turn a browsed page
-    /// into a probed cloud, and would work against every rule of N7.
+    /// into a probed cloud.
     /// </summary>
     public CloudStatus GetStatus()
     {
@@ -378,7 +378,7 @@ public sealed class CloudService : ICloudLicenseActivator
         int rejected = 0;
         CloudHistoryProgress? history = null;
 
-        // The store is reached only when it exists (N7): an unused queue creates no file, and neither does this
+        // The store is reached only when it exists: an unused queue creates no file, and neither does this
         // status page creating it. A store that exists but cannot be opened right now, a write in flight, reads
         // as nothing queued rather than as a failed status page; the next call picks the figures up.
         if (File.Exists(_paths.CloudDatabase))
@@ -398,7 +398,7 @@ public sealed class CloudService : ICloudLicenseActivator
             }
             catch (Exception ex) when (ex is SqliteException or IOException or UnauthorizedAccessException)
             {
-                // Shown as nothing queued this time, never as an error of the status page (N7).
+                // Shown as nothing queued this time, never as an error of the status page.
             }
         }
 
@@ -427,11 +427,11 @@ public sealed class CloudService : ICloudLicenseActivator
     }
 
     /// <summary>
-    /// Switches the sending of run telemetry on or off (N3 second point, D79 point 6). The choice is persisted into
+    /// Switches the sending of run telemetry on or off. The choice is persisted into
     /// the configuration file and the sender stops or starts at once, without waiting for a restart.
     /// </summary>
     /// <remarks>
-    /// Switching on cuts the delay (D93, D106a): the cursor goes to the newest run already written, so the history
+    /// Switching on cuts the delay: the cursor goes to the newest run already written, so the history
     /// that accumulated while the switch was off is not handed over with the first Run but left to the entry the
     /// operator has in the panel. Switching off empties the run queue at once.
     /// </remarks>
@@ -452,7 +452,7 @@ public sealed class CloudService : ICloudLicenseActivator
             // never queued.
             outbox.SetCursor(await _results.GetLastResultIdAsync(cancellationToken).ConfigureAwait(false));
 
-            // A paired device always has its history, because its first report waits for this (D106a): every device
+            // A paired device always has its history, because its first report waits for this: every device
             // change writes one in. A device with no key has nothing to report to and keeps the pending queue empty.
             if (IsPaired && outbox.GetHistory() is null)
             {
@@ -487,7 +487,7 @@ public sealed class CloudService : ICloudLicenseActivator
 
         if (response.Outcome == CloudOutcome.Unreachable)
         {
-            // The key was not proven invalid, only not reached now: keep the old licence (N9).
+            // The key was not proven invalid, only not reached now: keep the old licence.
             return new CloudLicenseAnswer(false, null, response.ErrorCode);
         }
 
@@ -496,7 +496,7 @@ public sealed class CloudService : ICloudLicenseActivator
         return new CloudLicenseAnswer(true, MapLicenseError(response, licenseKey), response.Outcome + "/" + response.ErrorCode);
     }
 
-    /// <summary>Maps a cloud answer to the message the operator sees, in the same stable catalogue as the licence file (N15).</summary>
+    /// <summary>Maps a cloud answer to the message the operator sees, in the same stable catalogue as the licence file.</summary>
     internal LocalizedMessage MapLicenseError(CloudResponse response, string licenseKey) => response.ErrorCode switch
     {
         "license_malformed" or "license_bad_signature" => new LocalizedMessage("LIC-1001",

@@ -5,7 +5,7 @@ using VelleTor.Core.Config;
 namespace VelleTor.Core.Cloud;
 
 /// <summary>
-/// What this agent knows about its cloud relationship, between runs (D80 §§3.1-3.2). Deliberately small and
+/// What this agent knows about its cloud relationship, between runs. Deliberately small and
 /// deliberately outside the configuration file: the only secret lives in the vault, and these are plain identities
 /// plus the last result, which do no harm even if read.
 /// </summary>
@@ -48,15 +48,14 @@ public sealed class CloudState
     public DateTimeOffset? LastErrorUtc { get; set; }
 
     /// <summary>
-    /// True when the stored key is no longer valid and the agent has fallen back to its local licence (D80 §3.2,
-    /// N9).
+    /// True when the stored key is no longer valid and the agent has fallen back to its local licence.
     /// </summary>
     public bool NeedsPairing { get; set; }
 
     /// <summary>The licence currently applied from the cloud.</summary>
     public string? LicenseId { get; set; }
 
-    /// <summary>The plan label of the applied cloud licence (D100); advisory only.</summary>
+    /// <summary>The plan label of the applied cloud licence; advisory only.</summary>
     public string? PlanCode { get; set; }
 
     /// <summary>True when this server holds a pairing identifier.</summary>
@@ -68,7 +67,7 @@ public sealed class CloudState
 
 /// <summary>
 /// Reads and writes the cloud state file. Reads come from a cached copy that is refreshed only when the file on disk
-/// has changed, so the service can ask whenever it needs the state without hammering the disk (D80 §4.1). A missing
+/// has changed, so the service can ask whenever it needs the state without hammering the disk. A missing
 /// or broken file reads as an unpaired, empty state: it never raises.
 /// </summary>
 public sealed class CloudStateStore
@@ -82,8 +81,7 @@ public sealed class CloudStateStore
     private CloudState _cached = new();
 
     /// <summary>
-    /// Creates the store over a file path. The file is not read until first use, so an idle daemon performs no I/O
-    /// (D79 point 1).
+    /// Creates the store over a file path. The file is not read until first use, so an idle daemon performs no I/O.
     /// </summary>
     /// <param name="path">The file to read and write; it sits beside the configuration file.</param>
     public CloudStateStore(string path) { FilePath = path; }

@@ -15,7 +15,7 @@ using Microsoft.Extensions.Logging;
 namespace VelleTor.Core.Hosting;
 
 /// <summary>
-/// Gesamtkontext eines laufenden Agenten (ADR-06, einmal hier statt in jedem Befehl neu aufgebaut):
+/// Gesamtkontext eines laufenden Agenten (einmal hier statt in jedem Befehl neu aufgebaut):
 /// Konfiguration + Pfade, Geheimnisse, Ordner-Postfach, Ergebnis-Speicher, Benachrichtiger,
 /// Jobs und Veroeffentlichung. Agent, Konfiguration und Verwaltungs-Befehle gehoeren als
 /// gleichberechtigte Aktoren zusammen — erst dieser Kontext macht das mit einer Referenz je
@@ -27,7 +27,7 @@ public sealed class AgentEnvironment : IDisposable
     private readonly OutboxNotifier? _outbox;
     private readonly ILoggerFactory _loggerFactory;
 
-    /// Lizenz-Abruf + Mitteilungen (v0.3.0). Laufzeit-Kommunikation, niemals API-T8-WORKFLOW.
+    /// Lizenz-Abruf + Mitteilungen. Laufzeit-Kommunikation.
     private readonly Lazy<CloudOutbox> _cloudOutbox;
     private readonly Lazy<CloudClient> _cloudClient;
     private readonly Lazy<CloudService> _cloud;
@@ -77,7 +77,7 @@ public sealed class AgentEnvironment : IDisposable
         // This hooks the process-wide plan lookup to this license service; a later environment
         // replaces the hook.
         ProductInfo.UsePlanSource(() => License.Current.Plan);
-        // Agent-eigener Benachrichtiger (ADR-06/T7): im Agenten dauerhaft an, Postausgang aus der
+        // Agent-eigener Benachrichtiger: im Agenten dauerhaft an, Postausgang aus der
         // Ergebnis-Datenbank — damit Fehler auch bei nicht erreichbarem Mailserver ueberleben.
         INotifier notifier = NullNotifier.Instance;
         // With alerts off, the null notifier stands in, and no outbox or SMTP transport is ever
@@ -137,7 +137,7 @@ public sealed class AgentEnvironment : IDisposable
     public JobRuntime Runtime { get; }
 
     public ILogger Logger { get; }
-    /// Globale Lizenz+Geraete-Identitaet (v0.3.0). Fuer JEDEN Plan zustaendig — Core-, Freelancer-
+    /// Globale Lizenz+Geraete-Identitaet. Fuer JEDEN Plan zustaendig — Core-, Freelancer-
     /// und (kuenftig) Team-Module gleichermassen, ueber dasselbe Plan-Modell.
     public LicenseService License { get; }
     public CloudStateStore CloudState { get; }
@@ -147,8 +147,8 @@ public sealed class AgentEnvironment : IDisposable
     /// </summary>
     public CloudService Cloud => _cloud.Value;
 
-    /// L8: einmal erzeugen, von Agent und Trigger-Dienst geteilt — beide teilen denselben
-    /// Mitteilungs-Absender-Puffer (Krit. 4, ADR-04). Ohne konfigurierte Endpunkt-Adresse wird
+    /// Einmal erzeugen, von Agent und Trigger-Dienst geteilt — beide teilen denselben
+    /// Mitteilungs-Absender-Puffer. Ohne konfigurierte Endpunkt-Adresse wird
     /// nichts gebaut. `feed` traegt den Agent-Log-Puffer zwischen den Screens.
     public CloudSyncService? CreateCloudSync(CloudLogFeed? feed = null)
     {
@@ -210,9 +210,9 @@ public sealed class AgentEnvironment : IDisposable
     }
 
     /// <summary>
-    /// Aus einem bereits erarbeiteten Ergebnis bauen — der C9-Wiederanlauf des Einrichtungstors
+    /// Aus einem bereits erarbeiteten Ergebnis bauen — der Wiederanlauf des Einrichtungstors
     /// baut den Dienst aus EXAKT dem geprueften Entwurf, nicht aus einer zweiten Luege der
-    /// Datei (Abnahme 3.9.5 Befund 1). <see cref="Load"/> ist die Pfad-Huelle darumherum.
+    /// Datei. <see cref="Load"/> ist die Pfad-Huelle darumherum.
     /// </summary>
     public static AgentEnvironment Create(
         AgentPaths paths,
@@ -227,7 +227,7 @@ public sealed class AgentEnvironment : IDisposable
             paths, config, modules, loggerFactory, clock ?? TimeProvider.System, cloudHttp);
     }
 
-    /// <summary>Von der SQL-Quelle gebunden: das Geheimnis on-demand auflösen (§18.6.3).</summary>
+    /// <summary>Von der SQL-Quelle gebunden: das Geheimnis on-demand auflösen.</summary>
     public Secret? ResolveSecret(string name)
     {
         // Reads the vault on every call; nothing is cached here.
@@ -240,13 +240,13 @@ public sealed class AgentEnvironment : IDisposable
         return Catalog.Format(message, Culture);
     }
 
-    /// <summary>Alle Module, deren Schalter aktuell AN ist (§18.6.2).</summary>
+    /// <summary>Alle Module, deren Schalter aktuell AN ist.</summary>
     public IEnumerable<IModule> EnabledModules =>
         Modules.Where(m => Config.IsModuleEnabled(m.Id));
 
     /// <summary>
     /// Vollstaendige Vorab-Pruefung: Mailkonfiguration, Konfiguration aller aktiven Module.
-    /// Quellen und Geheimnisse werden NICHT aufgeloest (Netzwerk-frei, UF8) — nur was ohne
+    /// Quellen und Geheimnisse werden NICHT aufgeloest (Netzwerk-frei) — nur was ohne
     /// Externes pruefbar ist. Leere Liste = alles konsistent.
     /// </summary>
     public IReadOnlyList<LocalizedMessage> Validate()
@@ -261,7 +261,7 @@ public sealed class AgentEnvironment : IDisposable
         return issues;
     }
 
-    /// <summary>Aus der Konfiguration gelesener Zeitplan (Zellen nach Schema, Krit.-3-Fail-Fast).</summary>
+    /// <summary>Aus der Konfiguration gelesener Zeitplan (Zellen nach Schema, Fail-Fast).</summary>
     public IReadOnlyList<ScheduledJob> BuildSchedule()
     {
         // Core jobs come first, then the jobs of each enabled module in module order.

@@ -7,11 +7,11 @@ namespace VelleTor.Core.Hosting;
 public sealed record ResetEntry(ResetItem Item, string Path);
 
 /// <summary>
-/// Der REINE Plan des Service-Resets (`sdl service reset`, v0.3.4): was geloescht wird, was
+/// Der REINE Plan des Service-Resets (`sdl service reset`): was geloescht wird, was
 /// BEWUSST NICHT, und der Name des Geheimnisses, das beim Loeschen aufgeloest werden muss.
 ///
-/// "Pure first, IO last": wieviel Platz ein Entladen-Moment frei macht (Cockpit-Abnahme
-/// 3.9.2), bekommt der gewaehlte Preset ohne auch nur eine Datei anzufassen — die Tasten
+/// "Pure first, IO last": wieviel Platz ein Entladen-Moment frei macht,
+/// bekommt der gewaehlte Preset ohne auch nur eine Datei anzufassen — die Tasten
 /// `x` und `R` im Cockpit brauchen diese Frage VOR jeder Entscheidung, der Apply-Pfad danach
 /// fragt NUR diesen Plan. Eine Haelfte buendelt nie.
 /// </summary>
