@@ -10,7 +10,7 @@ using VelleTor.Desktop.Services;
 
 namespace VelleTor.Desktop.ViewModels;
 
-/// <summary>Buluta gönderimin bağlantı paneli (tasarım s.15 #11-13, s.17 ekran 15).</summary>
+/// <summary>Buluta gönderimin bağlantı paneli.</summary>
 public sealed partial class CloudPanelViewModel : ViewModelBase
 {
     private readonly ICloudAccess _cloud;

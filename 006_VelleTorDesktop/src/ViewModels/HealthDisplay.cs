@@ -7,7 +7,7 @@ using VelleTor.Modules.Analysis;
 namespace VelleTor.Desktop.ViewModels;
 
 /// <summary>
-/// IHM.1 — the decisions the health view makes, kept as static functions so
+/// The decisions the health view makes, kept as static functions so
 /// they are unit-testable without a UI: ordering, wording selection and trend
 /// bars. No classification logic here — AnalysisMessages owns the wording.
 /// </summary>
@@ -17,7 +17,7 @@ public static class HealthDisplay
 
     public const int TrendScans = 8;
 
-    /// <summary>IHM.1 — 20 / 10 % disk-free boundaries, spec §3.1.</summary>
+    /// <summary>20 / 10 % disk-free boundaries.</summary>
     public const decimal DiskAmberPercent = 20m;
 
     public const decimal DiskRedPercent = 10m;
@@ -127,7 +127,7 @@ public static class HealthDisplay
             kind);
     }
 
-    /// <summary>IHM.1 health settings — one database name per line (or comma separated), deduplicated case-insensitively.</summary>
+    /// <summary>Health settings — one database name per line (or comma separated), deduplicated case-insensitively.</summary>
     public static List<string> ParseNames(string? text) => (text ?? string.Empty)
         .Split(['\r', '\n', ';', ','], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
         .Distinct(StringComparer.OrdinalIgnoreCase)

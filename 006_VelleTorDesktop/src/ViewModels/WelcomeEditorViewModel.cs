@@ -4,7 +4,7 @@ using VelleTor.Desktop.Services;
 
 namespace VelleTor.Desktop.ViewModels;
 
-/// <summary>First wizard step: pick the display language (RF-040).</summary>
+/// <summary>First wizard step: pick the display language.</summary>
 public sealed partial class WelcomeEditorViewModel : EditorViewModel
 {
     private AppState _state;

@@ -8,7 +8,7 @@ using VelleTor.Modules.Backup;
 namespace VelleTor.Desktop.ViewModels;
 
 /// <summary>
-/// Third wizard step: which backups to configure (RF-040, RF-041). A user who knows
+/// Third wizard step: which backups to configure. A user who knows
 /// nothing can take the defaults as-is; one who knows SQL Server can adjust. The daily
 /// backup, the transaction log backup and the restore test are ticked by default; the
 /// weekly and monthly backups stay off until they are asked for. The explanation text
@@ -20,7 +20,7 @@ public sealed partial class WizardJobsEditorViewModel : EditorViewModel
 
     /// <summary>
     /// Whether the log backup has been decided: by an existing configuration, or
-    /// once from the first known database list (RF-041). After that the choice
+    /// once from the first known database list. After that the choice
     /// stays with the user.
     /// </summary>
     private bool _logDecided;
@@ -103,7 +103,7 @@ public sealed partial class WizardJobsEditorViewModel : EditorViewModel
                 template.IsSelected = options.Jobs.Any(j => string.Equals(j.Id, template.Id, StringComparison.Ordinal));
             }
 
-            // An existing configuration is a decision already made (F62).
+            // An existing configuration is a decision already made.
             _logDecided = true;
         }
 
@@ -115,7 +115,7 @@ public sealed partial class WizardJobsEditorViewModel : EditorViewModel
 
     /// <summary>Writes the chosen jobs into the configuration being built by the wizard.</summary>
     /// <param name="restoreTestEnabled">
-    /// Whether <b>this</b> installation walks the full sequence (RF-031). Only a
+    /// Whether <b>this</b> installation walks the full sequence. Only a
     /// reinstall on a properly licensed installation may set it; a reinstall anywhere
     /// else arms nothing — the agent has no license, so a restore test would not run
     /// either, and the jobs must not ship ready to run on a machine where they never
@@ -133,7 +133,7 @@ public sealed partial class WizardJobsEditorViewModel : EditorViewModel
             enabled: t.Kind != JobKind.RestoreTest || restoreTestEnabled)).ToList();
 
         // A regenerated restore-test job keeps the source and the time limit that the
-        // previous job with the same id had (RF-031).
+        // previous job with the same id had.
         foreach (var job in options.Jobs.Where(j => j.Kind == JobKind.RestoreTest))
         {
             // Matched on both kind and id, so an unrelated job that happens to share the id cannot
@@ -180,7 +180,7 @@ public sealed partial class WizardJobsEditorViewModel : EditorViewModel
 
     /// <summary>
     /// While the transaction log has not been decided, the first known database list
-    /// decides it (RF-041): it is ticked exactly when some selected database — or,
+    /// decides it: it is ticked exactly when some selected database — or,
     /// with none selected, some user database — does not use the simple recovery model.
     /// </summary>
     private void OnDatabasesChanged()

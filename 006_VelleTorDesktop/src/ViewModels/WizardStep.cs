@@ -3,7 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 namespace VelleTor.Desktop.ViewModels;
 
 /// <summary>
-/// One page of the guided setup (RF-040): a title, what the step is <i>for</i> in
+/// One page of the guided setup: a title, what the step is <i>for</i> in
 /// plain language, and the editor that performs it.
 /// </summary>
 /// <param name="titleKey">Key of the step's title.</param>
