@@ -26,7 +26,7 @@ public sealed partial class JobDialogViewModel : ViewModelBase
     /// The default duration cap, in minutes: the value the field is seeded with for a
     /// new job.
     /// </summary>
-    public const int DefaultMaxDuration = 240;
+    public const int DefaultMaxDuration = BackupJobOptions.DefaultMaxDurationMinutes;
 
     private readonly BackupOptions _options;
     private readonly BackupJobOptions _source;
@@ -65,7 +65,7 @@ public sealed partial class JobDialogViewModel : ViewModelBase
 
     /// <summary>What the maximum-duration field is for.</summary>
     public string DurationHint =>
-        Ui.Format("JobDialog_DurationHint", 15, 60 * 24);
+        Ui.Format("JobDialog_DurationHint", BackupJobOptions.MinMaxDurationMinutes, BackupJobOptions.MaxMaxDurationMinutes);
 
     /// <summary>Whether the job is new rather than an edited one.</summary>
     public bool IsNew { get; }
