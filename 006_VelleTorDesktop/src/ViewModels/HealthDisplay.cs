@@ -106,7 +106,7 @@ public static class HealthDisplay
             db.Name,
             db.State,
             db.Recovery,
-            db.DataMb.HasValue ? Formats.Size((long)(db.DataMb.Value * 1024L * 1024L)) : "–",
+            db.DataMb.HasValue ? Formats.Size(db.DataMb.Value * 1024L * 1024L) : "–",
             Formats.LocalTime(db.LastFullBackup),
             Formats.LocalTime(db.LastIntegrityCheck));
     }

@@ -44,7 +44,7 @@ public sealed partial class MainViewModel : ObservableObject
         // cannot tell its result inline. Land the outcome as a status banner on whichever page is
         // current when the monitor observes the job wind down.
         Progress.CancelFinished += (_, outcome) =>
-            (Selected?.Page as ViewModelBase)?.ShowStatus(
+            Selected?.Page?.ShowStatus(
                 outcome.Done ? StatusKind.Success : StatusKind.Warning, outcome.Text);
 
         // The dashboard and the Backups page share one progress monitor, so both see the same
