@@ -182,20 +182,20 @@ public sealed partial class DashboardViewModel : PageViewModel
                      .OrderBy(g => g.Key, StringComparer.OrdinalIgnoreCase))
         {
             // the newest successful or warned backup of the given kind
-            DateTimeOffset? LastRule(JobKind kind) => group.FirstOrDefault(r => KindOfJob(r.Job) == kind && r.Status is JobStatus.Success or JobStatus.Warning)?.FinishedUtc;
+            DateTimeOffset? LastBackupAt(JobKind kind) => group.FirstOrDefault(r => KindOfJob(r.Job) == kind && r.Status is JobStatus.Success or JobStatus.Warning)?.FinishedUtc;
             // Relies on newest-first order, so this is the database's most recent run whatever its
             // status or kind.
             var last = group.First();
             Databases.Add(new DatabaseStatusRow
             {
                 Database = group.Key,
-                LastFull = Formats.LocalTime(LastRule(JobKind.Full)),
-                LastDiff = Formats.LocalTime(LastRule(JobKind.Differential)),
-                LastLog = Formats.LocalTime(LastRule(JobKind.Log)),
+                LastFull = Formats.LocalTime(LastBackupAt(JobKind.Full)),
+                LastDiff = Formats.LocalTime(LastBackupAt(JobKind.Differential)),
+                LastLog = Formats.LocalTime(LastBackupAt(JobKind.Log)),
                 // the same instants, for the relative display
-                LastFullAt = LastRule(JobKind.Full),
-                LastDiffAt = LastRule(JobKind.Differential),
-                LastLogAt = LastRule(JobKind.Log),
+                LastFullAt = LastBackupAt(JobKind.Full),
+                LastDiffAt = LastBackupAt(JobKind.Differential),
+                LastLogAt = LastBackupAt(JobKind.Log),
                 LastStatus = last.Status,
                 LastMessage = last.Description,
                 LastTest = restoreStatus.PerDatabase.TryGetValue(group.Key, out var ok) ? Formats.LocalTime(ok.Result.FinishedUtc) : "–",

@@ -134,11 +134,11 @@ public sealed partial class MainViewModel : ObservableObject
     partial void OnSelectedChanged(NavItem? value)
     {
         // Reloads each time, so changes are reflected when coming back.
-        if (value?.Page is PageViewModel store)
+        if (value?.Page is PageViewModel page)
         {
             // The reload is started without awaiting, so selecting a page never blocks the UI
             // thread; a failure in it is not observed here.
-            _ = store.OnShownAsync();
+            _ = page.OnShownAsync();
         }
     }
 }
