@@ -167,7 +167,7 @@ internal static partial class Screenshots
                     // Blocking on the async load is acceptable here because the whole render runs
                     // synchronously on the UI thread.
                     dashboard.OnShownAsync().GetAwaiter().GetResult();
-                    dashboard.ServiceState = AgentServiceState.Running; // never ask the service authority during a render
+                    dashboard.ServiceState = AgentServiceState.Running; // never ask the service control manager during a render
                 }
                 else if (item.Page is PageViewModel page)
                 {

@@ -124,7 +124,7 @@ public static class JobProgressText
     {
         ArgumentNullException.ThrowIfNull(progress);
         var step = Ui.Get($"Enum_BackupStep_{progress.Step}");
-        // The Plan step never shows a step percentage.
+        // The Starting step never shows a step percentage.
         if (progress.Percent is { } percent && progress.Step != BackupStep.Starting) step = Ui.Format("Progress_StepPercent", step, percent);
         return progress.Database is null
             ? step

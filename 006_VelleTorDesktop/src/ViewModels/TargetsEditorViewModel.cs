@@ -34,7 +34,7 @@ public sealed partial class TargetsEditorViewModel : EditorViewModel
 {
     /// <summary>
     /// Shows the add/edit dialog. The view wires this to
-    /// <c>Dialogs.TargetEditDialog</c>, since the view already has the right owner window.
+    /// <c>Views.TargetDialog</c>, since the view already has the right owner window.
     /// Returns true when the user pressed Save.
     /// </summary>
     public static Func<TargetDialogViewModel, bool>? ShowDialog { get; set; }
