@@ -77,13 +77,13 @@ public static class RetentionPlanner
         // Parseable manifest entries present in the repo (duplicate names: the first entry with
         // the name wins).
         var candidates = new List<Candidate>();
-        var undated = new List<string>();
+        var outdated = new List<string>();
         var seen = new HashSet<string>(StringComparer.Ordinal);
         foreach (var entry in manifest)
         {
             // Entries are skipped when null, when their name was already seen, when the name does
             // not parse, or when the parsed type disagrees with the manifest type. A skipped entry
-            // is neither planned nor reported as undated.
+            // is neither planned nor reported as outdated.
             if (entry is null || !seen.Add(entry.FileName)
                 || !SdlFileName.TryParse(entry.FileName, out var info) || info.Type != entry.Type)
             {
@@ -107,7 +107,7 @@ public static class RetentionPlanner
             {
                 // Still in the manifest but no longer in the repo, and older than every
                 // retention window of its policy.
-                undated.Add(entry.FileName);
+                outdated.Add(entry.FileName);
             }
         }
 
@@ -119,7 +119,7 @@ public static class RetentionPlanner
             PlanDatabase([.. perDatabase], today, delete);
         }
 
-        return new RetentionPlan(delete, undated);
+        return new RetentionPlan(delete, outdated);
     }
 
     private static void PlanDatabase(List<Candidate> items, DateOnly today, List<RetentionDeletion> delete)
@@ -161,7 +161,7 @@ public static class RetentionPlanner
             // The set holds one slot per day, week and month for this job. The d, w and m prefixes
             // keep the three kinds of key apart. Because perJob runs newest first, the newest FULL
             // of a day, week or month claims that slot.
-            var days = new HashSet<string>(StringComparer.Ordinal);
+            var slots = new HashSet<string>(StringComparer.Ordinal);
             foreach (var candidate in perJob)
             {
                 // FULLs with no policy, or dated after today, are kept without taking any slot.
@@ -178,19 +178,19 @@ public static class RetentionPlanner
                 // The three checks run independently, so one FULL can claim a day slot, a week
                 // slot and a month slot at once. A slot is taken only when the date lies inside
                 // that window.
-                if (date >= dayWindow && days.Add("d" + date.ToString("yyyyMMdd", CultureInfo.InvariantCulture)))
+                if (date >= dayWindow && slots.Add("d" + date.ToString("yyyyMMdd", CultureInfo.InvariantCulture)))
                 {
                     inWindow = true;
                 }
 
                 var week = MondayOf(date);
-                if (week >= weekWindow && days.Add("w" + week.ToString("yyyyMMdd", CultureInfo.InvariantCulture)))
+                if (week >= weekWindow && slots.Add("w" + week.ToString("yyyyMMdd", CultureInfo.InvariantCulture)))
                 {
                     inWindow = true;
                 }
 
                 var month = MonthIndex(date);
-                if (month >= monthWindow && days.Add("m" + month.ToString(CultureInfo.InvariantCulture)))
+                if (month >= monthWindow && slots.Add("m" + month.ToString(CultureInfo.InvariantCulture)))
                 {
                     inWindow = true;
                 }
