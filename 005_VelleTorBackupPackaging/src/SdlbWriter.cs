@@ -127,14 +127,14 @@ public static class SdlbWriter
         BinaryPrimitives.WriteUInt32LittleEndian(span[8..], (uint)options.ChunkSize);
         key.KeyIdBytes.CopyTo(span[12..]);
 
-        var noiseNonce = span.Slice(20, 12);
-        RandomNumberGenerator.Fill(noiseNonce);
+        var wrapNonce = span.Slice(20, 12);
+        RandomNumberGenerator.Fill(wrapNonce);
         using (var aes = new AesGcm(key.Bytes, 16))
         {
             // The wrapped 32-byte key goes at 32..64 and its 16-byte tag at 64..80; the first 20
             // header bytes are associated data, so altering magic, version, flags, chunk size or
             // key id makes unwrapping fail.
-            aes.Encrypt(noiseNonce, fileKey, span.Slice(32, 32), span[64..80], span[..20]);
+            aes.Encrypt(wrapNonce, fileKey, span.Slice(32, 32), span[64..80], span[..20]);
         }
 
         // Written after encryption, so these bytes lie outside the authenticated prefix.
