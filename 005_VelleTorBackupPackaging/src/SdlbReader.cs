@@ -42,7 +42,7 @@ public static class SdlbReader
         var fileKey = GC.AllocateUninitializedArray<byte>(32, pinned: true);
         try
         {
-            using var wrap = new AesGcm(key.Bytes, 16);
+            using var wrap = new AesGcm(key.Bytes, SdlbFormat.TagLength);
             try { wrap.Decrypt(header.WrapNonce, header.WrappedKey, header.WrapTag, fileKey, header.WrapAad); }
             catch (AuthenticationTagMismatchException ex) { throw PackagingErrors.HeaderDamaged("file key unwrap failed authentication", ex); }
 

@@ -117,11 +117,11 @@ public static class SdlbWriter
         var metadataBytes = SdlbFormat.SerializeMetadata(metadata);
         // Layout: 96 fixed bytes, then the serialized metadata, e.g. 96 + 200 = 296 bytes for 200
         // bytes of JSON.
-        var buffer = new byte[96 + metadataBytes.Length];
+        var buffer = new byte[SdlbFormat.FixedHeaderLength + metadataBytes.Length];
         var span = buffer.AsSpan();
 
         SdlbFormat.Magic.CopyTo(span);
-        BinaryPrimitives.WriteUInt16LittleEndian(span[4..], 1);
+        BinaryPrimitives.WriteUInt16LittleEndian(span[4..], SdlbFormat.Version);
         span[6] = (byte)options.Compression;
         span[7] = 1;
         BinaryPrimitives.WriteUInt32LittleEndian(span[8..], (uint)options.ChunkSize);
@@ -129,7 +129,7 @@ public static class SdlbWriter
 
         var wrapNonce = span.Slice(20, 12);
         RandomNumberGenerator.Fill(wrapNonce);
-        using (var aes = new AesGcm(key.Bytes, 16))
+        using (var aes = new AesGcm(key.Bytes, SdlbFormat.TagLength))
         {
             // The wrapped 32-byte key goes at 32..64 and its 16-byte tag at 64..80; the first 20
             // header bytes are associated data, so altering magic, version, flags, chunk size or
@@ -140,7 +140,7 @@ public static class SdlbWriter
         // Written after encryption, so these bytes lie outside the authenticated prefix.
         RandomNumberGenerator.Fill(span.Slice(80, 12));
         BinaryPrimitives.WriteUInt32LittleEndian(span[92..], (uint)metadataBytes.Length);
-        metadataBytes.CopyTo(span[96..]);
+        metadataBytes.CopyTo(span[SdlbFormat.FixedHeaderLength..]);
         return buffer;
     }
 }
