@@ -84,10 +84,9 @@ internal sealed class AnalysisConnectionFactory
         if (_secretResolver is null) throw new InvalidOperationException("A secret resolver is required for SQL Server authentication.");
         Secret secret = _secretResolver(Options.PasswordSecretName!);
         System.Security.SecureString password = new();
-        string revealed = secret.Reveal();
         // Copied character by character because SqlCredential accepts the password only as a
         // read-only SecureString.
-        foreach (char character in revealed) password.AppendChar(character);
+        foreach (char character in secret.Reveal()) password.AppendChar(character);
         // SqlCredential rejects a SecureString that is not read-only.
         password.MakeReadOnly();
         _credential = new SqlCredential(Options.UserName!, password);

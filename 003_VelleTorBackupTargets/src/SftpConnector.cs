@@ -383,9 +383,8 @@ internal sealed class SftpConnector : IRemoteConnector
             {
                 // The caller owns the returned handle and must dispose it; it depends on this
                 // session's client staying open.
-                var handle = await _client.OpenAsync(remotePath, FileMode.Open, FileAccess.Read, cancellationToken)
+                return await _client.OpenAsync(remotePath, FileMode.Open, FileAccess.Read, cancellationToken)
                     .ConfigureAwait(false);
-                return handle;
             }
             catch (SftpPathNotFoundException)
             {
