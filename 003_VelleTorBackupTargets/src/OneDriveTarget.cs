@@ -9,7 +9,7 @@ namespace VelleTor.Backup.Targets;
 /// <summary>The Microsoft 365 files of one account.</summary>
 /// <remarks>
 /// <para>
-/// <see cref="CloudLocation.LocationForApp"/> (the default) keeps the upload out of the user’s
+/// <c>Files.ReadWrite.AppFolder</c> (the default) keeps the upload out of the user’s
 /// normal view (<c>special/approot</c>); <c>fullDrive=true</c> is the general drive
 /// (<c>root</c>), and a location that names a folder id points at the item itself once.
 /// </para>
