@@ -9,7 +9,7 @@ using VelleTor.Core.Config;
 namespace VelleTor.Modules.Backup;
 
 /// <summary>
-/// Model cloudových příkazů v modulu zálohy (BAKSLB-142).
+/// Model cloudových příkazů v modulu zálohy.
 /// </summary>
 internal sealed class BackupCloudCommands(
     Func<JsonObject, JsonObject> migrate) : ICloudCommandResolver

@@ -8,8 +8,7 @@ using VelleTor.Core.Config;
 namespace VelleTor.Modules.Backup;
 
 /// <summary>
-/// Přestavba detail bloků výsledku zálohy do tvaru čekatelnové zprávy (BAKSLB-136,
-/// BAKSLB-140).
+/// Přestavba detail bloků výsledku zálohy do tvaru čekatelnové zprávy.
 ///
 /// Proč je <c>backup</c> z <c>details</c> vyjmut, nikoli předán: worker vrací výsledek
 /// zapouzdřený do <c>details.backup</c>, zatímco cloudová zpráva ho čeká ve vlastním

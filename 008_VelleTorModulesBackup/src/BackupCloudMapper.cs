@@ -9,10 +9,10 @@ using VelleTor.Core.Results;
 namespace VelleTor.Modules.Backup;
 
 /// <summary>
-/// Map <see cref="JobResult"/> záloh na cloudovou zprávu (BAKSLB-136, BAKSLB-140).
+/// Map <see cref="JobResult"/> záloh na cloudovou zprávu.
 ///
-/// Rozhodnutí architektury: přemosťovací logika mapování je modulová (cook-decisions
-/// položka 10) — kontrakt kořene, tokeny i worker se nemění.
+/// Rozhodnutí architektury: přemosťovací logika mapování je modulová — kontrakt
+/// kořene, tokeny i worker se nemění.
 ///
 /// 1. <c>job_type</c> určuje nejprve tvar <c>details</c>: blok <c>restore_test</c>
 ///    znamená obnovu, blok <c>backup</c> zálohu. Bez nich rozhoduje druh úlohy
@@ -66,7 +66,7 @@ internal sealed class BackupCloudMapper : ICloudRunMapper
         else
         {
             // Neznámé zadání: zpráva nese jméno úlohy doslova, nový typ
-            // z ní neodvozujeme (BAKSLB-140 — cook-decisions položka 10).
+            // z ní neodvozujeme.
             jobType = result.Job;
         }
 

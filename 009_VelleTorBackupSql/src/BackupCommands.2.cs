@@ -3,7 +3,7 @@ using Microsoft.Data.SqlTypes;
 
 namespace VelleTor.Backup.Sql;
 
-/// <summary>The kinds of backup the collector takes (plan §2.8).</summary>
+/// <summary>The kinds of backup the collector takes.</summary>
 public enum BackupKind
 {
     /// <summary>

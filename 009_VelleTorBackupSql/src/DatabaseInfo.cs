@@ -35,7 +35,7 @@ public sealed record DatabaseInfo(
     /// <summary>
     /// <c>true</c> se il database è membro di un Availability Group (Always On)
     /// — <c>sys.databases.replica_id</c> non nullo. Default <c>false</c> per
-    /// retrocompatibilità: i consumer pre-Fase 2 non valorizzano questi campi.
+    /// retrocompatibilità: i consumer precedenti non valorizzano questi campi.
     /// </summary>
     bool IsAvailabilityGroupMember = false,
 
@@ -56,7 +56,7 @@ public sealed record DatabaseInfo(
 
     /// <summary>
     /// Dimensione dei file dati (<c>type_desc = 'ROWS'</c>) in
-    /// <c>sys.master_files</c>, in byte. Null se non letta (versioni pre-Fase 2
+    /// <c>sys.master_files</c>, in byte. Null se non letta (versioni precedenti
     /// o DB temporaneamente non accessibile).
     /// </summary>
     long? DataSizeBytes = null,

@@ -1,6 +1,6 @@
 namespace VelleTor.Backup.Sql;
 
-/// <summary>The host platform as seen by .NET (<c>OSPlatform</c>) — a FILE-022 check line.</summary>
+/// <summary>The host platform as seen by .NET (<c>OSPlatform</c>).</summary>
 public enum HostPlatform
 {
     /// <summary>

@@ -2,7 +2,7 @@ using Microsoft.Data.SqlClient;
 
 namespace VelleTor.Backup.Sql;
 
-/// <summary>How a screen names a permission reason (plan §3, §10.5).</summary>
+/// <summary>How a screen names a permission reason.</summary>
 public enum PermissionSeverity
 {
     /// <summary>Points out an anomaly that otherwise runs, e.g. a membership nobody checks.</summary>
@@ -15,7 +15,7 @@ public enum PermissionSeverity
     Required,
 }
 
-/// <summary>The two execution paths screened separately (plan §3).</summary>
+/// <summary>The two execution paths screened separately.</summary>
 public enum PermissionFeature
 {
     /// <summary>
@@ -23,6 +23,6 @@ public enum PermissionFeature
     /// </summary>
     Backup,
 
-    /// <summary>Restore test and integration backup — they share the same power set (plan §8.1).</summary>
+    /// <summary>Restore test and integration backup — they share the same power set.</summary>
     RestoreTest,
 }

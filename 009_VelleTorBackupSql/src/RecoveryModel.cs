@@ -1,6 +1,6 @@
 namespace VelleTor.Backup.Sql;
 
-/// <summary>A database's recovery model (plan §2.8.6).</summary>
+/// <summary>A database's recovery model.</summary>
 public enum RecoveryModel
 {
     /// <summary>

@@ -1,6 +1,6 @@
 namespace VelleTor.Backup.Sql;
 
-/// <summary>How a connection authenticates (plan §3, §7.1).</summary>
+/// <summary>How a connection authenticates.</summary>
 public enum SqlAuthMode
 {
     /// <summary>Integrated Windows authentication.</summary>

@@ -8,9 +8,9 @@ using VelleTor.Core.Localization;
 namespace VelleTor.Backup.Sql;
 
 /// <summary>
-/// The restore test (plan §2.7): move files to another folder, restore under a
+/// The restore test: move files to another folder, restore under a
 /// disposable <c>VelleTor_Test_</c> name, check it, and drop it — so the test
-/// never impersonates a real database. One runner serves the GUI test and FILE-022.
+/// never impersonates a real database. One runner serves the GUI test and the restore-test job.
 /// </summary>
 public sealed class SqlRestoreRunner
 {
@@ -26,12 +26,12 @@ public sealed class SqlRestoreRunner
     private const int MaxMessageLength = 500;
 
     // ───────────────────────────────────────────────────────────────────────
-    // Stage 3 — dropping the test database (plan §2.7)
+    // Stage 3 — dropping the test database
     // ───────────────────────────────────────────────────────────────────────
 
     /// <summary>
-    /// Gives <c>DROP DATABASE</c> time to wait for a server-side undo phase
-    /// (plan §2.7). A file that is alone on its volume — a dedicated drive for the
+    /// Gives <c>DROP DATABASE</c> time to wait for a server-side undo phase.
+    /// A file that is alone on its volume — a dedicated drive for the
     /// restored files — puts shrink and scale work outside the command timeout,
     /// and a blunt drop then fails at 30 seconds even though the database and its
     /// files go away a little later.
@@ -40,19 +40,19 @@ public sealed class SqlRestoreRunner
 
     /// <summary>
     /// How long a drop waits for a restore still running on the test database to
-    /// end — 60 seconds (plan §2.7, §12.2).
+    /// end — 60 seconds.
     /// </summary>
     private const int RestoreWaitSeconds = 60;
     private const int RestoreWaitPollMilliseconds = 250;
 
-    /// <summary>The whole budget <see cref="DropTestDatabaseAsync"/> may spend on transient errors (§2.7).</summary>
+    /// <summary>The whole budget <see cref="DropTestDatabaseAsync"/> may spend on transient errors.</summary>
     private const int RetryBudgetSeconds = 60;
 
     public SqlRestoreRunner(SqlConnectionFactory factory) => this.factory = factory;
 
     /// <summary>
-    /// Lists the files inside a backup file (<c>RESTORE FILELISTONLY … WITH CHECKSUM</c>
-    /// — plan §2.7). The path is as the server sees it.
+    /// Lists the files inside a backup file (<c>RESTORE FILELISTONLY … WITH CHECKSUM</c>).
+    /// The path is as the server sees it.
     /// </summary>
     public async Task<IReadOnlyList<RestoreFileEntry>> ReadFileListAsync(
         string serverSidePath,
@@ -77,8 +77,7 @@ public sealed class SqlRestoreRunner
 
     /// <summary>
     /// Reads where the instance puts data and log files — the defaults to start the
-    /// restore test from, with a fallback to the server's own <c>master</c> database
-    /// (plan §2.7, §10.3).
+    /// restore test from, with a fallback to the server's own <c>master</c> database.
     /// </summary>
     public async Task<RestoreTargetFolders> GetTargetFoldersAsync(CancellationToken cancellationToken = default)
     {
@@ -148,7 +147,7 @@ public sealed class SqlRestoreRunner
 
     /// <summary>
     /// Reads the free space of the volumes the instance's database files live on
-    /// (<c>sys.dm_os_volume_stats</c> — plan §2.7); the restore check reads the
+    /// (<c>sys.dm_os_volume_stats</c>); the restore check reads the
     /// target folders out of this list. The DMF needs <c>VIEW SERVER STATE</c>,
     /// and a server that refuses it yields <c>null</c>, so the writing operation
     /// still goes ahead with no space check.
@@ -193,7 +192,7 @@ public sealed class SqlRestoreRunner
 
     /// <summary>
     /// Reads the volumes and checks a restore's <see cref="RestoreMove"/> targets
-    /// and the source volumes against them (plan §2.7, §7.3), with
+    /// and the source volumes against them, with
     /// <paramref name="reserveBytes"/> held back on every volume.
     /// </summary>
     public async Task<RestoreSpaceCheck> CheckSpaceAsync(
@@ -211,7 +210,7 @@ public sealed class SqlRestoreRunner
     }
 
     /// <summary>
-    /// The pre-restore space gate (plan §2.7, §11): one actionable message naming an
+    /// The pre-restore space gate: one actionable message naming an
     /// insufficient volume, instead of the server's OS "disk full".
     /// </summary>
     public async Task<RestoreSpaceCheck> EnsureSpaceAsync(
@@ -235,7 +234,7 @@ public sealed class SqlRestoreRunner
     }
 
     /// <summary>
-    /// Restores <paramref name="step"/>'s file under its disposable name (plan §2.7):
+    /// Restores <paramref name="step"/>'s file under its disposable name:
     /// a full restore with its <c>MOVE</c> clauses, or a chain step with
     /// <c>NORECOVERY</c> / <c>RECOVERY</c>. After the final recovery, ownership goes
     /// to the login. <paramref name="progress"/> receives the percentage the server
@@ -262,7 +261,7 @@ public sealed class SqlRestoreRunner
 
         var context = new SqlErrorContext(SqlOperation.Restore, factory.Server, step.TestDatabase, step.ServerSidePath);
 
-        // MOVE needs server-level admin (plan §8.1): a login without it is
+        // MOVE needs server-level admin: a login without it is
         // refused here, before the backup file is opened.
         if (step.Kind == BackupKind.Full)
         {
@@ -311,7 +310,7 @@ public sealed class SqlRestoreRunner
     }
 
     /// <summary>
-    /// The server-level check before the first test restore (plan §8.1), as the
+    /// The server-level check before the first test restore, as the
     /// restore-test capability screen asks it.
     /// </summary>
     public Task EnsureRestorePrivilegeAsync(CancellationToken cancellationToken = default) =>
@@ -319,7 +318,7 @@ public sealed class SqlRestoreRunner
 
     /// <summary>
     /// Names the login and the missing privilege instead of letting the restore
-    /// time out empty (plan §8.1).
+    /// time out empty.
     /// </summary>
     /// <remarks>
     /// A <c>RESTORE</c> with <c>MOVE</c> under a <c>VelleTor_Test_</c> name creates
@@ -349,12 +348,12 @@ public sealed class SqlRestoreRunner
     }
 
     // ───────────────────────────────────────────────────────────────────────
-    // Stage 2 — checking the test database (plan §2.7)
+    // Stage 2 — checking the test database
     // ───────────────────────────────────────────────────────────────────────
 
     /// <summary>
     /// Runs <c>DBCC CHECKDB … WITH NO_INFOMSGS, ALL_ERRORMSGS</c> and reads its
-    /// findings off the message stream (plan §2.7).
+    /// findings off the message stream.
     /// </summary>
     /// <remarks>
     /// <c>NO_INFOMSGS</c> cuts the informational chatter at the source and
@@ -383,7 +382,7 @@ public sealed class SqlRestoreRunner
     }
 
     /// <summary>
-    /// Findings and blocking errors of a CHECKDB message stream (plan §2.7). An
+    /// Findings and blocking errors of a CHECKDB message stream. An
     /// operational error <em>inside</em> the stream — a timeout, a lock budget, a
     /// login failure — is the same failure the enveloping SqlException gets, so it
     /// goes through the translator rather than being read as "no findings".
@@ -433,13 +432,13 @@ public sealed class SqlRestoreRunner
         => message.Length <= MaxMessageLength ? message : message[..MaxMessageLength];
 
     // ───────────────────────────────────────────────────────────────────────
-    // Stage 3 — dropping the test database (plan §2.7)
+    // Stage 3 — dropping the test database
     // ───────────────────────────────────────────────────────────────────────
 
     /// <summary>
-    /// Drops the disposable test database (plan §2.7) after a bounded wait for a
+    /// Drops the disposable test database after a bounded wait for a
     /// restore still running on it, retrying transient failures for up to 60
-    /// seconds (§12.2). Returns <c>false</c> when the database is already gone.
+    /// seconds. Returns <c>false</c> when the database is already gone.
     /// </summary>
     public async Task<bool> DropTestDatabaseAsync(string testDatabase, CancellationToken cancellationToken = default)
     {
@@ -500,10 +499,9 @@ public sealed class SqlRestoreRunner
 
     /// <summary>
     /// The bounded wait for a <c>RESTORE</c> still running on the test database to
-    /// end (plan §2.7). Conditions that say nothing — <c>VIEW SERVER STATE</c>
+    /// end. Conditions that say nothing — <c>VIEW SERVER STATE</c>
     /// refused, a DMF error in a broken instance — yield after one probe: over-waiting
-    /// buys nothing, because the drop's retry loop keeps its own bounded budget
-    /// (plan §12.2).
+    /// buys nothing, because the drop's retry loop keeps its own bounded budget.
     /// </summary>
     private async Task WaitForRestoreToEndAsync(string testDatabase, CancellationToken cancellationToken)
     {
@@ -547,7 +545,7 @@ public sealed class SqlRestoreRunner
     }
 
     /// <summary>
-    /// Retries <paramref name="attempt"/> over the transient class (plan §12.2),
+    /// Retries <paramref name="attempt"/> over the transient class,
     /// spending at most <paramref name="budget"/> of delay. The delegate
     /// classifies the failure; exhausting the budget rethrows the last one.
     /// Cancellation is never retried.
@@ -610,8 +608,8 @@ public sealed class SqlRestoreRunner
             : null;
 
     /// <summary>
-    /// Disposable test databases of this login whose name matches the pattern
-    /// (plan §2.7). <c>owner_sid</c> confines the answer to the databases this
+    /// Disposable test databases of this login whose name matches the pattern.
+    /// <c>owner_sid</c> confines the answer to the databases this
     /// login owns.
     /// </summary>
     public async Task<IReadOnlyList<string>> FindLeftoversAsync(CancellationToken cancellationToken = default)
