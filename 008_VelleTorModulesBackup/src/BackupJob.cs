@@ -561,8 +561,8 @@ internal sealed class BackupJob : IJob
             notes.Add(new LocalizedMessage("SQL-2001", database.Name));
 
         // Transport warnings are a detail of the sentence.
-        var transportAttempts = dispatch.Targets.SelectMany(t => t.Warnings).ToList();
-        notes.AddRange(transportAttempts);
+        var transportWarnings = dispatch.Targets.SelectMany(t => t.Warnings).ToList();
+        notes.AddRange(transportWarnings);
         string suffix = notes.Count == 0 ? string.Empty
             : " " + string.Join(" ", notes.Select(m => context.Catalog.Format(m, context.Language)));
 
@@ -600,7 +600,7 @@ internal sealed class BackupJob : IJob
             }, database.Name, size, total.ToString(CultureInfo.InvariantCulture), suffix);
             // A full on a SIMPLE database gets a note when any enabled log job exists, since that
             // log job cannot back it up.
-            outcome = transportAttempts.Count > 0
+            outcome = transportWarnings.Count > 0
                 || decision.Reasons.Any(r => AttentionReasons.Contains(r.Code))
                     ? JobOutcome.Warning(message)
                     : JobOutcome.Success(message);

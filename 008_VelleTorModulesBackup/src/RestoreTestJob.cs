@@ -202,10 +202,10 @@ internal sealed partial class RestoreTestJob : IJob
         log.Info(new("RST-3010", ["1",
             plan.Differential == null ? "0" : "1", plan.Logs.Count.ToString(CultureInfo.InvariantCulture), point]),
             databaseName);
-        foreach (ManifestEntry type in files)
+        foreach (ManifestEntry file in files)
         {
-            log.Info(new("RST-3011", [BackupJob.TypeToken(KindOf(type.Type)), type.FileName, Point(context, type),
-                Size.Format(type.SizeBytes)]), databaseName);
+            log.Info(new("RST-3011", [BackupJob.TypeToken(KindOf(file.Type)), file.FileName, Point(context, file),
+                Size.Format(file.SizeBytes)]), databaseName);
         }
 
         RestoreChainGap? gap = plan.Gap;
@@ -514,13 +514,13 @@ internal sealed partial class RestoreTestJob : IJob
         RestoreSpaceCheck space = await run.Sql.CheckSpaceAsync(moves, ReserveBytes, token).ConfigureAwait(false);
         if (space.FirstShort != null)
         {
-            VolumeNeed short_ = space.FirstShort;
+            VolumeNeed need = space.FirstShort;
             // An unknown available size is shown as 0 in the user message. The technical message
             // keeps the raw value.
-            throw new SdlException(new("RST-2023", [database.Name, short_.Folder, Size.Format(short_.RequiredBytes),
-                Size.Format(short_.AvailableBytes ?? 0)]),
-                $"Restore test needs {short_.RequiredBytes} bytes in '{short_.Folder}', "
-                    + $"{short_.AvailableBytes} available.");
+            throw new SdlException(new("RST-2023", [database.Name, need.Folder, Size.Format(need.RequiredBytes),
+                Size.Format(need.AvailableBytes ?? 0)]),
+                $"Restore test needs {need.RequiredBytes} bytes in '{need.Folder}', "
+                    + $"{need.AvailableBytes} available.");
         }
 
         // Covers both false and null. A space check that could not be answered stops the test just

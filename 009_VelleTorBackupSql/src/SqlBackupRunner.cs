@@ -2,7 +2,7 @@ using System.Globalization;
 using System.Text.RegularExpressions;
 using Microsoft.Data.SqlClient;
 using VelleTor.Core.Localization;
-using SdkException = VelleTor.Core.SdlException;
+using VelleTor.Core;
 
 namespace VelleTor.Backup.Sql;
 
@@ -226,15 +226,15 @@ public sealed partial class SqlBackupRunner
                     SqlExec.GetBoolOrFalse(reader, 12));
             }, cancellationToken, null).ConfigureAwait(false);
         }
-        catch (SdkException ex) when (ex.UserMessage.Code == "SQL-1108")
+        catch (SdlException ex) when (ex.UserMessage.Code == "SQL-1108")
         {
-            throw new SdkException(
+            throw new SdlException(
                 new LocalizedMessage("SQL-1114", databaseName),
                 ex.Message,
                 ex);
         }
 
-        return backupSet ?? throw new SdkException(
+        return backupSet ?? throw new SdlException(
             new LocalizedMessage("SQL-1114", databaseName),
             $"Backup of '{databaseName}' finished but no msdb.dbo.backupset row has description '{description}'.");
     }

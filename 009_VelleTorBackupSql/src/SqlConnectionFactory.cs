@@ -1,7 +1,7 @@
 using Microsoft.Data.SqlClient;
 using VelleTor.Core.Localization;
 using VelleTor.Core.Security;
-using SdkException = VelleTor.Core.SdlException;
+using VelleTor.Core;
 
 namespace VelleTor.Backup.Sql;
 
@@ -166,7 +166,7 @@ public sealed class SqlConnectionFactory
         }
     }
 
-    private static SdkException Invalid(string setting)
+    private static SdlException Invalid(string setting)
         => new(
             new LocalizedMessage("SQL-1007", setting),
             $"SQL connection setting '{setting}' is missing or invalid.");

@@ -26,7 +26,7 @@ public sealed partial class AgentService(
     /// Startup messages are always formatted in English, whatever culture the service account runs
     /// under.
     /// </summary>
-    private static readonly CultureInfo MessageCatalogInvariant = CultureInfo.GetCultureInfo("en");
+    private static readonly CultureInfo EnglishCulture = CultureInfo.GetCultureInfo("en");
 
     [LoggerMessage(
         Level = LogLevel.Information,
@@ -86,7 +86,7 @@ public sealed partial class AgentService(
                 if (invalid.Count > 0)
                 {
                     foreach (var error in invalid)
-                        LogInvalidConfig(logger, environment.Catalog.Format(error, MessageCatalogInvariant));
+                        LogInvalidConfig(logger, environment.Catalog.Format(error, EnglishCulture));
                     // Retry after a minute, or sooner when the file
                     // changes: a human is fixing it.
                     await Task.Delay(RetryDelay, configChanged.Token)
