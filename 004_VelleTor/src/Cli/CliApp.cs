@@ -92,7 +92,7 @@ internal static class CliApp
                     session.Error(error.Message);
 
                 session.Line(session.T(CliCodes.UsageHint));
-                return 2;
+                return ExitCodes.Usage;
             }
 
             // Errors go to the same writer as normal output, so they appear in the order they

@@ -159,7 +159,7 @@ internal sealed partial class CliSession
             // since an SdlException is an expected outcome.
             LogFailed(_logger, command, ex.UserMessage.Code, SecretRedactor.Redact(ex.Message));
             this.Error(this.Format(ex.UserMessage));
-            exitCode = 1;
+            exitCode = ExitCodes.Error;
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
@@ -167,7 +167,7 @@ internal sealed partial class CliSession
             // cancellation from anywhere else falls through to the defect handler below. Nothing
             // is logged here apart from the finish line.
             this.Error(this.T("CLI-1018"));
-            exitCode = 1;
+            exitCode = ExitCodes.Error;
         }
         catch (UnauthorizedAccessException ex)
         {
@@ -175,7 +175,7 @@ internal sealed partial class CliSession
             // Access denied is reported against the agent root, because the path in the exception
             // message stays in the log.
             this.Error(this.T("CLI-1020", this.Paths.Root));
-            exitCode = 1;
+            exitCode = ExitCodes.Error;
         }
         catch (Exception ex)
         {
@@ -184,7 +184,7 @@ internal sealed partial class CliSession
             var detail = SecretRedactor.Redact(ex.GetType().Name + ": " + ex.Message);
             LogCrashed(_logger, ex, command);
             this.Error(this.T("CLI-1010", detail, this.Paths.LogDirectory));
-            exitCode = 1;
+            exitCode = ExitCodes.Error;
         }
 
         // Every handler sets the exit code and none rethrows, so the finish line is always

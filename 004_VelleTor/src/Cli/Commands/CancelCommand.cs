@@ -87,7 +87,7 @@ internal static class CancelCommand
             session.Error(session.T("CLI-1042", seconds));
             // Exit code 3 means no agent process picked the request up, which is different from a
             // cancel the agent refused.
-            return 3;
+            return ExitCodes.ServiceNotRunning;
         }
 
         // The response cannot be null at this point, because the second wait loop only ends once a
@@ -97,11 +97,11 @@ internal static class CancelCommand
             // A refused cancel is a warning with exit code 0. CORE-1013 covers a refusal that
             // arrives without a code.
             session.Warn(session.Format(new Core.Localization.LocalizedMessage(response.ErrorCode ?? "CORE-1013")));
-            return 0;
+            return ExitCodes.Ok;
         }
 
         RunCommand.WriteResults(session, response.Results);
         session.Success(session.T("CLI-2115"));
-        return 0;
+        return ExitCodes.Ok;
     }
 }

@@ -54,7 +54,7 @@ internal static class CloudCommand
         // The server id stands in for a missing server name, and CLI-2109 stands in for a missing
         // plan.
         session.Success(session.T("CLI-2090", paired.ServerName ?? paired.ServerId, paired.PlanCode ?? session.T("CLI-2109")));
-        return 0;
+        return ExitCodes.Ok;
     }
 
     private static int Status(CliSession session)
@@ -78,7 +78,7 @@ internal static class CloudCommand
 
             // Without a configured address there is nothing else to report, and the command still
             // succeeds.
-            return 0;
+            return ExitCodes.Ok;
         }
 
         session.Line(session.T("CLI-2092", status.Address));
@@ -123,7 +123,7 @@ internal static class CloudCommand
                 status.QueuedRuns.ToString(session.Culture), status.RejectedRuns.ToString(session.Culture)));
         }
 
-        return 0;
+        return ExitCodes.Ok;
     }
 
     private static int Unpair(CliSession session)
@@ -131,7 +131,7 @@ internal static class CloudCommand
         using var environment = session.LoadEnvironment();
         environment.Cloud.Unpair();
         session.Success(session.T("CLI-2091"));
-        return 0;
+        return ExitCodes.Ok;
     }
 
     private static async Task<int> SendDataAsync(CliSession session, string value, CancellationToken ct)
@@ -151,7 +151,7 @@ internal static class CloudCommand
             session.Error(session.T("CLI-1030"));
             // Exit code 2 means a usage error. The check runs before the environment is loaded, so
             // nothing is touched.
-            return 2;
+            return ExitCodes.Usage;
         }
 
         using var environment = session.LoadEnvironment();
@@ -164,6 +164,6 @@ internal static class CloudCommand
             session.Warn(session.T("CLI-2108"));
         }
 
-        return 0;
+        return ExitCodes.Ok;
     }
 }

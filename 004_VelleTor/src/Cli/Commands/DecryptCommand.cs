@@ -63,7 +63,7 @@ internal static partial class DecryptCommand
         if (!File.Exists(source))
         {
             session.Error(session.T("CLI-1002", source));
-            return 1;
+            return ExitCodes.Error;
         }
 
         SdlbHeader header;
@@ -90,7 +90,7 @@ internal static partial class DecryptCommand
             if (!string.Equals(key.KeyId, header.KeyId, StringComparison.Ordinal))
             {
                 session.Error(session.Format(new LocalizedMessage("PKG-1005", header.KeyId, key.KeyId)));
-                return 1;
+                return ExitCodes.Error;
             }
 
             if (verifyOnly)
@@ -99,7 +99,7 @@ internal static partial class DecryptCommand
                 SdlbReadResult verified = await WithProgressAsync(session, "CLI-2011", source,
                     (stream, token) => SdlbReader.VerifyAsync(stream, key, token), ct).ConfigureAwait(false);
                 session.Success(session.T("CLI-2014", session.FormatSize(verified.OriginalLength), verified.OriginalSha256));
-                return 0;
+                return ExitCodes.Ok;
             }
 
             string target = Path.GetFullPath(string.IsNullOrWhiteSpace(output)
@@ -109,7 +109,7 @@ internal static partial class DecryptCommand
             if (!overwrite && File.Exists(target))
             {
                 session.Error(session.Format(new LocalizedMessage("PKG-1013", target)));
-                return 1;
+                return ExitCodes.Error;
             }
 
             LogDecrypting(session.Logger, source, target);
@@ -160,7 +160,7 @@ internal static partial class DecryptCommand
             session.Success(session.T("CLI-2012", session.FormatSize(result.OriginalLength), target));
             session.Line(session.T("CLI-2013", result.OriginalSha256));
             LogDecrypted(session.Logger, target, result.OriginalLength, result.OriginalSha256);
-            return 0;
+            return ExitCodes.Ok;
         }
     }
 

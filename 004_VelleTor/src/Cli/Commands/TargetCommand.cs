@@ -38,7 +38,7 @@ internal static class TargetCommand
         if (!store.Exists)
         {
             session.Error(session.T("CLI-2037"));
-            return 1;
+            return ExitCodes.Error;
         }
 
         var configuration = store.Load();
@@ -57,7 +57,7 @@ internal static class TargetCommand
         {
             session.Error(session.T(string.IsNullOrWhiteSpace(id) ? "CLI-1040" : "CLI-1041", id ?? string.Empty));
             // An empty enabled set returns 1, while an unknown id returns 2, the usage code.
-            return string.IsNullOrWhiteSpace(id) ? 1 : 2;
+            return string.IsNullOrWhiteSpace(id) ? ExitCodes.Error : ExitCodes.Usage;
         }
 
         var vault = new SecretVault(session.Paths.SecretsFile, DataProtectionScope.LocalMachine);
@@ -94,6 +94,6 @@ internal static class TargetCommand
         }
 
         // Any single failing target makes the whole run return 1, even when others passed.
-        return failed ? 1 : 0;
+        return failed ? ExitCodes.Error : ExitCodes.Ok;
     }
 }
