@@ -91,7 +91,7 @@ internal static class BackupCloudDetails
         {
             // Missing tables come before differing ones, and at most ten entries are listed; with
             // 4 missing and 8 different, all 4 missing and the first 6 different are sent.
-            foreach (RowCountMismatch mismatch in verdict.Missing.Concat(verdict.Differences).Take(10))
+            foreach (RowCountMismatch mismatch in verdict.Missing.Concat(verdict.Differences).Take(RowCountPolicy.MaxListed))
             {
                 checks.Add(new JsonObject
                 {

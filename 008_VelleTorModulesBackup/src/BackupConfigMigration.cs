@@ -92,7 +92,7 @@ public static class BackupConfigMigration
                 ["kind"] = "restoreTest",
                 ["databases"] = new JsonObject { ["allUserDatabases"] = true },
                 ["schedule"] = "0 4 * * 0",
-                ["maxDurationMinutes"] = 240
+                ["maxDurationMinutes"] = BackupJobOptions.DefaultMaxDurationMinutes
             });
         }
 

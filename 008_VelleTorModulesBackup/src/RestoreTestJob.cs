@@ -369,11 +369,11 @@ internal sealed partial class RestoreTestJob : IJob
 
     /// <summary>'Schema.Table (backup -> restored)' entries for the notification; nulls are '-'.</summary>
     private static string ListDifferences(IReadOnlyList<RowCountMismatch> list) =>
-        string.Join("; ", list.Take(10).Select(m =>
+        string.Join("; ", list.Take(RowCountPolicy.MaxListed).Select(m =>
             $"{m.Schema}.{m.Table} ({Cell(m.Expected)} -> {Cell(m.Actual)})"));
 
     private static string ListMissing(IReadOnlyList<RowCountMismatch> list) =>
-        string.Join(", ", list.Take(10).Select(m => $"{m.Schema}.{m.Table}"));
+        string.Join(", ", list.Take(RowCountPolicy.MaxListed).Select(m => $"{m.Schema}.{m.Table}"));
 
     /// <summary>
     /// A null count is shown as "-", for a table present on only one side.
@@ -421,12 +421,12 @@ internal sealed partial class RestoreTestJob : IJob
                 // capped at 10 entries each to keep the log short.
                 log.Info(new("RST-3051", [verdict.Compared.ToString(CultureInfo.InvariantCulture),
                     (verdict.Differences.Count + verdict.Missing.Count).ToString(CultureInfo.InvariantCulture)]), database);
-                foreach (RowCountMismatch missing in verdict.Missing.Take(10))
+                foreach (RowCountMismatch missing in verdict.Missing.Take(RowCountPolicy.MaxListed))
                 {
                     log.Error(new("RST-3053", [$"{missing.Schema}.{missing.Table}"]), database);
                 }
 
-                foreach (RowCountMismatch difference in verdict.Differences.Take(10))
+                foreach (RowCountMismatch difference in verdict.Differences.Take(RowCountPolicy.MaxListed))
                 {
                     log.Warning(new("RST-3052", [$"{difference.Schema}.{difference.Table}", Cell(difference.Expected),
                         Cell(difference.Actual)]), database);

@@ -67,7 +67,7 @@ public sealed class BackupChainInspector(SqlConnectionFactory factory)
         return await SqlExec.RunAsync(factory, context, async connection =>
         {
             // 60-second command timeout for the whole batch.
-            using var command = SqlExec.Command(connection, SnapshotQuery, 60);
+            using var command = SqlExec.Command(connection, SnapshotQuery, SqlExec.MetadataTimeoutSeconds);
             SqlExec.AddName(command, "@db", database.Name);
             SqlExec.AddName(command, "@fullName", BackupTag.Name(BackupKind.Full));
             SqlExec.AddName(command, "@logName", BackupTag.Name(BackupKind.Log));

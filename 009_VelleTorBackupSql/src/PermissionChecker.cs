@@ -78,7 +78,7 @@ public sealed class PermissionChecker
             string login;
             bool sysadmin, createDb, backupSet, mediaFamily, viewState, controlServer;
 
-            using (var command = SqlExec.Command(connection, ServerQuery, 60))
+            using (var command = SqlExec.Command(connection, ServerQuery, SqlExec.MetadataTimeoutSeconds))
             {
                 var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
                 await using (reader.ConfigureAwait(false))
@@ -100,7 +100,7 @@ public sealed class PermissionChecker
             }
 
             var databases = new List<DatabasePermissions>();
-            using (var command = SqlExec.Command(connection, DatabasesQuery, 60))
+            using (var command = SqlExec.Command(connection, DatabasesQuery, SqlExec.MetadataTimeoutSeconds))
             {
                 var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
                 await using (reader.ConfigureAwait(false))

@@ -135,7 +135,7 @@ public sealed partial class SqlBackupRunner
             long logPages;
             long fileStreamPages;
             bool hasModifiedExtents;
-            using (var command = SqlExec.Command(connection, FileSpaceQuery, 60))
+            using (var command = SqlExec.Command(connection, FileSpaceQuery, SqlExec.MetadataTimeoutSeconds))
             await using (var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false))
             {
                 await reader.ReadAsync(cancellationToken).ConfigureAwait(false);
@@ -199,7 +199,7 @@ public sealed partial class SqlBackupRunner
         {
             backupSet = await SqlExec.RunAsync<BackupSetInfo>(_factory, context, async connection =>
             {
-                using var command = SqlExec.Command(connection, ReadBackupSetQuery, 60);
+                using var command = SqlExec.Command(connection, ReadBackupSetQuery, SqlExec.MetadataTimeoutSeconds);
                 SqlExec.AddName(command, "@db", databaseName);
                 SqlExec.AddText(command, "@desc", description, 255);
 
@@ -243,7 +243,7 @@ public sealed partial class SqlBackupRunner
     {
         try
         {
-            using var command = SqlExec.Command(connection, ModifiedExtentsQuery, 60);
+            using var command = SqlExec.Command(connection, ModifiedExtentsQuery, SqlExec.MetadataTimeoutSeconds);
             var scalar = await command.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false);
             return scalar is null or DBNull ? null : Convert.ToInt64(scalar, CultureInfo.InvariantCulture);
         }
