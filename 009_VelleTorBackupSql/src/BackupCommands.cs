@@ -52,7 +52,7 @@ internal static class BackupCommands
         // Without copyOnly, the private overload handles all three kinds.
         if (!copyOnly)
             return Backup(kind, compression);
-        var sql = kind switch
+        return kind switch
         {
             BackupKind.Full => compression switch
             {
@@ -63,8 +63,6 @@ internal static class BackupCommands
             },
             _ => throw new ArgumentException("COPY_ONLY is only used for full backups.", nameof(copyOnly)),
         };
-
-        return sql;
     }
 
     private static string Backup(BackupKind kind, CompressionOption compression) =>

@@ -138,16 +138,15 @@ public sealed class DatabaseCatalog
             {
                 return d;
             }
-            var enriched = d with
+            return d with
             {
                 IsPreferredBackupReplica = !preferred.TryGetValue(d.Name, out var pref) || pref == 1,
                 // Role 1 is treated as the primary; any other role marks a secondary. With no role
                 // row, or when the role query failed, the fact stays null as unknown.
                 IsAvailabilityGroupSecondary = roles is not null && roles.TryGetValue(d.Name, out var role)
                     ? role != 1
-                    : (bool?)null,
+                    : null,
             };
-            return enriched;
         }).ToList();
     }
 

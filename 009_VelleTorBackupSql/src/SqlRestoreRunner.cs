@@ -180,7 +180,7 @@ public sealed class SqlRestoreRunner
                         SqlExec.GetStringOrNull(reader, 3)));
                 }
 
-                return (IReadOnlyList<VolumeSpace>)volumes;
+                return volumes;
             }, cancellationToken).ConfigureAwait(false);
         }
         catch (SdlException exception) when (exception.UserMessage.Code == "SQL-1108")

@@ -390,8 +390,7 @@ internal sealed class CountingReadStream(Stream inner, Action<long> onRead) : St
 
     public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default)
     {
-        int read = await inner.ReadAsync(buffer, cancellationToken).ConfigureAwait(false);
-        return Report(read);
+        return Report(await inner.ReadAsync(buffer, cancellationToken).ConfigureAwait(false));
     }
 
     public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
