@@ -1,5 +1,7 @@
 using System.Diagnostics;
 using System.Reflection;
+using VelleTor.Core.Cloud;
+using VelleTor.Core.Config;
 using VelleTor.Core.Scheduling;
 using VelleTor.Tests.Cli;
 
@@ -31,19 +33,13 @@ public sealed class AgentHostTests : IDisposable
         var results = Directory.CreateDirectory(Path.Combine(_root, "results.db")).FullName;
         return RunAgentAsync(() =>
         {
-            var logs = Path.Combine(_root, "logs");
             var waited = Stopwatch.StartNew();
-            while (!(Directory.Exists(logs) && Directory.EnumerateFiles(logs).Any(ReportsStartFailed)) && waited.Elapsed < TimeSpan.FromSeconds(30))
+            while (!TechnicalLogReader.Read(new AgentPaths(_root).LogDirectory, "agent", DateTimeOffset.MinValue, DateTimeOffset.MaxValue)
+                .Any(e => e.Message.Contains("could not start", StringComparison.Ordinal)) && waited.Elapsed < TimeSpan.FromSeconds(30))
                 Thread.Sleep(100);
             Directory.Delete(results);
             File.WriteAllText(config, CliCommandTests.BackupConfig(_root));
         });
-    }
-
-    private static bool ReportsStartFailed(string log)
-    {
-        using var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
-        return reader.ReadToEnd().Contains("could not start", StringComparison.Ordinal);
     }
 
     /// <summary>Starts the agent over the root, runs <paramref name="whileRunning"/>, then triggers backup/nightly.</summary>
