@@ -328,14 +328,16 @@ internal sealed class SftpConnector : IRemoteConnector
 
             // SFTP v3 rename fails over an existing destination. The POSIX rename, which replaces
             // the destination, is tried first; where the server refuses it, the destination is
-            // removed and the plain rename is used.
+            // removed and the plain rename is used. A denied or missing path is passed on, as the
+            // plain rename would fail on it too.
             try
             {
                 // The overwriting rename is run on a worker thread; the token only stops it from
                 // starting, not once running.
                 await Task.Run(() => _client.RenameFile(from, to, true), cancellationToken).ConfigureAwait(false);
             }
-            catch (Exception exception) when (exception is SshException or NotSupportedException)
+            catch (Exception exception) when (exception is NotSupportedException
+                or SshException and not (SftpPermissionDeniedException or SftpPathNotFoundException))
             {
                 // Between delete and rename the destination is briefly absent; a failure here
                 // leaves only the source.

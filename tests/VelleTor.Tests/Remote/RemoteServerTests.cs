@@ -81,6 +81,20 @@ public sealed class RemoteServerTests
     }
 
     [Fact]
+    public async Task Sftp_RenameOverAnExistingFile_KeepsItWhenTheSourceIsMissing()
+    {
+        var options = Options(TargetType.Sftp);
+        await using var session = await new SftpConnector(options, Resolve("password"), null).ConnectAsync(default);
+        await session.EnsureDirectoryAsync(options.Path, default);
+        string final = options.Path + "/" + TargetFiles.ManifestFileName;
+        await session.WriteAllBytesAsync("{}"u8.ToArray(), final, default);
+
+        await Assert.ThrowsAnyAsync<Exception>(() => session.RenameAsync(final + TargetFiles.PartialSuffix, final, default));
+        Assert.Equal("{}"u8.ToArray(), await session.ReadAllBytesAsync(final, default));
+        await session.DeleteAsync(final, default);
+    }
+
+    [Fact]
     public async Task TargetTest_NamesWrongPasswordAndUnknownHostKey()
     {
         foreach (var type in new[] { TargetType.Sftp, TargetType.Ftps })
